@@ -217,14 +217,14 @@ public partial class MainForm:Form {
   // later. `refresh` first runs only after `activate` and `deactivate` exist.
   Action refresh=null;Func<Func<System.Threading.Tasks.Task<bool>>,System.Threading.Tasks.Task>studioRun=null;
   // A non-empty key counts as active, so exactly one of Activate and Sign out is visible.
-  refresh=delegate{stateLabel.Text=pkLicense.LocalState()+(pkLicense.Account.Length==0?"":"\r\n"+pkLicense.Account);bool active=pkLicense.Key.Length>0;activate.Visible=!active;deactivate.Visible=active;};
+  refresh=delegate{stateLabel.Text=pkLicense.Message+(pkLicense.CustomerName.Length==0?"":"\r\n"+pkLicense.CustomerName);bool active=pkLicense.Key.Length>0;activate.Visible=!active;deactivate.Visible=active;};
   studioRun=async delegate(Func<System.Threading.Tasks.Task<bool>> task){
    // After every action, success or not, the current key is written protected, the state is
-   // refreshed and the box is cleared. The notice shows either a success text or `LastError`.
-   try{bool ok=await task();File.WriteAllBytes(keyFile,Vault.Protect(pkLicense.Key));refresh();if(!closing)Notice(ok?(pkLicense.IsAnniversary?"SOLNEVO  /  CAMERA WALL · 10 YEARS DEMO ist freigeschaltet.":"Lizenz wurde aktiviert."):pkLicense.LastError);key.Text="";}
+   // refreshed and the box is cleared. The notice shows either a success text or `Message`.
+   try{bool ok=await task();File.WriteAllText(keyFile,Vault.Seal(pkLicense.Key));refresh();if(!closing)Notice(ok?(pkLicense.IsDemoLicense?"SOLNEVO  /  CAMERA WALL · 10 YEARS DEMO ist freigeschaltet.":"Lizenz wurde aktiviert."):pkLicense.Message);key.Text="";}
    catch(Exception ex){if(!closing)Notice("Lizenzaktion fehlgeschlagen: "+ex.Message);}};
-  activate=Theme.Button("Aktivieren",async delegate{await studioRun(async delegate(){return await pkLicense.Validate(key.Text);});});
-  check=Theme.Button("Online prüfen",async delegate{await studioRun(async delegate(){return await pkLicense.Check();});});
+  activate=Theme.Button("Aktivieren",async delegate{await studioRun(async delegate(){return await pkLicense.Activate(key.Text);});});
+  check=Theme.Button("Online prüfen",async delegate{await studioRun(async delegate(){return await pkLicense.Check(true);});});
   deactivate=Theme.Button("Gerät abmelden",async delegate{
    DialogResult confirm=MessageBox.Show("Diese Verbindung wird von diesem Gerät gelöst. Die Lizenz bleibt am selben Computer erhalten.\r\n\r\nGerät jetzt abmelden?","Lizenz abmelden",MessageBoxButtons.OKCancel,MessageBoxIcon.Question);
    if(confirm!=DialogResult.OK)return;await studioRun(async delegate(){return await pkLicense.Deactivate();});});
@@ -239,10 +239,9 @@ public partial class MainForm:Form {
    // closing.
    if(pkLicense.Busy)return;pkLicense.Busy=true;
    try{
-    UpdateState result=await pkLicense.CheckForUpdate();
-    // With automatic updates on, a started update closes the main form. The current process id is
-    // handed to `StartUpdate`.
-    if(Config.AutomaticUpdates && pkLicense.StartUpdate(result,Process.GetCurrentProcess().Id)) Close();
+    bool result=await PkUpdates.Check(Store.Folder,NoticeThreadsafe);
+    // With automatic updates on, a loaded update is installed, which closes the main form.
+    if(Config.AutomaticUpdates && result){PkUpdates.Install();Close();}else if(!closing)Notice(PkUpdates.Message);
    }catch(Exception ex){if(!closing)Notice("Updateprüfung fehlgeschlagen: "+ex.Message);}
    finally{if(!closing)pkLicense.Busy=false;}});
   ModernAction(update);body.Controls.Add(update);
@@ -272,14 +271,14 @@ public partial class MainForm:Form {
  void InitAdaptiveQuality(){
   // 600 ms debounce, restarted by `QueueQualityChoice`.
   qualitySizeTimer=new Timer{Interval=600};
-  // Timer-driven runs pass `true`, while the first pass after showing passes `false`.
-  qualitySizeTimer.Tick+=async delegate{await SelectAdaptiveQualities(true);};
+  // Timer-driven runs go through `QualitySizeTimer`, the first pass after showing straight to the tiles.
+  qualitySizeTimer.Tick+=QualitySizeTimer;
   FormClosed+=delegate{qualitySizeTimer.Stop();qualitySizeTimer.Dispose();};
   // Waits 1.4 s after the form first appears, then skips the pass if the application began closing
   // meanwhile.
   Shown+=async delegate{
    await Task.Delay(1400);
-   if(!closing)await SelectAdaptiveQualities(false);
+   if(!closing)await ApplyQualityToTiles();
   };
  }
  public void QueueQualityChoice(){

@@ -74,6 +74,8 @@ namespace CalsaLor {
         interface IPropertyBag { [PreserveSig] int Read([MarshalAs(UnmanagedType.LPWStr)]string name,out object value,IntPtr error); [PreserveSig] int Write(string name,ref object value); }
         public static List<FoundCamera> Usb() {
             List<FoundCamera> result=new List<FoundCamera>(); ICreateDevEnum dev=null; int hr; System.Runtime.InteropServices.ComTypes.IEnumMoniker en=null;
+            // DirectShow is part of Windows; elsewhere creating its COM class would end the process.
+            if(Environment.OSVersion.Platform!=PlatformID.Win32NT)return result;
             try{
                 dev=(ICreateDevEnum)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("62BE5D10-60EB-11D0-BD3B-00A0C911CE86")));
                 Guid video=new Guid("860BB310-5D01-11D0-BD3B-00A0C911CE86");

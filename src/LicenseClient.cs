@@ -79,6 +79,12 @@ namespace CalsaLor
         /// without testing for null.
         /// </summary>
         public Dictionary<string, object> Features { get { return lease == null ? new Dictionary<string, object>() : (Dictionary<string, object>)lease["features"]; } }
+        /// <summary>
+        /// The licence key of the last successful activation, "" otherwise. Busy marks a running
+        /// update check of the licence dialog.
+        /// </summary>
+        public string Key = "";
+        public bool Busy;
         public string Message = "Zur ersten Aktivierung bitte den Lizenzschlüssel eingeben und eine Internetverbindung herstellen.";
         /// <summary>
         /// True only while the lease status is active, the simulation feature is true, no rollback
@@ -339,7 +345,9 @@ namespace CalsaLor
         {
             // The key is trimmed, and the current ID and binding are sent, so a legacy fallback
             // activates under the legacy ID.
-            return await Request("activate", new { license_key = key.Trim(), device_id = DeviceId, binding_type = BindingType, device_name = Environment.MachineName, app_version = "2.2.3" });
+            bool ok = await Request("activate", new { license_key = key.Trim(), device_id = DeviceId, binding_type = BindingType, device_name = Environment.MachineName, app_version = "2.2.3" });
+            if (ok) Key = key.Trim();
+            return ok;
         }
 
         async Task MigrateIdentity()

@@ -5,7 +5,7 @@
  * index to a camera Id (an empty string marks an empty slot) and the undo history. Most changes
  * follow the same order: update Config, then refresh the list or rebind the affected tiles, then
  * Save, and Build when the grid layout itself changes. The recordingChange flag links
- * ToggleRecording and CheckRecordings, so a recording that is being started or stopped is not
+ * ToggleRecordingAsync and CheckRecordings, so a recording that is being started or stopped is not
  * handled twice.
  */
 using System;
@@ -111,53 +111,6 @@ namespace CalsaLor
             PushUndo(undo);
             Save();
             RefreshList();
-        }
-
-        /// <summary>
-        /// Rechecks every camera of the kind chosen in the dialog. USB cameras and cameras without
-        /// a URL are always probed again. Reachable network cameras are left alone. Unreachable
-        /// ones are replaced by the result of HighestAsync, and an unchanged instance means nothing
-        /// happened. The variable camera keeps the old instance, so its old Id is used to find the
-        /// slot.
-        /// </summary>
-        async Task Search()
-        {
-            using (var dialog = new SearchDialog())
-            {
-                if (dialog.ShowDialog(this) != DialogResult.OK) return;
-                var added = 0; var next = 1;
-                for (var i = 0; i < Config.Cameras.Count; i++)
-                {
-                    var camera = Config.Cameras[i];
-                    if (camera.Kind != dialog.Kind) continue;
-                    if (dialog.Kind == "USB" || string.IsNullOrWhiteSpace(camera.Url))
-                        Config.Cameras[i] = await CameraDiscovery.Probe(camera, dialog.Username, dialog.Password);
-                    else if (await CameraDiscovery.ReachableAsync(camera.Url))
-                        continue;
-                    else
-                    {
-                        Config.Cameras[i] = await CameraDiscovery.HighestAsync(camera, dialog.Username, dialog.Password);
-                        if (Config.Cameras[i] == camera) continue;
-                    }
-                    // For a replaced camera, only the first slot that held the old Id gets the new
-                    // Id. The new Id is then also written into the next empty slot, counting from
-                    // index 1. next persists across cameras, so each changed camera adds 2.
-                    // Example: slots ["a","","b",""] with a replaced by a2 gives
-                    // ["a2","a2","b",""], with added=2 and next=2.
-                    for (var slot = 0; slot < Config.Slots.Count; slot++)
-                        if (Config.Slots[slot] == camera.Id)
-                        {
-                            Config.Slots[slot] = Config.Cameras[i].Id; added++;
-                            while (Config.Slots[next] != "" ) next++;
-                            Config.Slots[next] = Config.Cameras[i].Id; added++; next++;
-                            break;
-                        }
-                }
-                // Saving comes before the list and grid rebuild, so the rebuilt views read the
-                // persisted Config.
-                Save(); RefreshList(); Build();
-                UiMessage.Show(this, added == 0 ? "Die vorhandenen Kameras wurden erneut geprüft und bleiben im Raster." : added + " Kamera(s) klar als Fehlersuche markiert und ins leere Raster doppelt übernommen.", "RalroLor", MessageBoxButtons.OK, MessageBoxIcon.Information);
-            }
         }
 
         /// <summary>
@@ -532,6 +485,13 @@ namespace CalsaLor
             noticeUntil = DateTime.UtcNow.AddSeconds(10);
             footer.Text = text;
         }
+        /// <summary>
+        /// Notice for callers on other threads; the text is shown on the UI thread.
+        /// </summary>
+        void NoticeThreadsafe(string text)
+        {
+            if (InvokeRequired) BeginInvoke((Action<string>)Notice, text); else Notice(text);
+        }
         public void RefreshRecordingBadges()
         {
             // Returns when the tree has not been built yet or has been disposed. Each camera node
@@ -581,60 +541,8 @@ namespace CalsaLor
             }
         }
         /// <summary>
-        /// When the tile is recording, the recording stops. When it is not, a new recording starts
-        /// from an active live picture. The recordingChange flag stays set during the whole
-        /// operation, so that CheckRecordings does not react to the exiting recorder.
-        /// </summary>
-        public async Task ToggleRecording(Tile tile)
-        {
-            if (tile.Recording != null)
-            {
-                recordingChange = true;
-                try
-                {
-                    // A false return from StopRecording picks the message based on whether the
-                    // camera is still reachable.
-                    if (tile.StopRecording()) Notice(I18n.T("Aufnahme gespeichert."));
-                    else if (ConnectionMonitor.IsReachable(tile.Camera)) Notice(I18n.T("Aufnahme gespeichert. Stream endete kurz, wird fortgesetzt..."));
-                    else Notice(I18n.T("Aufnahme gespeichert. Verbindung zur Kamera wird für die automatische Wiederherstellung geprüft."));
-                    RefreshRecordingBadges();
-                    // After a wait of 2.2 s, the player is relaunched only if no new recording
-                    // started and the camera is reachable.
-                    await Task.Delay(2200);
-                    if (tile.Recording == null && ConnectionMonitor.IsReachable(tile.Camera))
-                    {
-                        tile.LaunchPlayer(false);
-                        RefreshRecordingBadges();
-                    }
-                }
-                finally { recordingChange = false; }
-                return;
-            }
-            if (tile.Camera == null || tile.Player == null || !tile.Player.HasPicture)
-            {
-                Notice(I18n.T("Eine Aufnahme benötigt ein aktives Livebild."));
-                return;
-            }
-            try
-            {
-                // The Id is captured before the await. If no tile with that Id exists afterwards,
-                // the new recording is stopped at once.
-                var cameraId = tile.Camera.Id;
-                recordingChange = true;
-                var path = await tile.StartRecording();
-                RefreshRecordingBadges();
-                if (FindTileById(cameraId) == null) { tile.StopRecording(); return; }
-                Notice(I18n.T("Aufnahme läuft:") + " " + Path.GetFileName(path));
-            }
-            catch
-            {
-                Notice(I18n.T("Aufnahme konnte nicht gestartet werden. Speicher und Livebild prüfen."));
-            }
-            finally { recordingChange = false; }
-        }
-        /// <summary>
         /// Reacts to recorders that exited on their own, unless a start or stop is already in
-        /// progress. The list is copied with ToArray because ToggleRecording changes the Recording
+        /// progress. The list is copied with ToArray because ToggleRecordingAsync changes the Recording
         /// property during the loop. Each call runs without await up to its first await.
         /// </summary>
         void CheckRecordings()
@@ -643,38 +551,7 @@ namespace CalsaLor
             foreach (var finished in tiles.Where(t => t.Recording != null && t.Recording.HasExited).ToArray())
             {
                 Notice("Aufnahme beendet. Speicher und Kameraverbindung prüfen.");
-                ToggleRecording(finished);
-            }
-        }
-        /// <summary>
-        /// Without a PTZ URL, a setup dialog runs first, and cancelling it aborts. If opening the
-        /// control dialog throws, the stored URL and token are cleared and saved, so the next call
-        /// shows the setup dialog again.
-        /// </summary>
-        public async Task OpenPtz(Tile tile)
-        {
-            if (tile.Camera == null) return;
-            if (string.IsNullOrWhiteSpace(tile.Camera.PtzUrl))
-            {
-                using (var dialog = new PtzDialog(tile.Camera, "", false))
-                {
-                    if (dialog.ShowDialog(this) != DialogResult.OK) return;
-                    tile.Camera.PtzUrl = dialog.Url;
-                    tile.Camera.PtzProfileToken = dialog.ProfileToken;
-                    Save();
-                }
-            }
-            try
-            {
-                using (var dialog = new PtzDialog(tile.Camera))
-                    dialog.ShowDialog(this);
-            }
-            catch
-            {
-                tile.Camera.PtzUrl = "";
-                tile.Camera.PtzProfileToken = "";
-                Save();
-                Notice(I18n.T("Die PTZ-Adresse konnte nicht verwendet werden. Bitte PTZ-Link und Zugangsdaten prüfen."));
+                _ = ToggleRecordingAsync(finished);
             }
         }
     }

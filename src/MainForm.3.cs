@@ -37,17 +37,10 @@ namespace CalsaLor {
       settingsActions.Controls.Add(licenseButton); InitLicenseBadge();
       // The timer is created but not started here; FormClosing stops it and saves pkLicense if one
       // was loaded.
-      pkTimer = new Timer { Interval = 500 }; pkTimer.Tick += async delegate { await LoadPkLicense(); };
+      pkTimer = new Timer { Interval = 500 }; pkTimer.Tick += delegate { RefreshLicenseState(); };
       // Passing false keeps the startup check silent unless an update is found.
       Shown += async delegate { await CheckPkUpdate(false); };
       FormClosing += delegate { pkTimer.Stop(); if (pkLicense != null) pkLicense.Save(); };
-    }
-    async Task CheckPkUpdate(bool manual) {
-      try {
-        // A failed check is swallowed and reported only when the user started it.
-        var u = await new Updater(Config.UpdateManifestUrl).CheckAsync(); if (u.Available) ShowModernUpdate(u);
-        else if (manual) PkModal.Show(this, "Sie verwenden die aktuelle Version.", "Keine Updates", false);
-      } catch (Exception ex) { if (manual) PkModal.Show(this, "Update-Server konnte nicht erreicht werden.\n" + ex.Message, "Updates", false); }
     }
     void ShowLicense() { ShowModernLicense(); }
 

@@ -211,8 +211,8 @@ public partial class MainForm : Form
     }
 
     void btnAdd_Click(object s, EventArgs e) { Edit(null); }
-    async void btnSearch_Click(object s, EventArgs e) { await Search(); }
-    async void connect_Click(object s, EventArgs e) { await BestProfiles(); }
+    async void btnSearch_Click(object s, EventArgs e) { await DiscoverCamerasAsync(); }
+    async void connect_Click(object s, EventArgs e) { await CheckUnsafeProfilesAsync(); }
     void full_Click(object s, EventArgs e) { Full(); }
     void help_Click(object s, EventArgs e) { Help(); }
     void pause_Click(object s, EventArgs e) { SetLivePaused(!paused); }
@@ -227,7 +227,7 @@ public partial class MainForm : Form
         Maintenance.ActivateAll(Config); columns.Value = (decimal)Config.Columns;
         rows.Value = (decimal)Config.Rows; Save(); RefreshList(); Build();
     }
-    async void reseller_Click(object s, EventArgs e) { await Search(); }
+    async void reseller_Click(object s, EventArgs e) { await DiscoverCamerasAsync(); }
 
     void PaintFrame(object s, EventArgs e)
     {
@@ -256,7 +256,7 @@ public partial class MainForm : Form
     }
 
     void recordingTimer_Tick(object s, EventArgs e) { CheckRecordings(); if (DateTime.UtcNow < noticeUntil) footer.Text = notice; }
-    async void form_Shown(object s, EventArgs e)
+    async Task LoadDiscoveredCamerasAtStartupAsync()
     {
         RefreshList();
         if (pkLicense == null && pkLocalLicense != null)

@@ -58,7 +58,7 @@ namespace CalsaLor
             finally { toolbar.Enabled = true; }
         }
 
-        private async Task ToggleRecordingAsync(Tile tile)
+        internal async Task ToggleRecordingAsync(Tile tile)
         {
             // MediaBusy stops a second toggle from starting while one is still awaiting.
             if (tile.Camera == null || tile.MediaBusy) return;
@@ -100,7 +100,7 @@ namespace CalsaLor
             finally { recordingChange = false; tile.SetMediaBusy(false); }
         }
 
-        private async Task OpenPtzAsync(Tile tile)
+        internal async Task OpenPtzAsync(Tile tile)
         {
             if (tile.Camera == null) return;
             Notice("PTZ-Fähigkeiten werden geprüft …");
@@ -110,7 +110,7 @@ namespace CalsaLor
                 // exception leads to the unreachable-service notice.
                 PtzConnection connection = await Task.Run(() => Onvif.DetectPtz(tile.Camera));
                 if (connection == null) { Notice("Für diese Kamera ist keine unterstützte ONVIF-PTZ-Steuerung verfügbar."); UiMessage.Show(this, "Diese Kamera bietet aktuell keine unterstützte ONVIF-PTZ-Steuerung. Die Bilddrehung ist weiterhin über Rechtsklick → Bild drehen verfügbar.", "PTZ nicht verfügbar"); return; }
-                using (PtzDialog dlg = new PtzDialog(tile.Camera, connection, GotoPreset)) dlg.ShowDialog(this);
+                using (PtzDialog dlg = new PtzDialog(tile.Camera, connection, Save)) dlg.ShowDialog(this);
             }
             catch { Notice("PTZ-Dienst nicht erreichbar. Kamerazugang oder ONVIF-Unterstützung prüfen."); }
         }

@@ -136,7 +136,7 @@ namespace CalsaLor
             }
         }
 
-        private async Task<string> CapturePhoto(Tile tile)
+        internal async Task<string> CapturePhoto(Tile tile)
         {
             // A null result means no photo, whether the tile was unusable, already busy, or the
             // capture failed.
@@ -281,6 +281,37 @@ namespace CalsaLor
             {
                 retentionBusy = false;
             }
+        }
+
+        /// <summary>
+        /// The probe's input: copies of the cameras to read, taken on the UI thread.
+        /// </summary>
+        private sealed class QualityScan
+        {
+            public Camera[] candidates;
+            public List<QualityProfiles.Pair> Probe() { return QualityProfiles.Read(candidates); }
+        }
+
+        /// <summary>
+        /// One probed pair; it belongs to the live camera with the same Id.
+        /// </summary>
+        private sealed class PairScope
+        {
+            public QualityScan scan;
+            public QualityProfiles.Pair pair;
+            public bool MatchesCamera(Camera camera) { return camera.Id == pair.Id; }
+        }
+
+        /// <summary>
+        /// One probed variant; a stored variant matches it by stream address, because every seal
+        /// gives a new Secret for the same address.
+        /// </summary>
+        private sealed class VariantScope
+        {
+            public PairScope pairScope;
+            public QualityScan scan;
+            public StreamVariant variant;
+            public bool MatchesVariant(StreamVariant stored) { return stored.Url == variant.Url; }
         }
 
         private sealed partial class RetentionEditor

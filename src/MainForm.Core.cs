@@ -36,17 +36,17 @@ namespace CalsaLor
             // nothing runs.
             if (policy.Days == 0 && policy.MaxGB == 0)
             {
-                core.Notice("Bitte eine Alters- oder Speichergrenze einstellen.");
+                Notice("Bitte eine Alters- oder Speichergrenze einstellen.");
                 return;
             }
 
-            var report = await core.RunRetention(policy, true, true);
+            var report = await RunRetention(policy, true, true);
             // A null report, an error or zero matching files means there is nothing to confirm, so
             // no prompt is shown.
             if (report == null || report.Error != "" || report.Files == 0) return;
 
-            if (UiMessage.Show(core.settingsWindow, "Diese App-Dateien dauerhaft löschen?\n" + report, "Speicherbegrenzung", MessageBoxButtons.YesNo) == DialogResult.Yes)
-                await core.RunRetention(policy, false, true);
+            if (UiMessage.Show(settingsWindow, "Diese App-Dateien dauerhaft löschen?\n" + report, "Speicherbegrenzung", MessageBoxButtons.YesNo) == DialogResult.Yes)
+                await RunRetention(policy, false, true);
         }
 
         async void RecordingTick()

@@ -62,15 +62,15 @@ namespace CalsaLor
         private bool qualityBusy;private Timer qualitySizeTimer;Button licenseBadge;ToolTip licenseBadgeTip;
         ComboBox viewSelector;
         bool populatingViews;int frameCacheCursor;
-        Timer retentionTimer;bool retentionBusy;
+        Timer retentionTimer;bool retentionBusy;Func<RetentionPolicy> Proposed;
         GpuWall gpuWall;
         bool workspaceReady;Timer workspaceSaveTimer;FormWindowState lastWindowState;FormWindowState beforeFullscreenState;Rectangle beforeFullscreenBounds;
         Timer recordingInfoTimer;bool metricsBusy;DateTime nextMetricsUtc;
         readonly Dictionary<Tile,FloatingView>floatingViews=new Dictionary<Tile,FloatingView>();
         bool preservingFloating;
         /// <summary>
-        /// With onlineServices false, BestProfiles skips the TorroRen gate, gets no results and
-        /// returns without changing anything.
+        /// With onlineServices false, the licence is only loaded locally and no online check or
+        /// automatic update runs.
         /// </summary>
         public MainForm(Settings cfg,bool onlineServices=true)
         {
@@ -85,10 +85,9 @@ namespace CalsaLor
             // which falls back to index 3, the automatic entry.
             gpu=new PkComboBox{DropDownStyle=ComboBoxStyle.DropDownList,Width=115,Margin=new Padding(12,9,3,0)};gpu.Items.AddRange(new object[]{"NVIDIA","Intel","AMD","Automatisch"});gpu.SelectedItem=cfg.Adapter;if(gpu.SelectedIndex<0)gpu.SelectedIndex=3;toolbar.Controls.Add(gpu);
             toolbar.Controls.Add(Theme.Button("GPU anwenden",(s,e)=>{Config.Adapter=(string)gpu.SelectedItem;Save();Build();}));
-            // Discovery runs on the thread pool and is given the current camera list. Every camera
-            // it returns is appended before the list is refreshed and saved.
-            toolbar.Controls.Add(Theme.Button("Kamera hinzufügen",(s,e)=>Edit(null)));toolbar.Controls.Add(Theme.Button("Kameras suchen",async(s,e)=>{foreach(FoundCamera f in await Task.Run(()=>Discovery.LocalCameras(Config.Cameras))){Config.Cameras.Add(f.Camera);}RefreshList();Save();}));
-            toolbar.Controls.Add(Theme.Button("Beste Auflösung",async(s,e)=>await BestProfiles()));toolbar.Controls.Add(Theme.Button("Vollbild · F11",(s,e)=>Full()));toolbar.Controls.Add(Theme.Button("Hilfe",(s,e)=>Help()));
+            // The search runs on the thread pool; a chosen camera is added through CameraDialog.
+            toolbar.Controls.Add(Theme.Button("Kamera hinzufügen",(s,e)=>Edit(null)));toolbar.Controls.Add(Theme.Button("Kameras suchen",async(s,e)=>await DiscoverCamerasAsync()));
+            toolbar.Controls.Add(Theme.Button("Beste Auflösung",async(s,e)=>await CheckUnsafeProfilesAsync()));toolbar.Controls.Add(Theme.Button("Vollbild · F11",(s,e)=>Full()));toolbar.Controls.Add(Theme.Button("Hilfe",(s,e)=>Help()));
             var work=new PkCheckBox{Text="Arbeitsmodus",Checked=Config.WorkMode,AutoSize=true,Margin=new Padding(9,12,3,0)};work.CheckedChanged+=(s,e)=>{Config.WorkMode=work.Checked;SetPriority();Save();};toolbar.Controls.Add(work);
             toolbar.Controls.Add(Theme.Button("Live pausieren / weiter",(s,e)=>SetLivePaused(!paused)));
             // On each resize the suspension state is set back to the paused flag, so a suspension
@@ -102,7 +101,7 @@ namespace CalsaLor
             var sideLabel=new Label{Text="KAMERAS",Dock=DockStyle.Top,Height=28,ForeColor=Theme.Muted};
             var sideHelp=new Label{Text="Kamera ins Feld ziehen.\nZum Tauschen den Feldtitel ziehen.\nDoppelklick auf Titel: Großansicht.",Dock=DockStyle.Bottom,Height=90,ForeColor=Theme.Muted};
             InitCameraTree();
-            var scan=Theme.Button("↻  Kameras aktualisieren",async(s,e)=>await RefreshDiscoveredCameras());
+            var scan=Theme.Button("↻  Kameras aktualisieren",async(s,e)=>await CheckUnsafeProfilesAsync());
             scan.Dock=DockStyle.Bottom;scan.Height=40;
             side.Controls.Add(cameras);side.Controls.Add(sideLabel);side.Controls.Add(sideHelp);side.Controls.Add(scan);
 
@@ -124,7 +123,7 @@ namespace CalsaLor
             // This second tick handler runs after the metrics handler, so an unexpired notice
             // replaces the footer text. On closing, the closing flag is set before the timers
             // stop, the config is saved and every tile is stopped.
-            timer.Tick+=(s,e)=>{CheckRecordings();if(DateTime.UtcNow<noticeUntil)footer.Text=notice;};Shown+=async(s,e)=>{Activate();await LoadDiscoveredCamerasAtStartupAsync();};FormClosing+=(s,e)=>{closing=true;timer.Stop();startTimer.Stop();Save();foreach(Tile t in tiles){t.Stop();}};
+            timer.Tick+=(s,e)=>{CheckRecordings();if(DateTime.UtcNow<noticeUntil)footer.Text=notice;};Shown+=async(s,e)=>{Activate();InitializeLicenseAsync();await LoadDiscoveredCamerasAtStartupAsync();};FormClosing+=(s,e)=>{closing=true;timer.Stop();startTimer.Stop();Save();foreach(Tile t in tiles){t.Stop();}};
             // Escape leaves the zoomed view first, and leaves fullscreen only when no tile is
             // zoomed.
             KeyDown+=(s,e)=>{if(e.KeyCode==Keys.F11){Full();e.Handled=true;}if(e.KeyCode==Keys.Escape){if(zoomed!=null)Zoom(zoomed);else if(full)Full();}};
@@ -138,40 +137,7 @@ namespace CalsaLor
         /// A failure to change the process priority is ignored, and the current priority stays.
         /// </summary>
         void SetPriority(){try{Process.GetCurrentProcess().PriorityClass=Config.WorkMode?ProcessPriorityClass.BelowNormal:ProcessPriorityClass.Normal;}catch{}}
-        async Task BestProfiles(){
-            // When online services are on and TorroRen is configured, the result of UseEventAsync
-            // gates the whole run, and false ends it before any camera is probed.
-            if(onlineServices && TorroRen.Configured && !await TorroRen.UseEventAsync("onvif-enumeration", MainForm.dg("\u0357\u263A\u26c8\u0489\\u Ôë•Ü©\u0008\uFFFD\u0089!\u0091ü®ÌÜì#\uFFFDä\uFFFD\u202bˆô≤Ú≤í\bðÑ\u27ee\u1cab\u261d\u2af7\u2689͆\u2aed\u2bd1", 759), MainForm.dg("\uF000\u2e1c\u26e3\u2e5e⇛m\uF3AD\u202d\n\n⎾HUPMFD兊嚎彊妇妬⅗\uFB81弓妯樍弓妯妏媟妇妬徎崍彃崍弓妯妇媟姛彃弓崍弓媭妍宱徟姷姱坏徐崍嚑嚂囱囶嚃坒嚂囶嚂坓姯姇弓姬嚃姯徐崍彎嚃徐坋姺嚈坟嚌坳嚄坱徐崍嚗嚌嗡嗳嚄囑嚃嚈块嚈块嚔⃠勢媩", 775))) return;
-            // The method stops here when there are no saved cameras, no service results, or online
-            // services are off, in which case b is null.
-            var b=onlineServices?await TorroRen.BestProfilesAsync():null;if(Config.Cameras.Count==0||b==null||b.Count==0)return;
-            int changed=0;
-            foreach(Camera c in Config.Cameras){
-                // Only V380 and Generic cameras are probed again.
-                if(c.Kind!=CameraKind.V380&&c.Kind!=CameraKind.Generic) continue;
-                // The camera must answer and report the same kind as saved, otherwise it is left
-                // unchanged.
-                FoundCamera f=await Task.Run(()=>Discovery.TryGeneric(c.Address(),c.User,c.Pass));if(f==null||f.Kind!=c.Kind)continue;
-                string ak=f.Camera.Host+":"+f.Camera.Port;NetworkCredential nc=new NetworkCredential(c.User,c.Pass);
-                // Service results are matched to the camera by the exact host:port string after
-                // trimming.
-                AlbeLixsResult rp=b.Results.FirstOrDefault(x=>(x.Address??"").Trim()==ak);if(rp==null||rp.Profiles==null||rp.Profiles.Count==0)continue;var next=new List<string>();
-                foreach(AlbeLixTokenItem pr in rp.Profiles)
-                {
-                    string token=(pr.Token??"").Trim();
-                    if(token=="")
-                        continue;
-                    // Each profile token yields stream URLs. Empty URLs and ones already collected
-                    // are skipped, so the first occurrence fixes the order.
-                    List<string>p=await Task.Run(()=>Discovery.Streams(ak,nc,token));
-                    foreach(string s2 in p)if(s2!=""&&!next.Contains(s2))next.Add(s2);
-                }
-                // Streams are replaced only when the merged list differs from the saved one.
-                // CheckedUtc is cleared and the change is counted for the footer.
-                if(next.Count>0&&!c.Streams.SequenceEqual(next)){c.Streams=next;c.CheckedUtc="";changed++;}
-            }
-            if(changed>0){Save();RefreshList();footer.Text="Kanäle und empfohlene Auflösung lokal geprüft: "+changed;}
-        }void SuspendStreams(bool suspend)
+        void SuspendStreams(bool suspend)
         {
             // Calling this with the current state does nothing, so repeated resize events cost
             // nothing.

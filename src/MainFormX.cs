@@ -45,44 +45,6 @@ namespace CalsaLor
         }
 
         /// <summary>
-        /// Iterates over a snapshot because tiles can change while awaiting; enumerating the live
-        /// List would throw in that case. Each tile is wrapped in its own try so one failing tile
-        /// does not stop the others. The camera is read once into a local so a null check and its
-        /// use see the same value.
-        /// </summary>
-        private async Task ApplyQualityToTiles()
-        {
-            foreach (var tile in tiles.ToArray())
-            {
-                try
-                {
-                    var camera = tile.Camera;
-                    if (camera != null)
-                    {
-                        await tile.ApplyPlaybackProfile(CameraQuality.EffectiveFor(camera, this.CurrentTileSize(), Config.AdaptiveQuality));
-                    }
-                }
-                catch { }
-            }
-        }
-
-        /// <summary>
-        /// Refreshes cameras one at a time over a snapshot of Config.Cameras and ignores single
-        /// failures. It saves once after the loop and then re-applies profiles, so tiles pick up
-        /// whatever profiles were refreshed.
-        /// </summary>
-        public async Task RefreshQualityProfiles(bool force)
-        {
-            foreach (var camera in Config.Cameras.ToArray())
-            {
-                try { await CameraQuality.Refresh(camera, force); }
-                catch { }
-            }
-            Save();
-            await ApplyQualityToTiles();
-        }
-
-        /// <summary>
         /// The frame counts as full resolution only when the player reports a loaded file, a
         /// picture, and decoded width and height strings equal to the camera's FullWidth and
         /// FullHeight. A FullWidth of 1920 needs Get("video-params/w") to return exactly "1920". A
@@ -106,51 +68,6 @@ namespace CalsaLor
             if (!player.RenderApiOutput) return true;
             var frame = this.GpuFrameSize(tile);
             return (camera.FullWidth <= 0 || frame.Width == camera.FullWidth) && (camera.FullHeight <= 0 || frame.Height == camera.FullHeight);
-        }
-
-        /// <summary>
-        /// Returns null for a tile without a camera. It switches the tile to the photo window and
-        /// polls about 30 times a second for up to 8 seconds until the full-resolution frame is
-        /// ready. A timeout becomes an InvalidOperationException carrying a user-facing message.
-        /// The finally block restores the quality saved at entry and re-applies the effective
-        /// profile whether the photo succeeded, timed out or failed.
-        /// </summary>
-        public async Task<string> TakeHighQualityPhoto(Tile tile)
-        {
-            if (tile.Camera == null) return null;
-            var previous = tile.Camera.Quality;
-            try
-            {
-                await tile.SetPhotoWindow();
-                // The token source cancels itself after 8 seconds, which makes the pending
-                // Task.Delay throw an OperationCanceledException (TaskCanceledException derives
-                // from it).
-                var tokenSource = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(8));
-                try
-                {
-                    while (!this.PhotoFrameReady(tile, tile.Player, tile.Camera))
-                    {
-                        // 1000 / 30 is integer division, so each poll waits 33 ms.
-                        await Task.Delay(1000 / 30, tokenSource.Token);
-                    }
-                }
-                catch (OperationCanceledException)
-                {
-                    throw new InvalidOperationException(I18n.T("Die exakte Kameraauflösung ist noch nicht verfügbar. Bitte erneut versuchen."));
-                }
-                // Waits a further 180 ms after the size matches before capturing.
-                await Task.Delay(180);
-                // Recomputes the photo folder from the parent directory of the recording folder
-                // and the current photo folder, and writes it back to Config before the capture
-                // uses it.
-                Config.Photos.Folder = RecordingPlanner.Folder(Path.GetDirectoryName(Config.Recording.Folder), "", Config.Photos.Folder, false);
-                return await tile.TakePhotoAsync();
-            }
-            finally
-            {
-                tile.Camera.Quality = previous;
-                await tile.ApplyPlaybackProfile(CameraQuality.EffectiveFor(tile.Camera, this.CurrentTileSize(), Config.AdaptiveQuality));
-            }
         }
 
         /// <summary>
@@ -447,15 +364,6 @@ namespace CalsaLor
         }
 
         /// <summary>
-        /// Runs the cleanup on the thread pool so file scanning does not block the UI thread. The
-        /// media folder and the recording paths are read inside the lambda, on the pool thread.
-        /// </summary>
-        private async Task<RetentionReport> RunRetention(RetentionPolicy policy, bool dryRun, bool manual)
-        {
-            return await Task.Run(() => Retention.Cleanup(policy, this.MediaFolder, this.RecordingFilePaths(), dryRun));
-        }
-
-        /// <summary>
         /// Values edited in this panel change nothing until one of the buttons is pressed. Apply
         /// stores them, check and clean-now only use them. Days allow 0..3650 and GiB allow
         /// 0..100000 in steps of 0.5, and the labels say 0 turns a limit off.
@@ -505,48 +413,14 @@ namespace CalsaLor
                 ForeColor = Theme.Muted,
                 Margin = new Padding(0, 12, 0, 12)
             });
-            // Builds a new policy from the control values each time it is called. Days has no
-            // decimal places, so the int cast loses nothing.
-            Func<RetentionPolicy> proposed = () => new RetentionPolicy
-            {
-                Enabled = automatic.Checked,
-                IncludePhotos = photos.Checked,
-                Days = (int)days.Value,
-                MaxGB = gigabytes.Value
-            };
+            // The buttons act on the unsaved control values: apply and preview through the
+            // editor, clean-now through ApplyStoragePolicy, which asks before deleting.
+            var editor = new RetentionEditor { automatic = automatic, photos = photos, days = days, gb = gigabytes, owner = this };
+            editor.proposed = this.Proposed = editor.ProposedPolicy;
             var actions = new FlowLayoutPanel { AutoSize = true, WrapContents = true };
-            // Stores and saves the rules first, then makes a dry run with them to tell the user
-            // how many files the automatic cleanup will remove. The dry run itself deletes
-            // nothing, and the notice appears only when the rules are enabled and at least one
-            // file qualifies.
-            var apply = Theme.Button("Regeln übernehmen", async (s, e) =>
-            {
-                this.Config.Retention = proposed();
-                this.Save();
-                MessageBox.Show(this, "Aufbewahrungsregeln wurden gespeichert.", "Medienbereinigung",
-                    MessageBoxButtons.OK, MessageBoxIcon.Information);
-                var report = await this.RunRetention(this.Config.Retention, true, true);
-                if (this.Config.Retention.Enabled && report.FilesToDelete > 0)
-                    this.Notice("Regeln sind aktiv. Die laufende Bereinigung entfernt " + report.FilesToDelete + " unveränderte App-Dateien.");
-            });
-            // Makes a dry run of the unsaved values and reports file count, bytes to free and
-            // bytes remaining.
-            var preview = Theme.Button("Bereinigung prüfen", async (s, e) =>
-            {
-                var report = await this.RunRetention(proposed(), true, true);
-                this.Notice("Prüfung abgeschlossen: " + report.FilesToDelete + " Dateien, " +
-                    Retention.Bytes(report.BytesToDelete) + "; verbleibend " + Retention.Bytes(report.RemainingBytes) +
-                    ". Ungültige Dateien werden nie bereinigt.");
-            });
-            // Deletes using the values in the controls directly, without storing them in Config,
-            // and reports the files removed, the bytes freed and the number of errors.
-            var run = Theme.Button("Jetzt bereinigen", async (s, e) =>
-            {
-                var report = await this.RunRetention(proposed(), false, true);
-                this.Notice("Bereinigung abgeschlossen: " + report.FilesDeleted + " Dateien, " +
-                    Retention.Bytes(report.BytesDeleted) + " freigegeben. " + report.Errors.Count +
-                    " Einträge konnten nicht entfernt werden.");
-            });
+            var apply = Theme.Button("Regeln übernehmen", editor.ApplyClicked);
+            var preview = Theme.Button("Bereinigung prüfen", editor.PreviewClicked);
+            var run = Theme.Button("Jetzt bereinigen", (s, e) => this.ApplyStoragePolicy());
             foreach (var button in new[] { apply, preview, run })
             {
                 ModernAction(button);
@@ -661,14 +535,23 @@ namespace CalsaLor
                 this.CaptureWorkspace();
                 this.Save();
             };
-            this.Resize += (s, e) => this.OnWorkspaceChanged();
-            this.LocationChanged += (s, e) => this.OnWorkspaceChanged();
+            this.Resize += this.form_Layout;
+            this.LocationChanged += this.form_Layout;
             // Until Shown, workspaceReady is false, so bounds changes during construction and
             // first layout are neither queued nor captured.
             this.Shown += (s, e) => { this.workspaceReady = true; this.QueueWorkspaceSave(); };
             // On close the workspace is captured and saved at once instead of through the timer,
             // which QueueWorkspaceSave no longer starts while closing.
             this.FormClosed += (s, e) => { this.CaptureWorkspace(); this.Save(); if (this.workspaceSaveTimer != null) this.workspaceSaveTimer.Dispose(); };
+        }
+
+        /// <summary>
+        /// The area two rectangles share, 0 where they do not meet.
+        /// </summary>
+        private static long OverlappingArea(Rectangle a, Rectangle b)
+        {
+            var shared = Rectangle.Intersect(a, b);
+            return (long)shared.Width * shared.Height;
         }
 
         /// <summary>
@@ -703,32 +586,18 @@ namespace CalsaLor
         }
 
         /// <summary>
-        /// Samples once a second, but skips ticks while the form is minimized or disposed.
+        /// Refreshes the REC bars once a second, but skips ticks while the form is minimized or
+        /// disposed.
         /// </summary>
         private void InitRecordingInfo()
         {
             this.recordingInfoTimer = new Timer { Interval = 1000 };
-            this.recordingInfoTimer.Tick += async (s, e) =>
+            this.recordingInfoTimer.Tick += (s, e) =>
             {
-                if (!this.IsDisposed && this.WindowState != FormWindowState.Minimized) await this.SampleRecordingMetrics();
+                if (!this.IsDisposed && this.WindowState != FormWindowState.Minimized) this.RecordingTick();
             };
             this.Shown += (s, e) => this.recordingInfoTimer.Start();
             this.FormClosed += (s, e) => { this.recordingInfoTimer.Stop(); this.recordingInfoTimer.Dispose(); };
-        }
-
-        /// <summary>
-        /// Refreshes metrics for a snapshot of the recording tiles one at a time. Only tiles whose
-        /// refresh succeeded get RefreshInfo, and that happens after all sampling is done.
-        /// </summary>
-        private async Task SampleRecordingMetrics()
-        {
-            var sampled = new List<Tile>();
-            foreach (var tile in this.tiles.Where(t => t.Recording != null).ToArray())
-            {
-                try { await tile.Recording.RefreshMetricsAsync(); sampled.Add(tile); }
-                catch { }
-            }
-            foreach (var tile in sampled) tile.RefreshInfo();
         }
 
         /// <summary>

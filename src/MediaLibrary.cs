@@ -40,7 +40,7 @@ public static class MediaLibrary
         try
         {
             var info = new FileInfo(file);
-            var user = WindowsIdentity.GetCurrent().User!.Value;
+            var user = ProfileMigration.UserSid;
             var marker = new MediaOwnership { UserSid = user, Finalized = finalized, FileLength = info.Length, LastWriteUtcTicks = info.LastWriteTimeUtc.Ticks, CameraId = camera.Id, CameraName = camera.Name, Kind = kind, CreatedUtc = createdUtc.ToUniversalTime() };
             var markerPath = file + ".pkmedia";
             // The marker is written to a uniquely named temp file first and then swapped in, so a

@@ -13,6 +13,7 @@ using System.Drawing.Imaging;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
+using SharpDX;
 using SharpDX.Direct3D11;
 using SharpDX.DXGI;
 
@@ -236,11 +237,11 @@ namespace CalsaLor
             {
                 DeviceContext context = graphics.Device.ImmediateContext;
                 context.CopyResource(frame, staging);
-                DataBox data = context.MapSubresource(staging, 0, MapMode.Read, MapFlags.None);
+                DataBox data = context.MapSubresource(staging, 0, MapMode.Read, SharpDX.Direct3D11.MapFlags.None);
                 Bitmap copy = new Bitmap(Width, Height, PixelFormat.Format32bppArgb);
                 try
                 {
-                    BitmapData bitmap = copy.LockBits(new Rectangle(0, 0, Width, Height),
+                    BitmapData bitmap = copy.LockBits(new System.Drawing.Rectangle(0, 0, Width, Height),
                         ImageLockMode.WriteOnly, PixelFormat.Format32bppArgb);
                     try
                     {

@@ -20,7 +20,13 @@ namespace CalsaLor
         /// </summary>
         public static string CanonicalFolder { get { return Path.Combine(Environment.GetFolderPath(
             Environment.SpecialFolder.CommonApplicationData), "SeldeRia", "RalroLor", "Users",
-            WindowsIdentity.GetCurrent().User.Value); } }
+            UserSid); } }
+        /// <summary>
+        /// The current user's SID. Mono has none and throws, so there the Unix account gives a
+        /// stable S-1-22-1-uid, the form Windows uses for Unix users.
+        /// </summary>
+        public static string UserSid { get { try { return WindowsIdentity.GetCurrent().User.Value; } catch (NotImplementedException) { return "S-1-22-1-" + getuid(); } } }
+        [System.Runtime.InteropServices.DllImport("libc")] static extern uint getuid();
 
         public static void Initialize()
         {

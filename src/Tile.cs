@@ -335,9 +335,9 @@ Header.Padding = new Padding(6, 0, 150, 0);
 zoom.MinimumSize = Size.Empty;
 zoom.Size = new Size(25, 32);
 zoom.Top = 3;
-photoButton = SmallButton("Foto", async ()=>await owner.TakeHighQualityPhoto(this));
-recordButton = SmallButton("REC", async ()=>await owner.ToggleRecording(this));
-ptzButton = SmallButton("PTZ", async ()=>await owner.OpenPtz(this));
+photoButton = SmallButton("Foto", async ()=>await owner.CapturePhoto(this));
+recordButton = SmallButton("REC", async ()=>await owner.ToggleRecordingAsync(this));
+ptzButton = SmallButton("PTZ", async ()=>await owner.OpenPtzAsync(this));
 foreach(Button button in new[]{ photoButton, recordButton, ptzButton }) Header.Controls.Add(button);
 // Example: a 400 px header places zoom at 374, PTZ at 335, REC at 294 and Foto at 253.
 Action layout = () => { zoom.Left = Header.Width - 26; ptzButton.Left = Header.Width - 65; recordButton.Left = Header.Width - 106; photoButton.Left = Header.Width - 147; };
@@ -348,9 +348,9 @@ tips.SetToolTip(photoButton, "Foto in Kameraauflösung speichern");
 tips.SetToolTip(recordButton, "Aufnahme starten / stoppen");
 tips.SetToolTip(ptzButton, "Kamera schwenken, neigen oder zoomen, falls unterstützt");
 menu.Items.Add("Speicherorte für diese Kamera", null, (s,e) => owner.CameraStorage(Camera));
-menu.Items.Insert(0, new ToolStripMenuItem("Foto speichern", null, async (s,e) => await owner.TakeHighQualityPhoto(this)));
-menu.Items.Insert(1, new ToolStripMenuItem("Aufnahme starten / stoppen", null, async (s,e) => await owner.ToggleRecording(this)));
-menu.Items.Insert(2, new ToolStripMenuItem("PTZ-Steuerung", null, async (s,e) => await owner.OpenPtz(this)));
+menu.Items.Insert(0, new ToolStripMenuItem("Foto speichern", null, async (s,e) => await owner.CapturePhoto(this)));
+menu.Items.Insert(1, new ToolStripMenuItem("Aufnahme starten / stoppen", null, async (s,e) => await owner.ToggleRecordingAsync(this)));
+menu.Items.Insert(2, new ToolStripMenuItem("PTZ-Steuerung", null, async (s,e) => await owner.OpenPtzAsync(this)));
 }
 Button SmallButton(string text, Action action){
 Button button = new CameraActionButton(text);
