@@ -361,12 +361,12 @@ class Camera:
         with head.lock:
             head.settle()
             if operation == "GetStatus":
-                state = "MOVING" if head.moving() else "IDLE"
+                vx, vy, vz = head.velocity if head.moving() else (0.0, 0.0, 0.0)
                 now = datetime.datetime.now(datetime.timezone.utc).strftime("%Y-%m-%dT%H:%M:%SZ")
-                zoom_status = "<tt:Zoom>%s</tt:Zoom>" % state if head.has_zoom else ""
+                zoom_status = "<tt:Zoom>%s</tt:Zoom>" % ("MOVING" if vz else "IDLE") if head.has_zoom else ""
                 return ("<tptz:GetStatusResponse><tptz:PTZStatus><tt:Position>%s</tt:Position><tt:MoveStatus><tt:PanTilt>%s</tt:PanTilt>%s"
                         "</tt:MoveStatus><tt:UtcTime>%s</tt:UtcTime></tptz:PTZStatus></tptz:GetStatusResponse>"
-                        % (self.position_xml(head.pan, head.tilt, head.zoom), state, zoom_status, now))
+                        % (self.position_xml(head.pan, head.tilt, head.zoom), "MOVING" if vx or vy else "IDLE", zoom_status, now))
             if operation == "ContinuousMove":
                 velocity = request.find("{%s}Velocity" % TPTZ)
                 if velocity is None:

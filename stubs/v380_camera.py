@@ -30,6 +30,7 @@ import datetime
 import os
 import random
 import shutil
+import signal
 import socket
 import socketserver
 import struct
@@ -372,8 +373,12 @@ class Camera:
         stream_id = 0
         if status == STATUS_OK:
             stream_id = random.randint(1, 0xFFFFFFFF)
+            now = time.monotonic()
             with self.lock:
-                self.streams[stream_id] = time.monotonic()
+                # V380Session opens the video connection right after the login; ids are kept
+                # for 10 minutes.
+                self.streams = {k: v for k, v in self.streams.items() if now - v < 600}
+                self.streams[stream_id] = now
         reply = bytearray(256)
         struct.pack_into("<II", reply, 0, LOGIN_REPLY, status)
         reply[12] = PROFILE
@@ -531,6 +536,8 @@ def main():
         ffmpeg or "MISSING", "yes" if font else "no"))
     log("camera URL: v380://%s:%s@%s:%d/%d" % (urllib.parse.quote(args.user, safe=""),
         urllib.parse.quote(args.password, safe=""), args.host, args.port, args.device_id))
+    # SIGTERM ends the stand-in like Ctrl+C, so the temporary directory is removed.
+    signal.signal(signal.SIGTERM, lambda *_: sys.exit(0))
     try:
         server.serve_forever()
     except KeyboardInterrupt:

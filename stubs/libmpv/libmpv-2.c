@@ -1,7 +1,10 @@
 /*
  * A stand-in for the Windows libmpv-2.dll on machines without Direct3D 11 (Linux under Mono). Every
- * call goes on to Debian's libmpv.so.2; this library defines only the three functions whose Windows
- * usage Debian's build lacks, and the rest are found in libmpv.so.2 through its link dependency:
+ * call goes on to Debian's libmpv.so.2; this library defines only the four functions whose Windows
+ * usage Debian's build or this machine lacks; the rest are found in libmpv.so.2 through its link
+ * dependency:
+ *  - mpv_create also sets gpu-sw, so that a player given a window (vo gpu, wid = X11 window id)
+ *    may use Mesa's software OpenGL, the only OpenGL on a machine without a GPU.
  *  - mpv_set_option_string accepts the Direct3D options without effect and renames
  *    hwdec-software-fallback to vd-lavc-software-fallback.
  *  - mpv_render_context_create turns render API "d3d11" into libmpv's software renderer ("sw")
@@ -34,6 +37,19 @@ static void *real(const char *name)
     void *function = library ? dlsym(library, name) : NULL;
     if (library) dlclose(library);
     return function;
+}
+
+mpv_handle *mpv_create(void)
+{
+    static mpv_handle *(*next)(void);
+    static int (*set)(mpv_handle *, const char *, const char *);
+    mpv_handle *handle;
+    if (!next) next = (mpv_handle * (*)(void)) real("mpv_create");
+    if (!set) set = (int (*)(mpv_handle *, const char *, const char *))real("mpv_set_option_string");
+    if (!next || !set) return NULL;
+    handle = next();
+    if (handle) set(handle, "gpu-sw", "yes");
+    return handle;
 }
 
 int mpv_set_option_string(mpv_handle *handle, const char *name, const char *value)
