@@ -2,6 +2,10 @@
 // pumps its messages while waiting, and gives each test a fresh Store.Folder.
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -36,6 +40,8 @@ namespace CalsaLor.Tests
                 try { body(); } catch (Exception ex) { failure = ex; }
                 finally
                 {
+                    foreach (var p in started) try { if (!p.HasExited) p.Kill(); p.WaitForExit(2000); } catch { }
+                    started.Clear();
                     foreach (Form f in Application.OpenForms.Cast<Form>().ToArray()) try { f.Close(); f.Dispose(); } catch { }
                     Pump(200);
                     done.Set();
@@ -43,6 +49,67 @@ namespace CalsaLor.Tests
             });
             done.Wait();
             if (failure != null) throw new Exception(failure.Message, failure);
+        }
+
+        static readonly List<Process> started = new List<Process>();
+
+        /// <summary>The checkout's root, where stubs/ lies.</summary>
+        public static string Root
+        {
+            get
+            {
+                var dir = AppDomain.CurrentDomain.BaseDirectory;
+                while (!Directory.Exists(Path.Combine(dir, "stubs"))) dir = Path.GetDirectoryName(dir.TrimEnd('/'));
+                return dir;
+            }
+        }
+
+        public static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0); listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port; listener.Stop(); return port;
+        }
+
+        /// <summary>Starts a stand-in from stubs/ for the rest of this test; it is ended when the test ends.</summary>
+        public static Process StandIn(string script, string arguments)
+        {
+            var p = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(Root, "stubs", script) + "\" " + arguments)
+            { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
+            started.Add(p);
+            return p;
+        }
+
+        /// <summary>A stream stand-in on loopback; returns its base address, e.g. http://127.0.0.1:PORT.</summary>
+        public static string Stream()
+        {
+            int port = FreePort();
+            StandIn("camera_stream.py", port.ToString());
+            Until(() => { try { using (var c = new TcpClient("127.0.0.1", port)) return true; } catch { return false; } }, 10, "the stream stand-in");
+            return "http://127.0.0.1:" + port;
+        }
+
+        /// <summary>
+        /// Presses the button with this text in the next modal window that shows one (message
+        /// boxes, prompts), so that a test can answer a confirmation. Returns the window's text
+        /// through the callback, if one is given.
+        /// </summary>
+        public static void Answer(string button, Action<Form> seen = null)
+        {
+            var timer = new System.Windows.Forms.Timer { Interval = 50 };
+            timer.Tick += (s, e) =>
+            {
+                foreach (Form f in Application.OpenForms.Cast<Form>().ToArray())
+                {
+                    if (!f.Modal) continue;
+                    var b = Find<Button>(f, x => x.Text == button);
+                    if (b == null) continue;
+                    timer.Stop(); timer.Dispose();
+                    seen?.Invoke(f);
+                    b.PerformClick();
+                    return;
+                }
+            };
+            timer.Start();
         }
 
         public static void Pump(int ms)
