@@ -293,7 +293,9 @@ namespace CalsaLor
                 string id=data.Substring(7);Camera c=Config.Cameras.FirstOrDefault(x=>x.Id==id);if(c==null)return;
                 // A camera already placed in another slot is swapped rather than duplicated. Swap
                 // saves on its own, so the method returns at once.
-                int old=Config.Slots.FindIndex(slot=>slot==id);if(old>=0){Swap(old,target);return;}else{Config.Slots[target]=id;RebindTile(target);}
+                // A slot whose tile does not show the camera (the demo wall does not use saved
+                // slots) is freed instead.
+                int old=Config.Slots.FindIndex(slot=>slot==id);if(old>=0&&(old>=tiles.Count||tiles[old].Camera!=null)){Swap(old,target);return;}else{if(old>=0)Config.Slots[old]="";Config.Slots[target]=id;RebindTile(target);}
                 Save();
             }else if(data.StartsWith("slot:")&&int.TryParse(data.Substring(5),out int source))Swap(source,target);
         }public void Clear(int i)
