@@ -104,8 +104,8 @@ public partial class MainForm : Form
             FormBorderStyle = FormBorderStyle.SizableToolWindow, ShowInTaskbar = false, TopMost = state.TopMost, KeyPreview = true };
         Theme.Form(window);
         var placeholder = new Panel { Dock = DockStyle.Fill, BackColor = Theme.Card, Margin = new Padding(3) };
-        var label = new Label { Dock = DockStyle.Fill, Text = tile.Camera.Name + "\n\n" + I18n.T("Kamera im eigenen Fenster"), ForeColor = Theme.Muted, TextAlign = ContentAlignment.MiddleCenter, AutoEllipsis = true };
-        var dockButton = Theme.Button(I18n.T("Zurück ins Raster"), delegate { window.Close(); }); dockButton.Dock = DockStyle.Bottom; dockButton.Height = 36;
+        var label = new Label { Dock = DockStyle.Fill, Text = tile.Camera.Name + "\n\nKamera im eigenen Fenster", ForeColor = Theme.Muted, TextAlign = ContentAlignment.MiddleCenter, AutoEllipsis = true };
+        var dockButton = Theme.Button("Zurück ins Raster", delegate { window.Close(); }); dockButton.Dock = DockStyle.Bottom; dockButton.Height = 36;
         placeholder.Controls.Add(label); placeholder.Controls.Add(dockButton);
         grid.Controls.Remove(tile);
         // The cell is found from the tile's index in row-major order: index 5 in a 4-column grid
@@ -115,10 +115,10 @@ public partial class MainForm : Form
         var view = new FloatingView { Tile = tile, Window = window, Placeholder = placeholder, State = state, SaveTimer = new Timer { Interval = 750 } };
         floatingViews.Add(tile, view);
         var menu = new ContextMenuStrip();
-        var pin = new ToolStripMenuItem(I18n.T("Immer im Vordergrund")) { CheckOnClick = true, Checked = state.TopMost };
+        var pin = new ToolStripMenuItem("Immer im Vordergrund") { CheckOnClick = true, Checked = state.TopMost };
         // A pin change is applied to the window and saved at once, without waiting for the timer.
         pin.CheckedChanged += delegate { window.TopMost = pin.Checked; state.TopMost = pin.Checked; Save(); };
-        menu.Items.Add(pin); menu.Items.Add(I18n.T("Zurück ins Raster"), null, delegate { window.Close(); });
+        menu.Items.Add(pin); menu.Items.Add("Zurück ins Raster", null, delegate { window.Close(); });
         window.ContextMenuStrip = menu;
         Action remember = delegate
         {

@@ -152,7 +152,7 @@ menu.Items.Add(rotate);
 menu.Items.Add("Neu verbinden", null, (s,e)=> { Blocked = false; Stop(); Start(); });
 var detach = new ToolStripMenuItem(I18n.T("Fenster herauslösen"), null, (s,e)=> owner.ToggleFloatingTile(this));
 menu.Items.Add(detach);
-var pinFloating = new ToolStripMenuItem(I18n.T("Immer im Vordergrund"), null, (s,e)=> owner.ToggleFloatingPinned(this));
+var pinFloating = new ToolStripMenuItem("Immer im Vordergrund", null, (s,e)=> owner.ToggleFloatingPinned(this));
 menu.Items.Add(pinFloating);
 // Menu text, visibility and the check mark are refreshed on each opening, because the floating
 // state can change between openings.

@@ -16,6 +16,11 @@ namespace CalsaLor.Tests
             return settings;
         }
 
+        static PkComboBox LanguageList(MainForm form)
+        {
+            return Ui.Find<PkComboBox>(Ui.Get<Form>(form, "settingsWindow"), c => c.Items.Contains("English"));
+        }
+
         [Fact]
         public void LanguageListTurnsToolbarCameraGroupAndEmptyTileIntoEnglishAndBack()
         {
@@ -24,7 +29,7 @@ namespace CalsaLor.Tests
                 try
                 {
                     var form = Ui.Start(OneCamera("de"));
-                    var choice = Ui.Find<PkComboBox>(Ui.Get<Form>(form, "settingsWindow"), c => c.Items.Contains("English"));
+                    var choice = LanguageList(form);
                     var full = Ui.Find<Button>(Ui.Get<FlowLayoutPanel>(form, "toolbar"), b => I18n.Original(b) == "Vollbild · F11");
                     var group = Ui.Get<TreeView>(form, "cameras");
                     var empty = Ui.Get<List<Tile>>(form, "tiles").First(t => t.Camera == null);
@@ -83,6 +88,34 @@ namespace CalsaLor.Tests
                     Assert.Equal("RalroLor · Help", title);
                     Assert.Equal("Assign camera views by drag and drop.", text.Split('\n')[0]);
                     Assert.Equal("F11: full screen. Esc: back.", text.Split('\n').Last());
+                }
+                finally { I18n.Language = "de"; }
+            });
+        }
+
+        [Fact]
+        public void FloatingWindowAndTileMenuMadeInEnglishTurnGermanWithTheList()
+        {
+            Ui.Run(() =>
+            {
+                try
+                {
+                    var form = Ui.Start(OneCamera("en"));
+                    var tile = Ui.Get<List<Tile>>(form, "tiles")[0];
+                    form.Drop(0, "camera:" + form.Config.Cameras[0].Id);
+                    form.FloatTile(tile, null);
+                    var window = tile.FindForm();
+                    LanguageList(form).SelectedIndex = Array.IndexOf(I18n.Codes, "de");
+
+                    Assert.NotNull(Ui.Find<Button>(form, b => b.Text == "Zurück ins Raster"));
+                    Assert.NotNull(Ui.Find<Label>(form, l => l.Text == "Hof\n\nKamera im eigenen Fenster"));
+                    var menu = tile.Header.ContextMenuStrip;
+                    menu.Show(form, 0, 0);
+                    menu.Close();
+                    Assert.Contains(menu.Items.Cast<ToolStripItem>(), i => i.Text == "Immer im Vordergrund");
+                    window.ContextMenuStrip.Show(window, 0, 0);
+                    window.ContextMenuStrip.Close();
+                    Assert.Equal(new[] { "Immer im Vordergrund", "Zurück ins Raster" }, window.ContextMenuStrip.Items.Cast<ToolStripItem>().Select(i => i.Text));
                 }
                 finally { I18n.Language = "de"; }
             });
