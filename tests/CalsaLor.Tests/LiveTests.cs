@@ -26,15 +26,17 @@ namespace CalsaLor.Tests
         /// A shown wall over cameras of these addresses, each dropped on the next tile as the camera
         /// list's drag does, all playing; media go to a folder of the test's own.
         /// </summary>
-        static List<Tile> Playing(out MainForm form, params string[] addresses)
+        static List<Tile> Playing(out MainForm form, params string[] addresses) { return Playing(out form, addresses.Select(a => new Camera { Url = a }).ToArray()); }
+
+        static List<Tile> Playing(out MainForm form, params Camera[] cameras)
         {
-            var cameras = addresses.Select((a, i) => new Camera { Name = "Hof " + (i + 1), AllowCpu = true, Url = a }).ToArray();
+            for (int i = 0; i < cameras.Length; i++) { cameras[i].Name = "Hof " + (i + 1); cameras[i].AllowCpu = true; }
             var saved = Ui.Saved(cameras); saved.Adapter = "Automatisch"; saved.MediaDirectory = Path.Combine(Store.Folder, "Medien");
             form = Ui.Start(saved);
             var tiles = Ui.Get<List<Tile>>(form, "tiles");
             for (int i = 0; i < cameras.Length; i++) form.Drop(i, "camera:" + cameras[i].Id);
             foreach (var tile in tiles.Take(cameras.Length))
-                Ui.Until(() => tile.Status.Text == "Verbunden · CPU · 640×360", what: "the connected status, last: " + tile.LastStatus);
+                Ui.Until(() => tile.Status.Text.StartsWith("Verbunden · CPU · "), what: "the connected status, last: " + tile.LastStatus);
             return tiles.Take(cameras.Length).ToList();
         }
 
@@ -57,6 +59,7 @@ namespace CalsaLor.Tests
             Ui.Run(() =>
             {
                 var tile = Playing(out var form, Ui.Stream() + "/360p.ts")[0];
+                Assert.Equal("Verbunden · CPU · 640×360", tile.Status.Text);
                 var first = form.LastGpuFrame(tile);
                 Ui.Until(() => form.LastGpuFrame(tile) > first, what: "a newer frame");
                 Assert.False(tile.ShowingOutage);
@@ -76,7 +79,8 @@ namespace CalsaLor.Tests
                 Ui.Until(() => tile.ShowingOutage, what: "the outage frame");
                 var outage = Ui.Get<OutageFrame>(tile, "outage");
                 Assert.Same(Ui.Get<Bitmap>(tile, "lastFrame"), outage.Frame);
-                Assert.Matches(@"^Verbindung unterbrochen · Neuer Versuch in \d+ s · Letztes Livebild \d\d:\d\d:\d\d$", tile.Status.Text);
+                // The hint before it comes from the player's log text (ConnectionHint), which varies.
+                Assert.Matches(@" · Neuer Versuch in \d+ s · Letztes Livebild \d\d:\d\d:\d\d$", tile.Status.Text);
                 Stream(port);
                 Ui.Until(() => tile.Status.Text == "Verbunden · CPU · 640×360" && !tile.ShowingOutage, 30, "the picture back, last: " + tile.LastStatus);
             });
@@ -123,6 +127,99 @@ namespace CalsaLor.Tests
                 Assert.Equal("Aufnahme gespeichert: " + Path.GetFileName(session.FilePath), footer.Text);
                 Assert.Equal("h264,640,360", Probe("-select_streams v:0 -show_entries stream=codec_name,width,height -of csv=p=0 \"" + session.FilePath + "\""));
                 Assert.True(MediaLibrary.Ownership(session.FilePath).Finalized);
+            });
+        }
+
+        [Fact]
+        public void RecorderThatExitsIsNoticedAndStopped()
+        {
+            Ui.Run(() =>
+            {
+                var tile = Playing(out var form, Ui.Stream() + "/360p.ts")[0];
+                var notices = new List<string>(); var footer = Ui.Get<Label>(form, "footer");
+                Toggle(form, tile);
+                var session = tile.Recording;
+                Ui.Until(() => File.Exists(session.FilePath) && new FileInfo(session.FilePath).Length > 0, what: "recorded data");
+                footer.TextChanged += (s, e) => notices.Add(footer.Text);
+                Process.GetProcessById(session.ProcessId).Kill();
+                Ui.Until(() => tile.Recording == null, 10, "the recording stopped");
+                Ui.Until(() => notices.Contains("Aufnahme gespeichert: " + Path.GetFileName(session.FilePath)), what: "the saved notice");
+                Assert.Contains("Aufnahme beendet. Speicher und Kameraverbindung prüfen.", notices);
+                Assert.True(MediaLibrary.Ownership(session.FilePath).Finalized);
+                Assert.NotNull(tile.Player);
+            });
+        }
+
+        [Fact]
+        public void PausedLiveViewKeepsRecordingTileRecording()
+        {
+            Ui.Run(() =>
+            {
+                var tiles = Playing(out var form, Ui.Stream() + "/360p.ts", Ui.Stream() + "/360p.ts");
+                Toggle(form, tiles[0]);
+                var pause = Ui.Find<Button>(form, b => b.Text == "Live pausieren / weiter");
+                pause.PerformClick();
+                Assert.Null(tiles[1].Player);
+                Assert.Equal("Pausiert · keine aktive Videoverbindung", tiles[1].Status.Text);
+                Assert.Equal("Live pausiert · Aufnahme läuft weiter", tiles[0].Status.Text);
+                Ui.Until(() => Ui.Get<Label>(form, "footer").Text.StartsWith("PAUSIERT   ·   3 × 2 Felder"), what: "the paused footer");
+                var file = new FileInfo(tiles[0].Recording.FilePath); long size = file.Length;
+                Ui.Until(() => { file.Refresh(); return file.Length > size; }, what: "the recording growing");
+                Assert.False(tiles[0].Recording.HasExited);
+                pause.PerformClick();
+                Ui.Until(() => tiles[1].Status.Text == "Verbunden · CPU · 640×360", what: "tile 2 back, last: " + tiles[1].LastStatus);
+                Assert.True(tiles[0].Surface.Visible);
+                Assert.NotNull(tiles[0].Recording);
+            });
+        }
+
+        [Fact]
+        public void RotationIsWrittenIntoMp4TrackHeader()
+        {
+            Ui.Run(() =>
+            {
+                var path = Path.Combine(Store.Folder, "clip.mp4");
+                Process.Start(new ProcessStartInfo("ffmpeg", "-v error -f lavfi -i testsrc2=size=320x180:rate=10 -t 1 -c:v libx264 -y \"" + path + "\"") { UseShellExecute = false }).WaitForExit();
+                MediaFiles.SetMovieRotation(path, 90);
+                Assert.Equal("-90", Probe("-select_streams v:0 -show_entries stream_side_data=rotation -of csv=p=0 \"" + path + "\""));
+            });
+        }
+
+        [Fact]
+        public void PhotoOfTurnedPartViewIsCroppedAndTurned()
+        {
+            Ui.Run(() =>
+            {
+                var tile = Playing(out var form, new Camera { Url = Ui.Stream() + "/360p.ts", CropColumns = 3, CropIndex = 1 })[0];
+                Assert.Equal("Verbunden · CPU · 213×360", tile.Status.Text);
+                form.Rotate(tile, 90);
+                var path = Await<string>(Ui.Call(form, "CapturePhoto", tile));
+                using (var photo = new Bitmap(path))
+                {
+                    // The middle third (yellow | blue bars) turned right: yellow on top, blue below.
+                    Assert.Equal(new Size(360, 213), photo.Size);
+                    Assert.InRange(Enumerable.Range(0, 360).Select(x => photo.GetPixel(x, 20)).Count(c => c.R > 180 && c.G > 180 && c.B < 80), 240, 360);
+                    Assert.InRange(Enumerable.Range(0, 360).Select(x => photo.GetPixel(x, 190)).Count(c => c.R < 80 && c.G < 80 && c.B > 180), 240, 360);
+                }
+            });
+        }
+
+        [Fact]
+        public void UnreachableCameraRetriesAndRecordsNothing()
+        {
+            Ui.Run(() =>
+            {
+                var camera = new Camera { Name = "Tor", AllowCpu = true, Url = "http://127.0.0.1:" + Ui.FreePort() + "/360p.ts" };
+                var saved = Ui.Saved(camera); saved.Adapter = "Automatisch";
+                var form = Ui.Start(saved);
+                form.Drop(0, "camera:" + camera.Id);
+                var tile = Ui.Get<List<Tile>>(form, "tiles")[0];
+                Ui.Until(() => tile.Status.Text.StartsWith("Kamera nicht erreichbar · Neuer Versuch in "), what: "the retry status, last: " + tile.Status.Text + " / " + tile.LastStatus);
+                Assert.True(tile.ShowingOutage);
+                Assert.Null(Ui.Get<OutageFrame>(tile, "outage").Frame);
+                Toggle(form, tile);
+                Assert.Null(tile.Recording);
+                Assert.Equal("Für eine Aufnahme muss ein Livebild vorhanden sein.", Ui.Get<Label>(form, "footer").Text);
             });
         }
     }
