@@ -36,13 +36,13 @@ namespace CalsaLor.Tests
             var tiles = Ui.Get<List<Tile>>(form, "tiles");
             for (int i = 0; i < cameras.Length; i++) form.Drop(i, "camera:" + cameras[i].Id);
             foreach (var tile in tiles.Take(cameras.Length))
-                Ui.Until(() => tile.Status.Text.StartsWith("Verbunden · CPU · "), what: "the connected status, last: " + tile.LastStatus);
+                Ui.Until(() => tile.Status.Text.StartsWith("Verbunden · CPU · "), what: "the connected status");
             return tiles.Take(cameras.Length).ToList();
         }
 
-        static T Await<T>(object task, int seconds = 20)
+        static T Await<T>(object task)
         {
-            var t = (Task<T>)task; Ui.Until(() => t.IsCompleted, seconds, "the task"); return t.Result;
+            var t = (Task<T>)task; Ui.Until(() => t.IsCompleted, what: "the task"); return t.Result;
         }
 
         static void Toggle(MainForm form, Tile tile) { var t = (Task)Ui.Call(form, "ToggleRecordingAsync", tile); Ui.Until(() => t.IsCompleted, what: "the recording toggle"); }
@@ -82,7 +82,7 @@ namespace CalsaLor.Tests
                 // The hint before it comes from the player's log text (ConnectionHint), which varies.
                 Assert.Matches(@" · Neuer Versuch in \d+ s · Letztes Livebild \d\d:\d\d:\d\d$", tile.Status.Text);
                 Stream(port);
-                Ui.Until(() => tile.Status.Text == "Verbunden · CPU · 640×360" && !tile.ShowingOutage, 30, "the picture back, last: " + tile.LastStatus);
+                Ui.Until(() => tile.Status.Text == "Verbunden · CPU · 640×360" && !tile.ShowingOutage, 30, "the picture back");
             });
         }
 
@@ -119,7 +119,7 @@ namespace CalsaLor.Tests
                 Assert.Equal("Aufnahme gestartet · Originalstream ohne Neukodierung", footer.Text);
                 var session = tile.Recording; var bar = Ui.Get<Label>(tile, "recordingInfo");
                 Assert.EndsWith(" ● REC", Ui.Get<TreeView>(form, "cameras").Nodes[0].Nodes[0].Text);
-                Ui.Until(() => bar.Text.StartsWith("● REC · 00:00:0") && !bar.Text.Contains(" 0.0 MB") && !bar.Text.Contains("wird ermittelt"), what: "the REC bar with size and free space, last: " + bar.Text);
+                Ui.Until(() => bar.Text.StartsWith("● REC · 00:00:0") && !bar.Text.Contains(" 0.0 MB") && !bar.Text.Contains("wird ermittelt"), what: "the REC bar with size and free space");
                 Assert.False(MediaLibrary.Ownership(session.FilePath).Finalized);
                 Toggle(form, tile);
                 Assert.Null(tile.Recording);
@@ -167,7 +167,7 @@ namespace CalsaLor.Tests
                 Ui.Until(() => { file.Refresh(); return file.Length > size; }, what: "the recording growing");
                 Assert.False(tiles[0].Recording.HasExited);
                 pause.PerformClick();
-                Ui.Until(() => tiles[1].Status.Text == "Verbunden · CPU · 640×360", what: "tile 2 back, last: " + tiles[1].LastStatus);
+                Ui.Until(() => tiles[1].Status.Text == "Verbunden · CPU · 640×360", what: "tile 2 back");
                 Assert.True(tiles[0].Surface.Visible);
                 Assert.NotNull(tiles[0].Recording);
             });
@@ -214,7 +214,7 @@ namespace CalsaLor.Tests
                 var form = Ui.Start(saved);
                 form.Drop(0, "camera:" + camera.Id);
                 var tile = Ui.Get<List<Tile>>(form, "tiles")[0];
-                Ui.Until(() => tile.Status.Text.StartsWith("Kamera nicht erreichbar · Neuer Versuch in "), what: "the retry status, last: " + tile.Status.Text + " / " + tile.LastStatus);
+                Ui.Until(() => tile.Status.Text.StartsWith("Kamera nicht erreichbar · Neuer Versuch in "), what: "the retry status");
                 Assert.True(tile.ShowingOutage);
                 Assert.Null(Ui.Get<OutageFrame>(tile, "outage").Frame);
                 Toggle(form, tile);
