@@ -44,6 +44,7 @@ namespace CalsaLor.Tests
                     started.Clear();
                     foreach (Form f in Application.OpenForms.Cast<Form>().ToArray()) try { f.Close(); f.Dispose(); } catch { }
                     Pump(200);
+                    try { Directory.Delete(Store.Folder, true); } catch { }
                     done.Set();
                 }
             });
