@@ -229,9 +229,10 @@ public partial class MainForm:Form {
    DialogResult confirm=MessageBox.Show("Diese Verbindung wird von diesem Gerät gelöst. Die Lizenz bleibt am selben Computer erhalten.\r\n\r\nGerät jetzt abmelden?","Lizenz abmelden",MessageBoxButtons.OKCancel,MessageBoxIcon.Question);
    if(confirm!=DialogResult.OK)return;await studioRun(async delegate(){return await pkLicense.Deactivate();});});
   foreach(Button control in new[]{activate,check,deactivate}){ModernAction(control);actions.Controls.Add(control);}body.Controls.Add(actions);
-  // Enabling is re-checked only when the text changes, based on non-blank input while no license
-  // call is running.
+  // Enabling is checked once for the loaded key and re-checked when the text changes, based on
+  // non-blank input while no license call is running.
   key.TextChanged+=delegate{activate.Enabled=key.Text.Trim().Length>0 && !pkLicense.Busy;};
+  activate.Enabled=key.Text.Trim().Length>0 && !pkLicense.Busy;
   var automatic=new PkCheckBox{Text="Softwareupdates automatisch prüfen und installieren",Checked=Config.AutomaticUpdates,AutoSize=true,Margin=new Padding(0,5,0,18)};
   automatic.CheckedChanged+=delegate{Config.AutomaticUpdates=automatic.Checked;Save();};body.Controls.Add(automatic);
   Button update=Theme.Button("Jetzt nach Updates suchen",async delegate{

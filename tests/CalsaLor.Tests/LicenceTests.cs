@@ -54,6 +54,7 @@ namespace CalsaLor.Tests
                     Assert.True(Shows(dialog, local));
                     var key = Ui.Find<TextBox>(dialog, t => true);
                     var activate = Button(dialog, "Aktivieren");
+                    Assert.False(activate.Enabled);
                     key.Text = " CW-0000-TEST ";
                     Assert.True(activate.Enabled);
                     activate.PerformClick();
