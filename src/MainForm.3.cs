@@ -1,7 +1,8 @@
 /*
  * Main window services for the camera wall: licence loading, update checks, the demo camera limit,
- * the live-buffer setting, and fullscreen for single tiles. InitPkServices wires the licence,
- * branding and update check into the form's Shown and FormClosing events. ApplyDemoPresentation
+ * the live-buffer setting, and fullscreen for single tiles. InitPkServices wires the licence and
+ * branding into the form's FormClosing event; the startup update check runs in
+ * InitializeLicenseAsync. ApplyDemoPresentation
  * uses CanShowCamera to stop tiles beyond the demo limit and queue them to start again once
  * allowed. A 75 ms timer polls each player for input requests, and those requests drive
  * ToggleVideoFullscreen's moves of a tile between the grid, its floating window and a borderless
@@ -38,8 +39,6 @@ namespace CalsaLor {
       // The timer is created but not started here; FormClosing stops it and saves pkLicense if one
       // was loaded.
       pkTimer = new Timer { Interval = 500 }; pkTimer.Tick += delegate { RefreshLicenseState(); };
-      // Passing false keeps the startup check silent unless an update is found.
-      Shown += async delegate { await CheckPkUpdate(false); };
       FormClosing += delegate { pkTimer.Stop(); if (pkLicense != null) pkLicense.Save(); };
     }
     void ShowLicense() { ShowModernLicense(); }

@@ -142,6 +142,19 @@ namespace CalsaLor.Tests
             });
         }
 
+        [Fact]
+        public void StartRunsNoUpdateCheckWhenAutomaticUpdatesAreOff()
+        {
+            Ui.Run(() =>
+            {
+                PkUpdates.Message = "";
+                var form = Ui.Start(new Settings { AutomaticUpdates = false });
+                Ui.Until(() => Ui.Get<LicenseClient>(form, "pkLicense") != null, what: "the local licence");
+                Ui.Pump(1500);
+                Assert.Equal("", PkUpdates.Message);
+            });
+        }
+
         /// <summary>The test's own key; a small one, as its key generation under Mono is slow.</summary>
         static readonly RSACryptoServiceProvider TestKey = new RSACryptoServiceProvider(1024);
 
