@@ -1,0 +1,302 @@
+// ONVIF cameras (issue 5): add, search, best profiles, stream profiles, PTZ, first-frame request,
+// each against stubs/onvif_camera.py and stubs/camera_stream.py inside the private namespace.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net.Sockets;
+using System.Windows.Forms;
+using Xunit;
+
+namespace CalsaLor.Tests
+{
+    public class OnvifTests
+    {
+        const string User = "admin", Password = "geheim";
+
+        /// <summary>An ONVIF stand-in on host whose profiles point at a stream stand-in on the same host.</summary>
+        sealed class Device
+        {
+            public string Service, Stream;
+            public readonly List<string> Log = new List<string>();
+            public bool Saw(string text) { lock (Log) return Log.Any(l => l.Contains(text)); }
+            /// <summary>A stream address of this device as Onvif.Profiles gives it, with the login.</summary>
+            public string Login(string path) { return Stream.Replace("//", "//" + User + ":" + Password + "@") + path; }
+        }
+
+        /// <summary>streamBase null: a stream stand-in on the same host serves the profiles.</summary>
+        static Device Start(string host, string user = User, string password = Password, string extra = "", string streamBase = null)
+        {
+            var device = new Device();
+            int port = Ui.FreePort();
+            if (streamBase == null)
+            {
+                int stream = Ui.FreePort();
+                Ui.StandIn("camera_stream.py", stream + " --bind " + host);
+                Listening(host, stream);
+                streamBase = "http://" + host + ":" + stream;
+            }
+            device.Stream = streamBase;
+            var p = Ui.StandIn("onvif_camera.py", "--bind " + host + " --port " + port + " --user \"" + user + "\" --password \"" + password + "\" --stream-base " + streamBase + " " + extra);
+            p.OutputDataReceived += (s, e) => { if (e.Data != null) lock (device.Log) device.Log.Add(e.Data); };
+            p.BeginOutputReadLine();
+            Listening(host, port);
+            device.Service = "http://" + host + ":" + port + "/onvif/device_service";
+            return device;
+        }
+
+        static void Listening(string host, int port)
+        {
+            Ui.Until(() => { try { using (new TcpClient(host, port)) return true; } catch { return false; } }, 10, "a stand-in on " + host);
+        }
+
+        static Exception modalFailure;
+
+        /// <summary>Runs script once on the next shown modal form of type T; a failure closes it and is rethrown by Check.</summary>
+        static void OnModal<T>(Action<T> script) where T : Form
+        {
+            var timer = new Timer { Interval = 50 };
+            timer.Tick += (s, e) =>
+            {
+                var form = Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible);
+                if (form == null) return;
+                timer.Stop(); timer.Dispose();
+                try { script(form); } catch (Exception ex) { modalFailure = ex; form.Close(); }
+            };
+            timer.Start();
+        }
+
+        static void Check() { var failure = modalFailure; modalFailure = null; if (failure != null) throw new Exception("In a dialog: " + failure.Message, failure); }
+
+        static void Click(Control root, string text) { Ui.Find<Button>(root, b => b.Text == text).PerformClick(); }
+
+        /// <summary>Opens the settings window on a page and presses one of its buttons.</summary>
+        static void Setting(MainForm form, string page, string button)
+        {
+            Ui.Find<SettingsGearButton>(form, b => true).PerformClick();
+            var settings = Ui.Get<Form>(form, "settingsWindow");
+            Ui.Find<SettingsNavButton>(settings, b => b.Text == page).PerformClick();
+            Click(settings, button);
+        }
+
+        static Settings Wall(params Camera[] cameras) { var s = Ui.Saved(cameras); s.Adapter = "Automatisch"; return s; }
+
+        [Fact]
+        public void AddCameraLoadsProfilesTestsThePreviewAndThePickedProfilePlays()
+        {
+            Ui.Run(() =>
+            {
+                var device = Start("127.0.0.1");
+                var form = Ui.Start(Wall());
+                string preview = null;
+                OnModal<CameraDialog>(d =>
+                {
+                    Ui.Get<TextBox>(d, "name").Text = "Hof";
+                    Ui.Get<TextBox>(d, "service").Text = device.Service;
+                    Ui.Get<TextBox>(d, "user").Text = User;
+                    Ui.Get<TextBox>(d, "password").Text = Password;
+                    Click(d, "Profile laden");
+                    var profiles = Ui.Get<ComboBox>(d, "profiles");
+                    Ui.Until(() => profiles.Items.Count == 2, what: "the profiles");
+                    Assert.Equal(new[] { "MainStream · 1280×720", "SubStream · 640×360" }, profiles.Items.Cast<FoundCamera>().Select(p => p.Name));
+                    Ui.Get<CheckBox>(d, "cpu").Checked = true;
+                    OnModal<CameraPreview>(p =>
+                    {
+                        var state = Ui.Get<Label>(p, "state");
+                        Ui.Until(() => state.Text != "Verbindung wird geprüft …", 25, "the preview");
+                        preview = state.Text; p.Close();
+                    });
+                    Click(d, "Einstellungen testen");
+                    Click(d, "Speichern");
+                });
+                Setting(form, "Kameras verwalten", "Kamera hinzufügen");
+                Check();
+                Assert.StartsWith("Verbindung erfolgreich · 1280 × 720 · CPU-Dekodierung", preview);
+                var camera = form.Config.Cameras.Single();
+                Assert.Equal(("Hof", device.Login("/720p.ts"), "video_source_1", device.Service, true),
+                    (camera.Name, camera.Url, camera.SourceId, camera.DeviceService, camera.AllowCpu));
+                form.Drop(0, "camera:" + camera.Id);
+                var tile = Ui.Get<List<Tile>>(form, "tiles")[0];
+                Ui.Until(() => tile.LastStatus.StartsWith("CPU-Dekodierung freigegeben"), 30, "the picture");
+                Assert.Equal("1280", tile.Player.Get("video-params/w"));
+            });
+        }
+
+        [Fact]
+        public void SearchFindsTheCameraOnTheNetworkAndAddsItThroughTheCameraDialog()
+        {
+            Ui.Run(() =>
+            {
+                var device = Start("10.99.0.2", extra: "--discovery 10.99.0.2");
+                var form = Ui.Start(Wall());
+                string prefilled = null;
+                OnModal<DiscoveryDialog>(d =>
+                {
+                    var list = Ui.Find<ListBox>(d, l => true);
+                    list.SelectedItem = list.Items.Cast<FoundCamera>().First(f => f.Address == device.Service);
+                    OnModal<CameraDialog>(c =>
+                    {
+                        prefilled = Ui.Get<TextBox>(c, "name").Text + " | " + Ui.Get<TextBox>(c, "service").Text;
+                        Ui.Get<TextBox>(c, "user").Text = User;
+                        Ui.Get<TextBox>(c, "password").Text = Password;
+                        Click(c, "Profile laden");
+                        var profiles = Ui.Get<ComboBox>(c, "profiles");
+                        Ui.Until(() => profiles.Items.Count == 2, what: "the profiles");
+                        profiles.SelectedIndex = 1;
+                        Click(c, "Speichern");
+                    });
+                    Click(d, "Ausgewählte Kamera hinzufügen");
+                });
+                Setting(form, "Kameras verwalten", "Kameras suchen");
+                Ui.Until(() => form.Config.Cameras.Count == 1 || modalFailure != null, 30, "the found camera");
+                Check();
+                Assert.Equal("ONVIF 10.99.0.2 | " + device.Service, prefilled);
+                var camera = form.Config.Cameras[0];
+                Assert.Equal(("ONVIF 10.99.0.2", "ONVIF", device.Login("/360p.ts"), device.Service), (camera.Name, camera.Kind, camera.Url, camera.DeviceService));
+                Assert.Equal(camera.Id, Store.Load().Cameras.Single().Id);
+            });
+        }
+
+        [Fact]
+        public void BestResolutionSelectsTheHighestProfileWithTheStoredLoginWritesTheReportAndRebuildsTheWall()
+        {
+            Ui.Run(() =>
+            {
+                var device = Start("10.99.0.2", extra: "--discovery 10.99.0.2");
+                var form = Ui.Start(Wall(new Camera { Name = "Hof", Kind = "ONVIF", Url = device.Login("/360p.ts"), DeviceService = device.Service }));
+                var before = Ui.Get<List<Tile>>(form, "tiles")[0];
+                string message = null;
+                Ui.Answer("OK", f => message = Ui.Find<Label>(f, l => true).Text);
+                Setting(form, "Kameras verwalten", "Beste Auflösung");
+                Ui.Until(() => message != null, 30, "the message");
+                Assert.StartsWith("Die höchsten angebotenen ONVIF-Profile wurden ausgewählt.", message);
+                var camera = form.Config.Cameras.Single();
+                Assert.Equal(("Hof", device.Login("/720p.ts"), "video_source_1"), (camera.Name, camera.Url, camera.SourceId));
+                Assert.Equal(new[] { "10.99.0.2 | Kanal 1 | MainStream · 1280×720 | main profile selected", "TOTAL CAMERA ENTRIES: 1" },
+                    System.IO.File.ReadAllLines(System.IO.Path.Combine(Store.Folder, "profile-check.txt")));
+                Assert.DoesNotContain(before, Ui.Get<List<Tile>>(form, "tiles"));
+            });
+        }
+
+        [Fact]
+        public void RefreshingCamerasWithoutAStoredLoginKeepsTheDeviceAsNeedingAccess()
+        {
+            Ui.Run(() =>
+            {
+                var device = Start("10.99.0.2", extra: "--discovery 10.99.0.2");
+                var form = Ui.Start(Wall());
+                string message = null;
+                Ui.Answer("OK", f => message = Ui.Find<Label>(f, l => true).Text);
+                Click(form, "↻  Kameras aktualisieren");
+                Ui.Until(() => message != null, 30, "the message");
+                var camera = form.Config.Cameras.Single();
+                Assert.Equal(("Kamera 10.99.0.2 · Zugang erforderlich", "", device.Service), (camera.Name, camera.Url, camera.DeviceService));
+                Assert.Equal("10.99.0.2 | ONVIF profiles unavailable; added, credentials required",
+                    System.IO.File.ReadAllLines(System.IO.Path.Combine(Store.Folder, "profile-check.txt"))[0]);
+            });
+        }
+
+        [Fact]
+        public void StreamProfilesStoreFullAndOverviewAndASmallTilePlaysTheOverviewUnlessPhotoZoomOrAdaptiveOffWantFull()
+        {
+            Ui.Run(() =>
+            {
+                var device = Start("127.0.0.1");
+                var settings = Wall(new Camera { Name = "Hof", Kind = "ONVIF", Url = device.Login("/720p.ts"), DeviceService = device.Service, SourceId = "video_source_1", AllowCpu = true });
+                settings.MediaDirectory = System.IO.Path.Combine(Store.Folder, "media");
+                var form = Ui.Start(settings);
+                var camera = form.Config.Cameras[0];
+                form.Drop(0, "camera:" + camera.Id);
+                Setting(form, "GPU und Leistung", "Streamprofile aktualisieren");
+                var tile = Ui.Get<List<Tile>>(form, "tiles")[0];
+                Ui.Until(() => tile.Player != null && tile.Player.SourceAddress == device.Login("/360p.ts") && tile.Player.Get("video-params/w") == "640", 30, "the overview stream");
+                Assert.Equal((1280, 720, 640, 360, device.Login("/720p.ts"), device.Login("/360p.ts")),
+                    (camera.FullWidth, camera.FullHeight, camera.OverviewWidth, camera.OverviewHeight, camera.Url, camera.OverviewUrl));
+                Assert.Equal(new[] { "1280x720 profile_720p " + device.Login("/720p.ts"), "640x360 profile_360p " + device.Login("/360p.ts") },
+                    Store.Load().Cameras[0].StreamVariants.Select(v => v.Width + "x" + v.Height + " " + v.ProfileToken + " " + v.Url));
+                Assert.True(tile.UsingOverview);
+                Ui.Find<Button>(tile, b => b.AccessibleName == "Foto").PerformClick();
+                var folder = form.Config.MediaDirectory;
+                Ui.Until(() => System.IO.Directory.Exists(folder) && System.IO.Directory.GetFiles(folder, "*.png", System.IO.SearchOption.AllDirectories).Length == 1 && !tile.MediaBusy, 30, "the photo");
+                using (var photo = new System.Drawing.Bitmap(System.IO.Directory.GetFiles(folder, "*.png", System.IO.SearchOption.AllDirectories)[0]))
+                    Assert.Equal((1280, 720), (photo.Width, photo.Height));
+                Ui.Until(() => tile.Player.SourceAddress == device.Login("/360p.ts"), what: "the overview again");
+                var adaptive = Ui.Find<CheckBox>(Ui.Get<Form>(form, "settingsWindow"), c => c.Text == "Übersicht automatisch optimieren");
+                adaptive.Checked = false;
+                Ui.Until(() => tile.Player.SourceAddress == device.Login("/720p.ts"), what: "the full stream without adaptive quality");
+                adaptive.Checked = true;
+                Ui.Until(() => tile.Player.SourceAddress == device.Login("/360p.ts"), what: "the overview with adaptive quality");
+                form.Zoom(tile);
+                Ui.Until(() => tile.Player.SourceAddress == device.Login("/720p.ts") && tile.Player.Get("video-params/w") == "1280", 30, "the full stream");
+                Assert.False(tile.UsingOverview);
+            });
+        }
+
+        [Fact]
+        public void PtzDialogMovesZoomsStoresTheSpeedAndKeepsPresetsOnTheCamera()
+        {
+            Ui.Run(() =>
+            {
+                var device = Start("127.0.0.1");
+                var form = Ui.Start(Wall(new Camera { Name = "Hof", Kind = "ONVIF", Url = device.Login("/720p.ts"), DeviceService = device.Service, SourceId = "video_source_1", AllowCpu = true }));
+                form.Drop(0, "camera:" + form.Config.Cameras[0].Id);
+                var tile = Ui.Get<List<Tile>>(form, "tiles")[0];
+                var presets = new List<string>();
+                OnModal<PtzDialog>(d =>
+                {
+                    var status = Ui.Get<Label>(d, "status");
+                    Ui.Until(() => status.Text == "Positionen geladen.", what: "the presets");
+                    Ui.Find<PkSlider>(d, x => true).Value = 7;
+                    var pad = Ui.Get<PtzJoystick>(d, "pad");
+                    Ui.Call(pad, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, pad.Width - 1, pad.Height / 2, 0));
+                    Ui.Until(() => device.Saw("velocity pan +0.550 tilt +0.000 zoom +0.000"), what: "a move right at speed 7");
+                    Ui.Call(pad, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, pad.Width - 1, pad.Height / 2, 0));
+                    Ui.Until(() => status.Text == "Gestoppt", what: "the stop");
+                    Click(d, "+");
+                    Ui.Until(() => device.Saw("velocity pan +0.000 tilt +0.000 zoom +0.550") && !Ui.Get<bool>(d, "busy"), what: "a zoom in");
+                    var list = Ui.Get<ComboBox>(d, "presetList");
+                    Ui.Answer("Speichern", f => Ui.Find<TextBox>(f, t => true).Text = "Tor");
+                    Click(d, "Position speichern");
+                    Ui.Until(() => status.Text == "Position gespeichert: Tor", what: "the saved preset");
+                    presets.Add(string.Join(",", list.Items.Cast<PtzPreset>().Select(x => x.Token + "=" + x.Name)));
+                    Click(d, "Anfahren");
+                    Ui.Until(() => status.Text == "Position angefordert: Tor", what: "the recalled preset");
+                    Ui.Answer("Ja");
+                    Click(d, "Position löschen");
+                    Ui.Until(() => status.Text == "Position gelöscht.", what: "the removed preset");
+                    presets.Add(list.Items.Count.ToString());
+                    d.Close();
+                });
+                Ui.Until(() => tile.Player != null, what: "the tile");
+                Ui.Find<Button>(tile, b => b.AccessibleName == "PTZ").PerformClick();
+                Ui.Until(() => presets.Count == 2 || modalFailure != null, 40, "the PTZ dialog");
+                Check();
+                Assert.Equal(new[] { "preset_1=Tor", "0" }, presets);
+                Assert.True(device.Saw("stop profile_720p") && device.Saw("preset new preset_1 'Tor'") && device.Saw("goto preset preset_1 'Tor'") && device.Saw("preset removed preset_1"));
+                Assert.Equal(7, Store.Load().Cameras[0].PtzSensitivity);
+            });
+        }
+
+        [Fact]
+        public void ATileWithoutPictureAfterTwoSecondsAsksForASynchronizationPointAndLearnsTheProfile()
+        {
+            Ui.Run(() =>
+            {
+                // A stream address that takes the connection but never sends a picture.
+                var silent = new TcpListener(System.Net.IPAddress.Loopback, 0); silent.Start();
+                try
+                {
+                    var device = Start("127.0.0.1", streamBase: "http://127.0.0.1:" + ((System.Net.IPEndPoint)silent.LocalEndpoint).Port);
+                    var camera = new Camera { Name = "Hof", Kind = "ONVIF", Url = device.Login("/720p.ts"), DeviceService = device.Service, AllowCpu = true };
+                    camera.StreamVariants.Add(new StreamVariant { Secret = Vault.Seal(device.Login("/720p.ts")), Width = 1280, Height = 720 });
+                    var form = Ui.Start(Wall(camera));
+                    form.Drop(0, "camera:" + camera.Id);
+                    var variant = form.Config.Cameras[0].StreamVariants[0];
+                    Ui.Until(() => variant.ProfileToken != "", 20, "the learned profile");
+                    Assert.Equal(("profile_720p", "http://127.0.0.1:" + device.Service.Split(':')[2].Split('/')[0] + "/onvif/media_service"), (variant.ProfileToken, variant.MediaEndpoint));
+                    Ui.Until(() => device.Saw("synchronization point requested for profile_720p"), 10, "the synchronization point");
+                }
+                finally { silent.Stop(); }
+            });
+        }
+    }
+}
