@@ -298,5 +298,61 @@ namespace CalsaLor.Tests
                 finally { silent.Stop(); }
             });
         }
+
+        [Fact]
+        public void ChoosePicksTheCamerasSourceThenFullAndOverviewByPixels()
+        {
+            Ui.Run(() =>
+            {
+                Func<string, int, int, string, FoundCamera> profile = (address, w, h, source) => new FoundCamera { Address = address, Width = w, Height = h, Source = source, ProfileToken = address.Substring(address.LastIndexOf('/') + 1) };
+                var nvr = new List<FoundCamera> {
+                    profile("http://u:p@127.0.0.1/ch1main", 1920, 1080, "s1"), profile("http://u:p@127.0.0.1/ch1sub", 640, 360, "s1"),
+                    profile("http://u:p@127.0.0.1/ch1tiny", 320, 180, "s1"), profile("http://u:p@127.0.0.1/ch1none", 0, 0, "s1"),
+                    profile("http://u:p@127.0.0.1/ch2main", 2560, 1440, "s2"), profile("http://u:p@127.0.0.2/other", 3840, 2160, "s1") };
+                Func<QualityProfiles.Pair, string> show = pair => pair == null ? "none" : Vault.Open(pair.FullSecret) + " " + pair.FullWidth + " | " + Vault.Open(pair.OverviewSecret) + " " + pair.OverviewWidth
+                    + " | " + string.Join(",", pair.Variants.Select(v => v.ProfileToken));
+                // Without a source, the profile with the camera's address (credentials aside) names it.
+                Assert.Equal("http://u:p@127.0.0.1/ch1main 1920 | http://u:p@127.0.0.1/ch1sub 640 | ch1main,ch1sub,ch1tiny",
+                    show(QualityProfiles.Choose(new Camera { Url = "http://127.0.0.1/ch1sub" }, nvr)));
+                Assert.Equal("http://u:p@127.0.0.1/ch2main 2560 |  0 | ch2main", show(QualityProfiles.Choose(new Camera { Url = "http://127.0.0.1/x", SourceId = "s2" }, nvr)));
+                Assert.Equal("none", show(QualityProfiles.Choose(new Camera { Url = "http://127.0.0.1/x" }, nvr)));
+                Assert.Equal("http://u:p@127.0.0.2/other 3840 |  0 | other", show(QualityProfiles.Choose(new Camera { Url = "http://127.0.0.2/x" }, nvr)));
+            });
+        }
+
+        [Fact]
+        public void ShowAllCamerasFoldsDuplicatesGivesEachActiveCameraOneSlotAndGrowsTheRows()
+        {
+            Ui.Run(() =>
+            {
+                Func<string, string, Camera> camera = (name, url) => new Camera { Name = name, Url = url };
+                Camera hof = camera("Hof", "http://127.0.0.1:1/a.ts"), again = camera("Hof", "http://127.0.0.1:1/b.ts"), tor = camera("Tor", "http://127.0.0.1:1/c.ts"),
+                    virtualCam = camera("Virtual Cam", "http://127.0.0.1:1/d.ts"), empty = camera("Leer", ""), hall = camera("Halle Eingang 1", "");
+                var settings = Wall(hof, again, tor, virtualCam, empty, hall);
+                settings.Columns = 2; settings.Rows = 1;
+                settings.Slots.AddRange(new[] { "", again.Id, virtualCam.Id, hof.Id, "", "" });
+                var form = Ui.Start(settings);
+                Setting(form, "Kameras verwalten", "Alle Kameras anzeigen");
+                foreach (var saved in new[] { form.Config, Store.Load() })
+                {
+                    Assert.Equal(new[] { "Hof", "Tor", "Virtual Cam", "Leer", "Halle Eingang 1" }, saved.Cameras.Select(c => c.Name));
+                    Assert.Equal(new[] { tor.Id, hof.Id, hall.Id, "", "", "" }, saved.Slots);
+                    Assert.Equal((2, 2), (saved.Columns, saved.Rows));
+                }
+            });
+        }
+
+        [Fact]
+        public void ProfilesEscapeTheLoginIntoTheStreamAddressSoThatItLogsInAgain()
+        {
+            Ui.Run(() =>
+            {
+                var device = Start("127.0.0.1", "ad min&co", "p:w@#1<");
+                var main = Onvif.Profiles(device.Service, "ad min&co", "p:w@#1<")[0];
+                Assert.Equal(device.Stream.Replace("//", "//ad%20min%26co:p%3Aw%40%231%3C@") + "/720p.ts", main.Address);
+                var camera = new Camera { Url = main.Address, DeviceService = device.Service, SourceId = main.Source };
+                Assert.Equal(main.Address, Vault.Open(QualityProfiles.Read(new[] { camera }).Single().FullSecret));
+            });
+        }
     }
 }
