@@ -354,5 +354,40 @@ namespace CalsaLor.Tests
                 Assert.Equal(main.Address, Vault.Open(QualityProfiles.Read(new[] { camera }).Single().FullSecret));
             });
         }
+
+        [Fact]
+        public void AHeadWithoutZoomAndPresetsIsDetectedAsSuchAndItsMovesLeaveTheZoomOut()
+        {
+            Ui.Run(() =>
+            {
+                var device = Start("127.0.0.1", extra: "--no-zoom --max-presets 0");
+                var ptz = Onvif.DetectPtz(new Camera { Url = device.Login("/720p.ts"), DeviceService = device.Service });
+                Assert.Equal((true, false, false, 0, "profile_720p"), (ptz.PanTilt, ptz.Zoom, ptz.PresetsSupported, ptz.MaxPresets, ptz.Token));
+                var pulse = ptz.Pulse(1, 0, 1);
+                Ui.Until(() => pulse.IsCompleted, what: "the pulse");
+                Assert.Null(pulse.Exception);
+                Assert.True(device.Saw("velocity pan +0.217 tilt +0.000 zoom +0.000") && device.Saw("stop profile_720p (pan/tilt True, zoom False)"));
+            });
+        }
+
+        [Fact]
+        public void AStoredProfileIsAskedForASynchronizationPointDirectlyButOnlyOnTheCamerasHost()
+        {
+            Ui.Run(() =>
+            {
+                var device = Start("127.0.0.1");
+                string media = device.Service.Replace("device_service", "media_service");
+                Func<string, Onvif.SynchronizationResult> request = endpoint =>
+                {
+                    var camera = new Camera { Url = device.Login("/720p.ts") };
+                    camera.StreamVariants.Add(new StreamVariant { Secret = Vault.Seal(device.Login("/360p.ts")), ProfileToken = "profile_360p", MediaEndpoint = endpoint });
+                    return Onvif.RequestFirstFrame(camera, device.Login("/360p.ts"));
+                };
+                var other = request(media.Replace("127.0.0.1", "127.0.0.2"));
+                Assert.False(other.Requested || device.Saw("synchronization point"));
+                var direct = request(media);
+                Assert.True(direct.Requested && direct.Profiles == null && device.Saw("synchronization point requested for profile_360p"));
+            });
+        }
     }
 }
