@@ -1,0 +1,162 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
+using System.Net.Sockets;
+using System.Windows.Forms;
+using Xunit;
+
+namespace CalsaLor.Tests
+{
+    public class V380Tests
+    {
+        // V380Dialog always writes port 8800 into the address, so the stand-in listens there.
+        const string Url = "v380://12345678:geheim@127.0.0.1:8800/12345678";
+
+        static readonly List<string> output = new List<string>();
+
+        /// <summary>The stand-in on 127.0.0.1:8800; its output lines gather in output.</summary>
+        static Process Camera(string password = "geheim")
+        {
+            lock (output) output.Clear();
+            var p = Ui.StandIn("v380_camera.py", "--host 127.0.0.1 --port 8800 --device-id 12345678 --user 12345678 --password " + password);
+            p.OutputDataReceived += (s, e) => { if (e.Data != null) lock (output) output.Add(e.Data); };
+            p.BeginOutputReadLine();
+            Ui.Until(() => { try { using (new TcpClient("127.0.0.1", 8800)) return true; } catch { return false; } }, 10, "the V380 stand-in");
+            return p;
+        }
+
+        /// <summary>Runs open, which shows T modally, while script drives the shown T; rethrows its failure.</summary>
+        static void InDialog<T>(Action open, Action<T> script) where T : Form
+        {
+            Exception failure = null; bool done = false;
+            var timer = new Timer { Interval = 50 };
+            timer.Tick += (s, e) =>
+            {
+                var f = Application.OpenForms.OfType<T>().FirstOrDefault(x => x.Visible);
+                if (f == null) return;
+                timer.Stop(); timer.Dispose();
+                try { script(f); } catch (Exception ex) { failure = ex; f.Close(); }
+                done = true;
+            };
+            timer.Start();
+            open();
+            Ui.Until(() => done, what: typeof(T).Name);
+            if (failure != null) throw new Exception(failure.Message, failure);
+        }
+
+        static void Type(Form dialog, string field, string text) => Ui.Get<TextBox>(dialog, field).Text = text;
+        static Button ButtonOf(Form f, string text) => Ui.Find<Button>(f, b => b.Text == text);
+
+        [Fact]
+        public void SetupProbesTheCameraAndStoresThreeViewsOnOneAddress()
+        {
+            Ui.Run(() =>
+            {
+                Camera();
+                var form = Ui.Start();
+                var before = Ui.Get<List<Tile>>(form, "tiles")[0];
+                InDialog<V380Dialog>(() => form.ConfigureV380(), dialog =>
+                {
+                    var status = Ui.Get<Label>(dialog, "status");
+                    Type(dialog, "host", "127.0.0.1");
+                    Type(dialog, "password", "falsch");
+                    ButtonOf(dialog, "Verbindung prüfen").PerformClick();
+                    Ui.Until(() => status.Text == "Lokales V380-Gerätepasswort abgelehnt (1012).", what: "the refusal, not " + status.Text);
+                    Type(dialog, "password", "geheim");
+                    ButtonOf(dialog, "Verbindung prüfen").PerformClick();
+                    Ui.Until(() => status.Text.StartsWith("OK · lokaler Kamerazugang bestätigt · Protokoll "), what: "the probe, not " + status.Text);
+                    ButtonOf(dialog, "Drei Ansichten übernehmen").PerformClick();
+                });
+                var views = Store.Load().Cameras;
+                Assert.Equal(new[] { "Halle Eingang · oben", "Halle Eingang · Mitte", "Halle Eingang · unten" }, views.Select(c => c.Name));
+                Assert.All(views, c => Assert.Equal(Url, c.Url));
+                Assert.Equal(new[] { 0, 1, 2 }, views.Select(c => c.CropIndex));
+                var names = Ui.Get<TreeView>(form, "cameras").Nodes.Cast<TreeNode>().SelectMany(g => g.Nodes.Cast<TreeNode>()).Select(n => n.Text);
+                Assert.Equal(3, names.Count(n => n.StartsWith("Halle Eingang")));
+                Assert.NotSame(before, Ui.Get<List<Tile>>(form, "tiles")[0]);
+            });
+        }
+
+        [Fact]
+        public void DoubleClickOnAV380ViewReopensItsDialogPrefilledWithTheEscapedPassword()
+        {
+            Ui.Run(() =>
+            {
+                const string url = "v380://12345678:ge%3Ah%40im@127.0.0.1:8800/12345678";
+                Camera("ge:h@im");
+                var form = Ui.Start(Ui.Saved(new Camera { Name = "Halle Eingang · oben", Kind = "V380", Url = url, CropRows = 3 }));
+                var tree = Ui.Get<TreeView>(form, "cameras");
+                var node = tree.Nodes.Cast<TreeNode>().SelectMany(g => g.Nodes.Cast<TreeNode>()).Single();
+                InDialog<V380Dialog>(() => Ui.Call(tree, "OnNodeMouseDoubleClick", new TreeNodeMouseClickEventArgs(node, MouseButtons.Left, 2, 0, 0)), dialog =>
+                {
+                    Assert.Equal(new[] { "127.0.0.1", "12345678", "12345678", "ge:h@im" }, new[] { "host", "id", "user", "password" }.Select(f => Ui.Get<TextBox>(dialog, f).Text));
+                    var status = Ui.Get<Label>(dialog, "status");
+                    ButtonOf(dialog, "Verbindung prüfen").PerformClick();
+                    Ui.Until(() => status.Text.StartsWith("OK · "), what: "the probe, not " + status.Text);
+                    ButtonOf(dialog, "Drei Ansichten übernehmen").PerformClick();
+                });
+                Assert.Equal(new[] { url, url, url }, Store.Load().Cameras.Select(c => c.Url));
+            });
+        }
+
+        /// <summary>A shown wall whose first three tiles play the three views of Url, as a user drops them there.</summary>
+        static MainForm Wall(out List<Tile> tiles)
+        {
+            var saved = Ui.Saved(Enumerable.Range(0, 3).Select(i => new Camera { Name = "Halle Eingang · " + i, Kind = "V380", Url = Url, CropRows = 3, CropIndex = i, AllowCpu = true }).ToArray());
+            saved.Adapter = "Automatisch";
+            var form = Ui.Start(saved);
+            for (int i = 0; i < 3; i++) form.Drop(i, "camera:" + form.Config.Cameras[i].Id);
+            tiles = Ui.Get<List<Tile>>(form, "tiles");
+            return form;
+        }
+
+        [Fact]
+        public void ThreeViewsPlayTheirThirdsFromOneSharedSession()
+        {
+            Ui.Run(() =>
+            {
+                Camera();
+                var form = Wall(out var tiles);
+                for (int i = 0; i < 3; i++)
+                {
+                    var tile = tiles[i];
+                    Ui.Until(() => tile.LastStatus.StartsWith("CPU-Dekodierung freigegeben · h264 · "), 30, "view " + i + ", not " + tile.LastStatus);
+                    Assert.EndsWith(" · Ausschnitt " + (i + 1), tile.LastStatus);
+                }
+                Assert.Equal(1, form.GpuDecoderCount);
+                Assert.StartsWith("Shared V380 camera connections: 1;", V380Hub.Diagnostic());
+            });
+        }
+
+        [Fact]
+        public void PtzOnAV380TileSendsJoystickPulsesEachFollowedByAStop()
+        {
+            Ui.Run(() =>
+            {
+                Camera();
+                var form = Wall(out var tiles);
+                Ui.Until(() => tiles[0].LastStatus.StartsWith("CPU-Dekodierung freigegeben"), 30, "the live view");
+                InDialog<PtzDialog>(() => Ui.Find<Button>(tiles[0], b => b.AccessibleName == "PTZ").PerformClick(), dialog =>
+                {
+                    Assert.Equal("V380Pro · beweglicher Kamerakopf", Ui.Get<Label>(dialog, "status").Text);
+                    var pad = Ui.Get<PtzJoystick>(dialog, "pad");
+                    Ui.Call(pad, "OnKeyDown", new KeyEventArgs(Keys.Right));
+                    Ui.Until(() => Moves().Count(m => m == "right") >= 2, what: "two pulses to the right");
+                    Ui.Call(pad, "OnKeyUp", new KeyEventArgs(Keys.Right));
+                    dialog.Close();
+                });
+                Ui.Until(() => Moves().Last() == "stop", what: "the stop");
+                var moves = Moves();
+                Assert.Equal("right", moves[0]);
+                Assert.All(moves.Select((m, i) => m == "right" ? moves[i + 1] : "stop"), m => Assert.Equal("stop", m));
+            });
+        }
+
+        /// <summary>The stand-in's pan/tilt commands in order, e.g. "right", "stop".</summary>
+        static List<string> Moves()
+        {
+            lock (output) return output.Where(l => l.Contains(" PTZ ")).Select(l => l.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)[3]).ToList();
+        }
+    }
+}
