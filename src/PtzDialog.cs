@@ -42,8 +42,9 @@ namespace CalsaLor {
       double px=pad.X,py=pad.Y; if(px==0&&py==0)break;
       await connection.Pulse(px,py,0);
      }
+     if(!IsDisposed)status.Text="Gestoppt";
     }catch{if(!IsDisposed)status.Text="PTZ-Befehl wurde nicht bestätigt.";}
-    finally{busy=false;if(!IsDisposed)status.Text="Gestoppt";}
+    finally{busy=false;}
    };
    // Zoom shares the busy flag, so a click while the joystick loop runs is ignored.
    var minus=Theme.Button("−",async(s,e)=>await ZoomStep(-1));minus.Bounds=new Rectangle(25,185,52,52);minus.AutoSize=false;minus.Enabled=ptz.Zoom;

@@ -153,6 +153,27 @@ namespace CalsaLor.Tests
             });
         }
 
+        [Fact]
+        public void ARefusedPasswordShowsAsAccessFaultFreesTheSessionAndPtzSaysItsCommandFailed()
+        {
+            Ui.Run(() =>
+            {
+                Camera("anders");
+                var form = Wall(out var tiles);
+                Ui.Until(() => tiles[0].Status.Text == "Zugang prüfen · Neuer Versuch in 3 s", what: "the access fault, not " + tiles[0].Status.Text);
+                Assert.StartsWith("Shared V380 camera connections: 0;", V380Hub.Diagnostic());
+                InDialog<PtzDialog>(() => Ui.Find<Button>(tiles[0], b => b.AccessibleName == "PTZ").PerformClick(), dialog =>
+                {
+                    var status = Ui.Get<Label>(dialog, "status");
+                    Ui.Call(Ui.Get<PtzJoystick>(dialog, "pad"), "OnKeyDown", new KeyEventArgs(Keys.Up));
+                    Ui.Until(() => status.Text != "V380Pro · beweglicher Kamerakopf" && status.Text != "Steuerung …", what: "the failed pulse");
+                    Assert.Equal("PTZ-Befehl wurde nicht bestätigt.", status.Text);
+                    dialog.Close();
+                });
+                Assert.Empty(Moves());
+            });
+        }
+
         /// <summary>The stand-in's pan/tilt commands in order, e.g. "right", "stop".</summary>
         static List<string> Moves()
         {
