@@ -174,6 +174,24 @@ namespace CalsaLor.Tests
             });
         }
 
+        [Fact]
+        public void RecordingAV380ViewNeedsTheGpuEncoderSoItEndsInANoticeAndGivesBackTheSharedSource()
+        {
+            Ui.Run(() =>
+            {
+                Camera();
+                var form = Wall(out var tiles);
+                Ui.Until(() => tiles[0].LastStatus.StartsWith("CPU-Dekodierung freigegeben"), 30, "the live view");
+                Ui.Find<Button>(tiles[0], b => b.AccessibleName == "REC").PerformClick();
+                var footer = Ui.Get<Label>(form, "footer");
+                Assert.Equal("Aufnahme gestartet · GPU-Aufnahme", footer.Text);
+                Ui.Until(() => footer.Text == "Aufnahme lieferte keine Videodaten.", 30, "the notice, not " + footer.Text);
+                Assert.Null(tiles[0].Recording);
+                foreach (var t in tiles) t.Stop();
+                Assert.StartsWith("Shared V380 camera connections: 0;", V380Hub.Diagnostic());
+            });
+        }
+
         /// <summary>The stand-in's pan/tilt commands in order, e.g. "right", "stop".</summary>
         static List<string> Moves()
         {
