@@ -79,6 +79,29 @@ namespace CalsaLor.Tests
         }
 
         [Fact]
+        public void TheDialogRefusesAHostNameAndANonNumericIdAndClosingItStoresNothing()
+        {
+            Ui.Run(() =>
+            {
+                var form = Ui.Start();
+                InDialog<V380Dialog>(() => form.ConfigureV380(), dialog =>
+                {
+                    var status = Ui.Get<Label>(dialog, "status");
+                    Type(dialog, "host", "kamera.local");
+                    ButtonOf(dialog, "Verbindung prüfen").PerformClick();
+                    Ui.Until(() => status.Text == "IP, Geräte-ID und Zugang prüfen.", what: "the hint, not " + status.Text);
+                    Type(dialog, "host", "127.0.0.1");
+                    Type(dialog, "id", "1234x");
+                    ButtonOf(dialog, "Drei Ansichten übernehmen").PerformClick();
+                    Assert.Equal("Gültige IP-Adresse und numerische Geräte-ID eingeben.", status.Text);
+                    Assert.True(dialog.Visible);
+                    dialog.Close();
+                });
+                Assert.Empty(form.Config.Cameras);
+            });
+        }
+
+        [Fact]
         public void DoubleClickOnAV380ViewReopensItsDialogPrefilledWithTheEscapedPassword()
         {
             Ui.Run(() =>
@@ -123,6 +146,13 @@ namespace CalsaLor.Tests
                     var tile = tiles[i];
                     Ui.Until(() => tile.LastStatus.StartsWith("CPU-Dekodierung freigegeben · h264 · "), 30, "view " + i + ", not " + tile.LastStatus);
                     Assert.EndsWith(" · Ausschnitt " + (i + 1), tile.LastStatus);
+                    // The stand-in's bottom band is dark blue, the two above it are test patterns.
+                    using (var picture = form.CaptureFrame(tile, true))
+                    {
+                        Assert.Equal(new System.Drawing.Size(480, 90), picture.Size);
+                        var pixels = Enumerable.Range(0, 30 * 30).Select(n => picture.GetPixel(n % 30 * 16, n / 30 * 3)).ToList();
+                        Assert.Equal(i == 2, pixels.Sum(c => c.B) > 2 * pixels.Sum(c => c.R));
+                    }
                 }
                 Assert.Equal(1, form.GpuDecoderCount);
                 Assert.StartsWith("Shared V380 camera connections: 1;", V380Hub.Diagnostic());
