@@ -180,7 +180,8 @@ public partial class MainForm:Form {
   // Leaves only the title, full-screen and pause controls in the toolbar. Controls already moved
   // to pages fail the `Parent` test and are untouched.
   foreach(Control control in old) if(control.Parent==toolbar && !I18n.Original(control).StartsWith("SOLNEVO  /  CAMERA WALL") && I18n.Original(control)!="Vollbild · F11" && I18n.Original(control)!="Live pausieren / weiter") toolbar.Controls.Remove(control);
-  navigation[0].PerformClick();
+  // PerformClick does nothing while the window is hidden, so OnClick chooses the first page.
+  InvokeOnClick(navigation[0],EventArgs.Empty);
   // A user close is turned into a hide. Once `closing` is set, or for any other close reason, the
   // close goes through.
   settingsWindow.FormClosing+=delegate(object s,FormClosingEventArgs e){if(!closing && e.CloseReason==CloseReason.UserClosing){e.Cancel=true;settingsWindow.Hide();}};
