@@ -214,7 +214,7 @@ namespace CalsaLor
                 // The folder is created first, so the shell can open it even before any photo has
                 // been saved.
                 Directory.CreateDirectory(MediaFolder);
-                Process.Start(new ProcessStartInfo(MediaFolder) { UseShellExecute = true });
+                MediaFiles.Open(MediaFolder);
             }));
             toolbar.Controls.Add(Theme.Button("Speicherort wählen", (s, e) => {
                 using (var dialog = new FolderBrowserDialog { SelectedPath = MediaFolder, Description = "Ordner für Fotos und Aufnahmen" })

@@ -245,7 +245,7 @@ namespace CalsaLor {
       // A missing file does nothing, and no message is shown.
       if (item == null || !File.Exists(item.Path)) return;
       // In folder mode the shell opens the containing directory instead of the file.
-      try { Process.Start(new ProcessStartInfo(folder ? Path.GetDirectoryName(item.Path) : item.Path) { UseShellExecute = true }); }
+      try { MediaFiles.Open(folder ? Path.GetDirectoryName(item.Path) : item.Path); }
       catch { UiMessage.Show(this, "Datei oder Ordner konnte nicht geöffnet werden.", "Medienübersicht"); }
     }
   }

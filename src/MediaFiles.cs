@@ -5,6 +5,7 @@
  * without changing the file's length.
  */
 using System;
+using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
@@ -28,6 +29,11 @@ namespace CalsaLor {
   /// names apart when two captures fall in the same millisecond.
   /// </summary>
   public static string PathFor(string root,Camera camera,string kind,string extension){var name=new string(camera.Name.Select(c=>Path.GetInvalidFileNameChars().Contains(c)?'_':c).ToArray());if(name.Length>80)name=name.Substring(0,80);var folder=Path.Combine(FolderFor(root,camera,kind),DateTime.Now.ToString("yyyy-MM-dd"));Directory.CreateDirectory(folder);return Path.Combine(folder,name+"_"+DateTime.Now.ToString("yyyyMMdd_HHmmss_fff")+"_"+Guid.NewGuid().ToString("N").Substring(0,5)+extension);}
+  /// <summary>
+  /// Opens a file or folder as the desktop's shell does. Mono's shell start finds xdg-open but then
+  /// gives up without running it, so off Windows xdg-open is started directly.
+  /// </summary>
+  public static void Open(string path){Process.Start(Environment.OSVersion.Platform==PlatformID.Win32NT?new ProcessStartInfo(path){UseShellExecute=true}:new ProcessStartInfo("xdg-open","\""+path+"\""){UseShellExecute=false});}
   /// <summary>
   /// Cell bounds multiply before dividing so the cells tile without gaps: width 1000 with 3 columns
   /// gives 0–333, 333–666 and 666–1000. The index is clamped into the grid and the rotation

@@ -44,6 +44,48 @@ namespace CalsaLor.Tests
             });
         }
 
+        [Fact]
+        public void MediaLibraryListsFiltersPreviewsMarksRecordingAndOpens()
+        {
+            Ui.Run(() =>
+            {
+                var opened = Opener();
+                Camera hof = new Camera { Name = "Hof" }, tor = new Camera { Name = "Tor" };
+                var form = Ui.Start(WithMedia(hof, tor));
+                var photo = Media(form.MediaFolder, hof, "Fotos", 1);
+                var video = Media(form.MediaFolder, tor, "Videos", 2);
+                var running = Media(form.MediaFolder, tor, "Videos", 0, false);
+                Ui.Get<System.Windows.Forms.Timer>(form, "timer").Stop(); // keeps CheckRecordings off the stand-in session
+                Ui.Get<List<Tile>>(form, "tiles")[0].Recording = new RecordingSession { FilePath = running };
+                var seen = new List<string>();
+                Ui.Answer("Ordner öffnen", browser =>
+                {
+                    var list = Ui.Find<ListView>(browser, l => true);
+                    Ui.Until(() => list.Items.Count == 3, 10, "the scan");
+                    var filters = new List<ComboBox>(); Ui.Find<ComboBox>(browser, c => { filters.Add(c); return false; });
+                    filters[0].SelectedItem = filters[0].Items.Cast<object>().Single(i => i is Camera c && c.Id == hof.Id);
+                    seen.Add(string.Join(",", list.Items.Cast<ListViewItem>().Select(i => i.SubItems[1].Text)));
+                    filters[0].SelectedIndex = 0; filters[1].SelectedItem = "Videos";
+                    seen.Add(list.Items.Count.ToString());
+                    filters[1].SelectedIndex = 0; Search(browser).Text = "Hof";
+                    seen.Add(string.Join(",", list.Items.Cast<ListViewItem>().Select(i => i.SubItems[3].Text)));
+                    var preview = Ui.Find<PictureBox>(browser, p => true);
+                    list.Items[0].Selected = true;
+                    Ui.Until(() => preview.Image != null, 10, "the photo preview");
+                    Search(browser).Text = "";
+                    list.Items.Cast<ListViewItem>().Single(i => ((MediaEntry)i.Tag).Path == running).Selected = true;
+                    Ui.Until(() => Ui.Find<Label>(browser, l => l.Text.EndsWith("Aufnahme läuft noch.")) != null, 10, "the recording mark");
+                    list.Items.Cast<ListViewItem>().Single(i => ((MediaEntry)i.Tag).Path == video).Selected = true;
+                    Ui.Find<Button>(browser, b => b.Text == "Datei öffnen").PerformClick();
+                    browser.BeginInvoke((Action)browser.Close);
+                });
+                Ui.Call(form, "OpenMediaLibrary");
+                Assert.Equal(new[] { "Hof", "2", Path.GetFileName(photo) }, seen);
+                Ui.Until(() => File.Exists(opened) && File.ReadAllLines(opened).Length == 2, 10, "the opener");
+                Assert.Equal(new[] { video, Path.GetDirectoryName(video) }, File.ReadAllLines(opened).OrderBy(l => l.Length).Reverse());
+            });
+        }
+
         /// <summary>Shows the settings window through the gear button, on the given page.</summary>
         static Form Page(MainForm form, string page)
         {
