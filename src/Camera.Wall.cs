@@ -154,8 +154,9 @@ public partial class MainForm:Form {
   FlowLayoutPanel media=page("Fotos und Videos","Wähle den gemeinsamen Medienordner. Eigene Foto- und Videoordner pro Kamera findest du im Rechtsklick-Menü des Kamerafensters.");
   Label mediaPath=new Label{Text=MediaFolder,AutoSize=true,ForeColor=Theme.Text,Margin=new Padding(0,0,0,20)};media.Controls.Add(mediaPath);
   // `media.Parent` is the page's scroll panel, so the shown folder is re-read every time the page
-  // is shown or hidden.
+  // is shown or hidden, and after "Speicherort wählen", which leaves the page shown.
   media.Parent.VisibleChanged+=delegate{mediaPath.Text=MediaFolder;};
+  find("Speicherort wählen").Click+=delegate{mediaPath.Text=MediaFolder;};
   buttonRow(media,new Button[]{(Button)find("Medienordner"),(Button)find("Speicherort wählen")},new string[]{"Öffnet den gemeinsamen Medienordner im Windows-Explorer.","Ändert den Standardordner für neue Fotos und Videos. Eigene Kameraordner bleiben erhalten."});
   AddMediaLibrarySettings(media);
   AddRetentionSettings(media);

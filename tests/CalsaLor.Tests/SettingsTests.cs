@@ -45,6 +45,29 @@ namespace CalsaLor.Tests
         }
 
         [Fact]
+        public void MediaFolderIsCreatedAndOpenedAndAnotherOneChosen()
+        {
+            Ui.Run(() =>
+            {
+                var opened = Opener();
+                var form = Ui.Start(WithMedia());
+                var media = form.MediaFolder;
+                var window = Page(form, "Fotos und Videos");
+                Assert.NotNull(Ui.Find<Label>(window, l => l.Text == media));
+                Press(window, "Medienordner");
+                Assert.True(Directory.Exists(media));
+                Ui.Until(() => File.Exists(opened) && File.ReadAllText(opened) == media + "\n", 10, "the opener");
+
+                var other = Directory.CreateDirectory(Path.Combine(Store.Folder, "andere")).FullName;
+                Ui.Answer("OK", browser => Choose(browser, other));
+                Press(window, "Speicherort wählen");
+                Assert.Equal(other, form.MediaFolder);
+                Assert.Equal(other, Store.Load().MediaDirectory);
+                Assert.Equal(other, Ui.Find<Label>(window, l => l.Text.StartsWith(Store.Folder))?.Text);
+            });
+        }
+
+        [Fact]
         public void MediaLibraryListsFiltersPreviewsMarksRecordingAndOpens()
         {
             Ui.Run(() =>
