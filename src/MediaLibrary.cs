@@ -104,9 +104,10 @@ public static class MediaLibrary
                     if (!photo && !VideoExtensions.Contains(extension)) continue;
                     var marker = Ownership(file.FullName);
                     // Without a sidecar, the first camera matches whose Id prefix appears after an
-                    // underscore in the path, or whose folder starts the file's directory. For
+                    // underscore in the path, or whose folder holds the file's directory, compared
+                    // with a separator so a folder Tor does not take files from Tor2. For
                     // example, Id "abcdef12-…" matches "clip_abcdef12.mp4".
-                    var camera = marker is not null ? cameras.FirstOrDefault(c => c.Id == marker.CameraId) : cameras.FirstOrDefault(c => file.FullName.IndexOf("_" + c.Id.Substring(0, Math.Min(8, c.Id.Length)), StringComparison.OrdinalIgnoreCase) >= 0 || (!string.IsNullOrEmpty(c.PhotoDirectory) && file.DirectoryName!.StartsWith(c.PhotoDirectory, StringComparison.OrdinalIgnoreCase)) || (!string.IsNullOrEmpty(c.VideoDirectory) && file.DirectoryName!.StartsWith(c.VideoDirectory, StringComparison.OrdinalIgnoreCase)));
+                    var camera = marker is not null ? cameras.FirstOrDefault(c => c.Id == marker.CameraId) : cameras.FirstOrDefault(c => file.FullName.IndexOf("_" + c.Id.Substring(0, Math.Min(8, c.Id.Length)), StringComparison.OrdinalIgnoreCase) >= 0 || (!string.IsNullOrEmpty(c.PhotoDirectory) && (file.DirectoryName + Path.DirectorySeparatorChar).StartsWith(c.PhotoDirectory.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) || (!string.IsNullOrEmpty(c.VideoDirectory) && (file.DirectoryName + Path.DirectorySeparatorChar).StartsWith(c.VideoDirectory.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)));
                     // The name of a camera that is no longer listed still comes from the sidecar,
                     // and "Nicht zugeordnet" is used only when no camera and no sidecar is found.
                     result.Add(new MediaEntry { Path = file.FullName, Kind = photo ? "Fotos" : "Videos", Size = file.Length, CreatedUtc = marker?.CreatedUtc ?? file.LastWriteTimeUtc, CameraId = marker?.CameraId ?? camera?.Id ?? "", CameraName = camera is not null ? camera.Name : marker is null ? "Nicht zugeordnet" : marker.CameraName, Owned = marker is not null, Recording = active?.Contains(file.FullName) == true });

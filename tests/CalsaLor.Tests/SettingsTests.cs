@@ -109,6 +109,31 @@ namespace CalsaLor.Tests
             });
         }
 
+        [Fact]
+        public void ScanNamesTheCameraBySidecarThenIdInPathThenOwnFolderOnce()
+        {
+            Ui.Run(() =>
+            {
+                var media = Path.Combine(Store.Folder, "media");
+                Camera hof = new Camera { Name = "Hof" }, tor = new Camera { Name = "Tor", PhotoDirectory = Path.Combine(media, "Tor") },
+                    tor2 = new Camera { Name = "Tor 2", PhotoDirectory = Path.Combine(media, "Tor2") }, gone = new Camera { Name = "Alt" };
+                var cameras = new[] { hof, tor, tor2 };
+                var byPath = Media(media, hof, "Fotos", 1, register: false);
+                var inTor2 = Media(media, tor2, "Fotos", 1, register: false);
+                var sidecar = Media(media, hof, "Fotos", 2, register: false);
+                MediaLibrary.Register(sidecar, tor, "Fotos", DateTime.UtcNow);
+                var removed = Media(media, gone, "Videos", 1);
+                var loose = Path.Combine(media, "x.mkv"); File.WriteAllBytes(loose, new byte[1]);
+                File.WriteAllText(Path.Combine(media, "notiz.txt"), "");
+                var entries = MediaLibrary.Scan(MediaLibrary.Roots(media, cameras), cameras, null, CancellationToken.None);
+                Assert.Equal(5, entries.Count);
+                string Name(string path) => entries.Single(e => e.Path == path).CameraName;
+                Assert.Equal(new[] { "Hof", "Tor 2", "Tor", "Alt", "Nicht zugeordnet" }, new[] { byPath, inTor2, sidecar, removed, loose }.Select(Name));
+                Assert.Equal(gone.Id, entries.Single(e => e.Path == removed).CameraId);
+                Assert.True(entries.Single(e => e.Path == sidecar).Owned);
+            });
+        }
+
         /// <summary>Shows the settings window through the gear button, on the given page.</summary>
         static Form Page(MainForm form, string page)
         {
