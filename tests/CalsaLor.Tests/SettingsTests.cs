@@ -45,6 +45,30 @@ namespace CalsaLor.Tests
         }
 
         [Fact]
+        public void CameraStorageStoresChosenPhotoFolderAndGoesBackToTheGeneralOne()
+        {
+            Ui.Run(() =>
+            {
+                var form = Ui.Start(WithMedia(new Camera { Name = "Hof" }));
+                var camera = form.Config.Cameras[0];
+                var own = Directory.CreateDirectory(Path.Combine(Store.Folder, "eigene Fotos")).FullName;
+                Ui.Answer("Ordner wählen", _ => Ui.Answer("OK", browser => { Choose(browser, own); Ui.Answer("Speichern"); }));
+                form.CameraStorage(camera);
+                Assert.Equal((own, ""), (camera.PhotoDirectory, camera.VideoDirectory));
+                Assert.Equal(own, Store.Load().Cameras[0].PhotoDirectory);
+                Assert.StartsWith(own + "/", MediaFiles.PathFor(form.MediaFolder, camera, "Fotos", ".png"));
+
+                string shown = null;
+                Ui.Answer("Allgemeinen verwenden", dialog => Ui.Answer("Speichern", _ => shown = Ui.Find<TextBox>(dialog, t => true).Text));
+                form.CameraStorage(camera);
+                Assert.Equal("", Store.Load().Cameras[0].PhotoDirectory);
+                var general = Path.Combine(form.MediaFolder, "Hof_" + camera.Id.Substring(0, 8), "Fotos");
+                Assert.Equal("Standard: " + general, shown);
+                Assert.Equal(general, MediaFiles.FolderFor(form.MediaFolder, camera, "Fotos"));
+            });
+        }
+
+        [Fact]
         public void MediaFolderIsCreatedAndOpenedAndAnotherOneChosen()
         {
             Ui.Run(() =>
@@ -106,6 +130,122 @@ namespace CalsaLor.Tests
                 Assert.Equal(new[] { "Hof", "2", Path.GetFileName(photo) }, seen);
                 Ui.Until(() => File.Exists(opened) && File.ReadAllLines(opened).Length == 2, 10, "the opener");
                 Assert.Equal(new[] { video, Path.GetDirectoryName(video) }, File.ReadAllLines(opened).OrderBy(l => l.Length).Reverse());
+            });
+        }
+
+        [Fact]
+        public void StorageLimitPreviewsAppliesCleansAndRunsEveryMinute()
+        {
+            Ui.Run(() =>
+            {
+                var hof = new Camera { Name = "Hof" };
+                var form = Ui.Start(WithMedia(hof));
+                var oldVideo = Media(form.MediaFolder, hof, "Videos", 40);
+                var oldPhoto = Media(form.MediaFolder, hof, "Fotos", 40);
+                var newVideo = Media(form.MediaFolder, hof, "Videos", 1);
+                var changed = Media(form.MediaFolder, hof, "Videos", 40);
+                Grow(changed);
+                var window = Page(form, "Fotos und Videos");
+
+                string preview = null;
+                Ui.Answer("OK", box => preview = Ui.Find<Label>(box, l => true).Text);
+                Press(window, "Bereinigung prüfen");
+                Ui.Until(() => preview != null, 10, "the preview");
+                Assert.StartsWith("Würde bereinigen: 1 Dateien", preview);
+                Assert.Contains("Geschützte Dateien: 1", preview);
+                Assert.True(File.Exists(oldVideo));
+
+                Ui.Find<CheckBox>(window, c => c.Text == "Automatische Bereinigung aktivieren").Checked = true;
+                Ui.Answer("Ja");
+                Press(window, "Regeln übernehmen");
+                Ui.Until(() => Store.Load().Retention.Enabled, 10, "the stored rules");
+                Assert.Equal((30, false), (Store.Load().Retention.Days, Store.Load().Retention.IncludePhotos));
+
+                var timer = Ui.Get<System.Windows.Forms.Timer>(form, "retentionTimer");
+                Assert.Equal((60000, true), (timer.Interval, timer.Enabled));
+                Ui.Call(timer, "OnTick", EventArgs.Empty);
+                var footer = Ui.Get<Label>(form, "footer");
+                Ui.Until(() => footer.Text.StartsWith("Bereinigt: 1 Dateien"), 10, "the automatic run");
+                Assert.False(File.Exists(oldVideo) || File.Exists(oldVideo + ".pkmedia"));
+
+                Ui.Find<CheckBox>(window, c => c.Text == "Auch Fotos einbeziehen").Checked = true;
+                string asked = null;
+                Ui.Answer("Ja", box => asked = Ui.Find<Label>(box, l => true).Text);
+                form.Notice("");
+                Press(window, "Jetzt bereinigen");
+                Ui.Until(() => footer.Text.StartsWith("Bereinigt: 1 Dateien"), 10, "the clean-up");
+                Assert.StartsWith("Diese App-Dateien dauerhaft löschen?\n1 Dateien", asked);
+                Assert.Equal((false, true, true), (File.Exists(oldPhoto), File.Exists(newVideo), File.Exists(changed)));
+            });
+        }
+
+        [Fact]
+        public void SavedViewIsSavedChosenRefusedWhileRecordingRenamedAndDeleted()
+        {
+            Ui.Run(() =>
+            {
+                var form = Ui.Start(Ui.Saved(new Camera { Name = "Hof" }));
+                var selector = Ui.Get<ComboBox>(form, "viewSelector");
+                var window = Page(form, "Ansicht und Raster");
+                Ui.Answer("Speichern", ask => Ui.Find<TextBox>(ask, t => true).Text = "Eingang");
+                Press(window, "Ansicht speichern");
+                var view = Assert.Single(form.Config.Views);
+                Assert.Equal(("Eingang", 6), (view.Name, view.Columns));
+                Assert.Same(view, selector.SelectedItem);
+
+                Ui.Get<NumericUpDown>(form, "columns").Value = 4;
+                Press(window, "Raster anwenden");
+                Assert.Equal(0, selector.SelectedIndex);
+                Assert.Equal("Aktuelle Ansicht", selector.SelectedItem);
+
+                var tile = Ui.Get<List<Tile>>(form, "tiles")[0];
+                tile.Recording = new RecordingSession();
+                selector.SelectedIndex = 1;
+                tile.Recording = null;
+                Assert.Equal((4, 0), (form.Config.Columns, selector.SelectedIndex));
+                Assert.Equal("Bitte Aufnahmen oder Fotoaufnahme vor dem Ansichtswechsel beenden.", Ui.Get<Label>(form, "footer").Text);
+
+                selector.SelectedIndex = 1;
+                Assert.Equal((6, 6m, view.Id), (form.Config.Columns, Ui.Get<NumericUpDown>(form, "columns").Value, form.Config.ActiveViewId));
+
+                Ui.Answer("Speichern", ask => Ui.Find<TextBox>(ask, t => true).Text = "Hof");
+                Press(window, "Ansicht umbenennen");
+                Assert.Equal("Hof", Store.Load().Views.Single().Name);
+
+                Ui.Answer("Ja");
+                Press(window, "Ansicht löschen");
+                Assert.Empty(Store.Load().Views);
+                Assert.Equal(new object[] { "Aktuelle Ansicht" }, selector.Items.Cast<object>());
+            });
+        }
+
+        [Fact]
+        public void RetentionDeletesOnlyUnchangedFinishedFilesOfThisUserAndOldestFirst()
+        {
+            Ui.Run(() =>
+            {
+                var media = Path.Combine(Store.Folder, "media");
+                var hof = new Camera { Name = "Hof" };
+                var good = Media(media, hof, "Videos", 40);
+                var unfinished = Media(media, hof, "Videos", 40, false);
+                var changed = Media(media, hof, "Videos", 40); Grow(changed);
+                var recording = Media(media, hof, "Videos", 40);
+                var stranger = Media(media, hof, "Videos", 40);
+                File.WriteAllText(stranger + ".pkmedia", File.ReadAllText(stranger + ".pkmedia").Replace(ProfileMigration.UserSid, "S-1-5-21-1-2-3-1001"));
+                var unowned = Path.Combine(media, "fremd_" + hof.Id.Substring(0, 8) + ".mp4");
+                File.WriteAllBytes(unowned, new byte[1024]); File.SetLastWriteTimeUtc(unowned, DateTime.UtcNow.AddDays(-40));
+                var policy = new RetentionPolicy { Enabled = true, Days = 30, MaxGB = 0 };
+                var report = StorageRetention.Run(new[] { media }, new[] { hof }, policy, new HashSet<string> { recording }, false, DateTime.UtcNow);
+                Assert.Equal((1, 3), (report.Files, report.Protected));
+                Assert.False(File.Exists(good) || File.Exists(good + ".pkmedia"));
+                Assert.All(new[] { unfinished, changed, recording, stranger, unowned }, f => Assert.True(File.Exists(f), f));
+
+                var other = Path.Combine(Store.Folder, "other");
+                var older = Media(other, hof, "Videos", 3);
+                var newer = Media(other, hof, "Videos", 2);
+                policy = new RetentionPolicy { Enabled = true, Days = 0, MaxGB = 1024m / 1073741824m };
+                report = StorageRetention.Run(new[] { other }, new[] { hof }, policy, null, false, DateTime.UtcNow);
+                Assert.Equal((false, true, false), (File.Exists(older), File.Exists(newer), report.LimitExceeded));
             });
         }
 
