@@ -154,8 +154,9 @@ public partial class MainForm:Form {
   FlowLayoutPanel media=page("Fotos und Videos","Wähle den gemeinsamen Medienordner. Eigene Foto- und Videoordner pro Kamera findest du im Rechtsklick-Menü des Kamerafensters.");
   Label mediaPath=new Label{Text=MediaFolder,AutoSize=true,ForeColor=Theme.Text,Margin=new Padding(0,0,0,20)};media.Controls.Add(mediaPath);
   // `media.Parent` is the page's scroll panel, so the shown folder is re-read every time the page
-  // is shown or hidden.
+  // is shown or hidden, and after "Speicherort wählen", which leaves the page shown.
   media.Parent.VisibleChanged+=delegate{mediaPath.Text=MediaFolder;};
+  find("Speicherort wählen").Click+=delegate{mediaPath.Text=MediaFolder;};
   buttonRow(media,new Button[]{(Button)find("Medienordner"),(Button)find("Speicherort wählen")},new string[]{"Öffnet den gemeinsamen Medienordner im Windows-Explorer.","Ändert den Standardordner für neue Fotos und Videos. Eigene Kameraordner bleiben erhalten."});
   AddMediaLibrarySettings(media);
   AddRetentionSettings(media);
@@ -180,7 +181,8 @@ public partial class MainForm:Form {
   // Leaves only the title, full-screen and pause controls in the toolbar. Controls already moved
   // to pages fail the `Parent` test and are untouched.
   foreach(Control control in old) if(control.Parent==toolbar && !I18n.Original(control).StartsWith("SOLNEVO  /  CAMERA WALL") && I18n.Original(control)!="Vollbild · F11" && I18n.Original(control)!="Live pausieren / weiter") toolbar.Controls.Remove(control);
-  navigation[0].PerformClick();
+  // PerformClick does nothing while the window is hidden, so OnClick chooses the first page.
+  InvokeOnClick(navigation[0],EventArgs.Empty);
   // A user close is turned into a hide. Once `closing` is set, or for any other close reason, the
   // close goes through.
   settingsWindow.FormClosing+=delegate(object s,FormClosingEventArgs e){if(!closing && e.CloseReason==CloseReason.UserClosing){e.Cancel=true;settingsWindow.Hide();}};
