@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.ExceptionServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Windows.Forms;
@@ -15,24 +14,8 @@ namespace CalsaLor.Tests
     {
         const string NoAnswer = "Keine bestätigte Online-Antwort. Internetverbindung und PC-Uhr prüfen, anschließend erneut versuchen.";
 
-        /// <summary>Opens the modal licence dialog with open() and runs script in it from a timer, then closes it.</summary>
-        static void InDialog(Action open, Action<Form> script)
-        {
-            Exception failure = null; bool seen = false;
-            var timer = new Timer { Interval = 50 };
-            timer.Tick += (s, e) =>
-            {
-                var dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Modal && f.Text.EndsWith("Lizenz & Updates"));
-                if (dialog == null) return;
-                timer.Stop(); seen = true;
-                try { script(dialog); } catch (Exception ex) { failure = ex; }
-                dialog.Close();
-            };
-            timer.Start();
-            try { open(); } finally { timer.Dispose(); }
-            if (failure != null) ExceptionDispatchInfo.Capture(failure).Throw();
-            Assert.True(seen, "the licence dialog opened");
-        }
+        /// <summary>Opens the modal licence dialog with open() and runs script in it, then closes it.</summary>
+        static void InDialog(Action open, Action<Form> script) { Ui.InDialog(open, script, f => f.Text.EndsWith("Lizenz & Updates")); }
 
         static Button Button(Control root, string text) { return Ui.Find<Button>(root, b => b.Text == text); }
         static bool Shows(Control root, string text) { return Ui.Find<Label>(root, l => l.Text == text) != null; }

@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
-using System.Net.Sockets;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
@@ -18,7 +17,7 @@ namespace CalsaLor.Tests
         static Process Stream(int port)
         {
             var stand = Ui.StandIn("camera_stream.py", port.ToString());
-            Ui.Until(() => { try { using (new TcpClient("127.0.0.1", port)) return true; } catch { return false; } }, 10, "the stream stand-in");
+            Ui.Listening("127.0.0.1", port);
             return stand;
         }
 

@@ -28,25 +28,13 @@ namespace CalsaLor.Tests
         {
             var device = new Device();
             int port = Ui.FreePort();
-            if (streamBase == null)
-            {
-                int stream = Ui.FreePort();
-                Ui.StandIn("camera_stream.py", stream + " --bind " + host);
-                Listening(host, stream);
-                streamBase = "http://" + host + ":" + stream;
-            }
-            device.Stream = streamBase;
-            var p = Ui.StandIn("onvif_camera.py", "--bind " + host + " --port " + port + " --user \"" + user + "\" --password \"" + password + "\" --stream-base " + streamBase + " " + extra);
+            device.Stream = streamBase ?? Ui.Stream(host);
+            var p = Ui.StandIn("onvif_camera.py", "--bind " + host + " --port " + port + " --user \"" + user + "\" --password \"" + password + "\" --stream-base " + device.Stream + " " + extra);
             p.OutputDataReceived += (s, e) => { if (e.Data != null) lock (device.Log) device.Log.Add(e.Data); };
             p.BeginOutputReadLine();
-            Listening(host, port);
+            Ui.Listening(host, port);
             device.Service = "http://" + host + ":" + port + "/onvif/device_service";
             return device;
-        }
-
-        static void Listening(string host, int port)
-        {
-            Ui.Until(() => { try { using (new TcpClient(host, port)) return true; } catch { return false; } }, 10, "a stand-in on " + host);
         }
 
         static Exception modalFailure;

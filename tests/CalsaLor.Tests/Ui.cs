@@ -80,13 +80,19 @@ namespace CalsaLor.Tests
             return p;
         }
 
-        /// <summary>A stream stand-in on loopback; returns its base address, e.g. http://127.0.0.1:PORT.</summary>
-        public static string Stream()
+        /// <summary>A stream stand-in on this host (loopback by default); returns its base address, e.g. http://127.0.0.1:PORT.</summary>
+        public static string Stream(string host = "127.0.0.1")
         {
             int port = FreePort();
-            StandIn("camera_stream.py", port.ToString());
-            Until(() => { try { using (var c = new TcpClient("127.0.0.1", port)) return true; } catch { return false; } }, 10, "the stream stand-in");
-            return "http://127.0.0.1:" + port;
+            StandIn("camera_stream.py", port + " --bind " + host);
+            Listening(host, port);
+            return "http://" + host + ":" + port;
+        }
+
+        /// <summary>Waits until a stand-in accepts connections on host:port.</summary>
+        public static void Listening(string host, int port)
+        {
+            Until(() => { try { using (new TcpClient(host, port)) return true; } catch { return false; } }, 10, "a stand-in on " + host + ":" + port);
         }
 
         /// <summary>
@@ -111,6 +117,27 @@ namespace CalsaLor.Tests
                 }
             };
             timer.Start();
+        }
+
+        /// <summary>
+        /// Calls open, which shows a T modally, while script drives the shown T from a timer; the
+        /// dialog is closed after the script, and a failure inside it is rethrown here.
+        /// </summary>
+        public static void InDialog<T>(Action open, Action<T> script, Func<T, bool> match = null) where T : Form
+        {
+            Exception failure = null; bool seen = false;
+            var timer = new System.Windows.Forms.Timer { Interval = 50 };
+            timer.Tick += (s, e) =>
+            {
+                var dialog = Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible && f.Modal && (match == null || match(f)));
+                if (dialog == null) return;
+                timer.Stop(); seen = true;
+                try { script(dialog); } catch (Exception ex) { failure = ex; }
+                dialog.Close();
+            };
+            timer.Start();
+            try { open(); Until(() => seen, what: typeof(T).Name); } finally { timer.Dispose(); }
+            if (failure != null) throw new Exception("In " + typeof(T).Name + ": " + failure.Message, failure);
         }
 
         public static void Pump(int ms)

@@ -26,25 +26,6 @@ namespace CalsaLor.Tests
             return p;
         }
 
-        /// <summary>Runs open, which shows T modally, while script drives the shown T; rethrows its failure.</summary>
-        static void InDialog<T>(Action open, Action<T> script) where T : Form
-        {
-            Exception failure = null; bool done = false;
-            var timer = new Timer { Interval = 50 };
-            timer.Tick += (s, e) =>
-            {
-                var f = Application.OpenForms.OfType<T>().FirstOrDefault(x => x.Visible);
-                if (f == null) return;
-                timer.Stop(); timer.Dispose();
-                try { script(f); } catch (Exception ex) { failure = ex; f.Close(); }
-                done = true;
-            };
-            timer.Start();
-            open();
-            Ui.Until(() => done, what: typeof(T).Name);
-            if (failure != null) throw new Exception(failure.Message, failure);
-        }
-
         static void Type(Form dialog, string field, string text) => Ui.Get<TextBox>(dialog, field).Text = text;
         static Button ButtonOf(Form f, string text) => Ui.Find<Button>(f, b => b.Text == text);
 
@@ -56,7 +37,7 @@ namespace CalsaLor.Tests
                 Camera();
                 var form = Ui.Start();
                 var before = Ui.Get<List<Tile>>(form, "tiles")[0];
-                InDialog<V380Dialog>(() => form.ConfigureV380(), dialog =>
+                Ui.InDialog<V380Dialog>(() => form.ConfigureV380(), dialog =>
                 {
                     var status = Ui.Get<Label>(dialog, "status");
                     Type(dialog, "host", "127.0.0.1");
@@ -84,7 +65,7 @@ namespace CalsaLor.Tests
             Ui.Run(() =>
             {
                 var form = Ui.Start();
-                InDialog<V380Dialog>(() => form.ConfigureV380(), dialog =>
+                Ui.InDialog<V380Dialog>(() => form.ConfigureV380(), dialog =>
                 {
                     var status = Ui.Get<Label>(dialog, "status");
                     Type(dialog, "host", "kamera.local");
@@ -111,7 +92,7 @@ namespace CalsaLor.Tests
                 var form = Ui.Start(Ui.Saved(new Camera { Name = "Halle Eingang · oben", Kind = "V380", Url = url, CropRows = 3 }));
                 var tree = Ui.Get<TreeView>(form, "cameras");
                 var node = tree.Nodes.Cast<TreeNode>().SelectMany(g => g.Nodes.Cast<TreeNode>()).Single();
-                InDialog<V380Dialog>(() => Ui.Call(tree, "OnNodeMouseDoubleClick", new TreeNodeMouseClickEventArgs(node, MouseButtons.Left, 2, 0, 0)), dialog =>
+                Ui.InDialog<V380Dialog>(() => Ui.Call(tree, "OnNodeMouseDoubleClick", new TreeNodeMouseClickEventArgs(node, MouseButtons.Left, 2, 0, 0)), dialog =>
                 {
                     Assert.Equal(new[] { "127.0.0.1", "12345678", "12345678", "ge:h@im" }, new[] { "host", "id", "user", "password" }.Select(f => Ui.Get<TextBox>(dialog, f).Text));
                     var status = Ui.Get<Label>(dialog, "status");
@@ -167,7 +148,7 @@ namespace CalsaLor.Tests
                 Camera();
                 var form = Wall(out var tiles);
                 Ui.Until(() => tiles[0].LastStatus.StartsWith("CPU-Dekodierung freigegeben"), 30, "the live view");
-                InDialog<PtzDialog>(() => Ui.Find<Button>(tiles[0], b => b.AccessibleName == "PTZ").PerformClick(), dialog =>
+                Ui.InDialog<PtzDialog>(() => Ui.Find<Button>(tiles[0], b => b.AccessibleName == "PTZ").PerformClick(), dialog =>
                 {
                     Assert.Equal("V380Pro · beweglicher Kamerakopf", Ui.Get<Label>(dialog, "status").Text);
                     var pad = Ui.Get<PtzJoystick>(dialog, "pad");
@@ -192,7 +173,7 @@ namespace CalsaLor.Tests
                 var form = Wall(out var tiles);
                 Ui.Until(() => tiles[0].Status.Text == "Zugang prüfen · Neuer Versuch in 3 s", what: "the access fault, not " + tiles[0].Status.Text);
                 Assert.StartsWith("Shared V380 camera connections: 0;", V380Hub.Diagnostic());
-                InDialog<PtzDialog>(() => Ui.Find<Button>(tiles[0], b => b.AccessibleName == "PTZ").PerformClick(), dialog =>
+                Ui.InDialog<PtzDialog>(() => Ui.Find<Button>(tiles[0], b => b.AccessibleName == "PTZ").PerformClick(), dialog =>
                 {
                     var status = Ui.Get<Label>(dialog, "status");
                     Ui.Call(Ui.Get<PtzJoystick>(dialog, "pad"), "OnKeyDown", new KeyEventArgs(Keys.Up));
