@@ -22,5 +22,25 @@ namespace CalsaLor.Tests
                 Ui.Until(() => footer.Text.StartsWith("3 × 2 Felder   ·   2 gespeicherte Kameras"), what: "the footer figures");
             });
         }
+
+        [Fact]
+        public void EditingACameraChangesThatSameCameraAndStoresIt()
+        {
+            Ui.Run(() =>
+            {
+                var form = Ui.Start(Ui.Saved(new Camera { Name = "Hof", Url = "http://127.0.0.1:1/a.ts" }));
+                var camera = form.Config.Cameras[0];
+                Ui.InDialog<CameraDialog>(() => form.Edit(camera), d =>
+                {
+                    Assert.Equal("http://127.0.0.1:1/a.ts", Ui.Get<TextBox>(d, "url").Text);
+                    Ui.Get<TextBox>(d, "name").Text = "Einfahrt";
+                    Ui.Get<PkCheckBox>(d, "cpu").Checked = true;
+                    Ui.Find<Button>(d, b => b.Text == "Speichern").PerformClick();
+                });
+                Assert.Same(camera, form.Config.Cameras.Single());
+                Assert.True(camera.AllowCpu);
+                Assert.Equal("Einfahrt", Store.Load().Cameras.Single().Name);
+            });
+        }
     }
 }
