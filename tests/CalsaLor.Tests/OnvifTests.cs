@@ -37,24 +37,6 @@ namespace CalsaLor.Tests
             return device;
         }
 
-        static Exception modalFailure;
-
-        /// <summary>Runs script once on the next shown modal form of type T; a failure closes it and is rethrown by Check.</summary>
-        static void OnModal<T>(Action<T> script) where T : Form
-        {
-            var timer = new Timer { Interval = 50 };
-            timer.Tick += (s, e) =>
-            {
-                var form = Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible);
-                if (form == null) return;
-                timer.Stop(); timer.Dispose();
-                try { script(form); } catch (Exception ex) { modalFailure = ex; form.Close(); }
-            };
-            timer.Start();
-        }
-
-        static void Check() { var failure = modalFailure; modalFailure = null; if (failure != null) throw new Exception("In a dialog: " + failure.Message, failure); }
-
         static void Click(Control root, string text) { Ui.Find<Button>(root, b => b.Text == text).PerformClick(); }
 
         /// <summary>Opens the settings window on a page and presses one of its buttons.</summary>
@@ -76,7 +58,7 @@ namespace CalsaLor.Tests
                 var device = Start("127.0.0.1");
                 var form = Ui.Start(Wall());
                 string preview = null;
-                OnModal<CameraDialog>(d =>
+                Ui.InDialog<CameraDialog>(() => Setting(form, "Kameras verwalten", "Kamera hinzufügen"), d =>
                 {
                     Ui.Get<TextBox>(d, "name").Text = "Hof";
                     Ui.Get<TextBox>(d, "service").Text = device.Service;
@@ -87,17 +69,14 @@ namespace CalsaLor.Tests
                     Ui.Until(() => profiles.Items.Count == 2, what: "the profiles");
                     Assert.Equal(new[] { "MainStream · 1280×720", "SubStream · 640×360" }, profiles.Items.Cast<FoundCamera>().Select(p => p.Name));
                     Ui.Get<CheckBox>(d, "cpu").Checked = true;
-                    OnModal<CameraPreview>(p =>
+                    Ui.InDialog<CameraPreview>(() => Click(d, "Einstellungen testen"), p =>
                     {
                         var state = Ui.Get<Label>(p, "state");
                         Ui.Until(() => state.Text != "Verbindung wird geprüft …", 25, "the preview");
-                        preview = state.Text; p.Close();
+                        preview = state.Text;
                     });
-                    Click(d, "Einstellungen testen");
                     Click(d, "Speichern");
                 });
-                Setting(form, "Kameras verwalten", "Kamera hinzufügen");
-                Check();
                 Assert.StartsWith("Verbindung erfolgreich · 1280 × 720 · CPU-Dekodierung", preview);
                 var camera = form.Config.Cameras.Single();
                 Assert.Equal(("Hof", device.Login("/720p.ts"), "video_source_1", device.Service, true),
@@ -117,11 +96,12 @@ namespace CalsaLor.Tests
                 var device = Start("10.99.0.2", extra: "--discovery 10.99.0.2");
                 var form = Ui.Start(Wall());
                 string prefilled = null;
-                OnModal<DiscoveryDialog>(d =>
+                Ui.InDialog<DiscoveryDialog>(() => Setting(form, "Kameras verwalten", "Kameras suchen"), d =>
                 {
                     var list = Ui.Find<ListBox>(d, l => true);
                     list.SelectedItem = list.Items.Cast<FoundCamera>().First(f => f.Address == device.Service);
-                    OnModal<CameraDialog>(c =>
+                    // The camera dialog opens as this one closes: its answer is set up first.
+                    Ui.Answer("Speichern", c =>
                     {
                         prefilled = Ui.Get<TextBox>(c, "name").Text + " | " + Ui.Get<TextBox>(c, "service").Text;
                         Ui.Get<TextBox>(c, "user").Text = User;
@@ -130,13 +110,10 @@ namespace CalsaLor.Tests
                         var profiles = Ui.Get<ComboBox>(c, "profiles");
                         Ui.Until(() => profiles.Items.Count == 2, what: "the profiles");
                         profiles.SelectedIndex = 1;
-                        Click(c, "Speichern");
                     });
                     Click(d, "Ausgewählte Kamera hinzufügen");
                 });
-                Setting(form, "Kameras verwalten", "Kameras suchen");
-                Ui.Until(() => form.Config.Cameras.Count == 1 || modalFailure != null, 30, "the found camera");
-                Check();
+                Ui.Until(() => form.Config.Cameras.Count == 1, 30, "the found camera");
                 Assert.Equal("ONVIF 10.99.0.2 | " + device.Service, prefilled);
                 var camera = form.Config.Cameras[0];
                 Assert.Equal(("ONVIF 10.99.0.2", "ONVIF", device.Login("/360p.ts"), device.Service), (camera.Name, camera.Kind, camera.Url, camera.DeviceService));
@@ -229,7 +206,8 @@ namespace CalsaLor.Tests
                 form.Drop(0, "camera:" + form.Config.Cameras[0].Id);
                 var tile = Ui.Get<List<Tile>>(form, "tiles")[0];
                 var presets = new List<string>();
-                OnModal<PtzDialog>(d =>
+                Ui.Until(() => tile.Player != null, what: "the tile");
+                Ui.InDialog<PtzDialog>(() => Ui.Find<Button>(tile, b => b.AccessibleName == "PTZ").PerformClick(), d =>
                 {
                     var status = Ui.Get<Label>(d, "status");
                     Ui.Until(() => status.Text == "Positionen geladen.", what: "the presets");
@@ -252,12 +230,7 @@ namespace CalsaLor.Tests
                     Click(d, "Position löschen");
                     Ui.Until(() => status.Text == "Position gelöscht.", what: "the removed preset");
                     presets.Add(list.Items.Count.ToString());
-                    d.Close();
                 });
-                Ui.Until(() => tile.Player != null, what: "the tile");
-                Ui.Find<Button>(tile, b => b.AccessibleName == "PTZ").PerformClick();
-                Ui.Until(() => presets.Count == 2 || modalFailure != null, 40, "the PTZ dialog");
-                Check();
                 Assert.Equal(new[] { "preset_1=Tor", "0" }, presets);
                 Assert.True(device.Saw("stop profile_720p") && device.Saw("preset new preset_1 'Tor'") && device.Saw("goto preset preset_1 'Tor'") && device.Saw("preset removed preset_1"));
                 Assert.Equal(7, Store.Load().Cameras[0].PtzSensitivity);
