@@ -201,7 +201,7 @@ public partial class MainForm:Form {
   Theme.Form(dialog);dialog.Icon=Icon;dialog.Text="SOLNEVO Camera Wall · Lizenz & Updates";dialog.ClientSize=new Size(760,650);
   dialog.StartPosition=FormStartPosition.CenterParent;dialog.FormBorderStyle=FormBorderStyle.FixedDialog;dialog.MaximizeBox=false;
   FlowLayoutPanel body=new FlowLayoutPanel{Dock=DockStyle.Fill,AutoScroll=true,Padding=new Padding(24),FlowDirection=FlowDirection.TopDown,WrapContents=false};dialog.Controls.Add(body);
-  body.Controls.Add(new Label{Text="Lizenz & Updates",Font=new Font("Segoe UI Semibold",18),AutoSize=true,Margin=new Padding(0,0,0,12)});
+  body.Controls.Add(new Label{Text="Lizenz & Updates",Font=new Font("Segoe UI Semibold",18),AutoSize=true,UseMnemonic=false,Margin=new Padding(0,0,0,12)});
   var stateLabel=new Label{Width=690,Height=100,ForeColor=Theme.Text,Margin=new Padding(0,0,0,12)};body.Controls.Add(stateLabel);
   body.Controls.Add(new Label{Text="Lizenzschlüssel",AutoSize=true,Margin=new Padding(0,0,0,8)});
   var key=new TextBox{Width=690,UseSystemPasswordChar=true,Margin=new Padding(0,0,0,12)};body.Controls.Add(key);

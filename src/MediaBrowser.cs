@@ -126,8 +126,6 @@ namespace CalsaLor {
       count = new Label { AutoSize = true, ForeColor = Theme.Muted, Margin = new Padding(18, 12, 4, 0) };
       bottom.Controls.Add(count);
       Controls.Add(bottom);
-      bottom.BringToFront();
-      top.BringToFront();
       cameraFilter.SelectedIndexChanged += (s, e) => ApplyFilter();
       typeFilter.SelectedIndexChanged += (s, e) => ApplyFilter();
       search.TextChanged += (s, e) => ApplyFilter();

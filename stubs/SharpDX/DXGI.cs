@@ -1,6 +1,6 @@
 /*
  * A stand-in for SharpDX.DXGI on machines without Direct3D 11 (Linux under Mono). The factory
- * offers one adapter, a hardware one as far as the program can tell, and a swap chain is one CPU
+ * offers one adapter, the NVIDIA card as far as the program can tell, and a swap chain is one CPU
  * buffer that Present paints into the Windows Forms control whose handle is the OutputHandle.
  */
 using System;
@@ -24,8 +24,9 @@ namespace SharpDX.DXGI
 
     public class Adapter : ComObject
     {
-        /// <summary>Adapter names are matched by the program's GPU choice; this one matches only "Automatisch".</summary>
-        internal const string Name = "Software-Rasterizer (Stand-in)";
+        /// <summary>Adapter names are matched by the program's GPU choice; this one stands for the NVIDIA card, so
+        /// "NVIDIA" and "Automatisch" find it, "Intel" and "AMD" do not.</summary>
+        internal const string Name = "NVIDIA (Stand-in, CPU)";
 
         public T GetParent<T>() where T : ComObject
         {

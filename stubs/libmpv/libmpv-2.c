@@ -14,14 +14,26 @@
  *    rendering.
  * Parameter 22 points to a slot holding Texture2D.NativePointer of the SharpDX stand-in, which
  * points to struct texture below.
+ * With the SharpDX stand-in this library stands for the NVIDIA card, and also does the card's
+ * decoding on the CPU: Debian's libmpv takes hwdec d3d11va but cannot load it, so it decodes in
+ * software, and while it does so for H.264 or HEVC, hwdec-current reads d3d11va
+ * (mpv_get_property_string and the property-change events of mpv_wait_event).
+ * XSetErrorHandler: libmpv sets its own X error handler while it draws into a window, and NULL,
+ * Xlib's default that ends the process on any X error, when that output ends, losing the handler
+ * of Mono's Windows Forms. Mono loads libX11 first and globally, so libmpv's calls bind to libX11
+ * itself: mpv_create points libmpv's relocation slots for it at set_error_handler below, where
+ * NULL puts back the handler that was in place before libmpv's first one.
  */
 #define _GNU_SOURCE
 #include <dlfcn.h>
+#include <link.h>
 #include <stddef.h>
 #include <stdint.h>
 #include <string.h>
 #include <mpv/client.h>
 #include <mpv/render.h>
+#include <sys/mman.h>
+#include <unistd.h>
 
 /* Header of a SharpDX stand-in texture: B8G8R8A8 rows, stride a multiple of 64 bytes. */
 struct texture { uint32_t magic; int32_t width, height, stride; uint8_t *pixels; };
@@ -39,6 +51,48 @@ static void *real(const char *name)
     return function;
 }
 
+typedef int (*x_error_handler)(void *display, void *event);
+static x_error_handler (*x_set_error_handler)(x_error_handler);
+
+static x_error_handler set_error_handler(x_error_handler handler)
+{
+    static x_error_handler before;
+    static int saved;
+    x_error_handler previous = x_set_error_handler(handler || !saved ? handler : before);
+    if (!saved) { before = previous; saved = 1; }
+    return previous;
+}
+
+/* For dl_iterate_phdr: in libmpv.so.2, every relocation slot that holds libX11's XSetErrorHandler
+ * gets set_error_handler instead. */
+static int redirect_error_handler(struct dl_phdr_info *info, size_t size, void *unused)
+{
+    ElfW(Dyn) *dynamic = NULL;
+    ElfW(Rela) *table[2] = {NULL, NULL};
+    size_t bytes[2] = {0, 0}, k;
+    uintptr_t page = (uintptr_t)sysconf(_SC_PAGESIZE);
+    int i;
+    (void)size; (void)unused;
+    if (!info->dlpi_name || !strstr(info->dlpi_name, "libmpv.so.2")) return 0;
+    for (i = 0; i < info->dlpi_phnum; i++)
+        if (info->dlpi_phdr[i].p_type == PT_DYNAMIC) dynamic = (ElfW(Dyn) *)(info->dlpi_addr + info->dlpi_phdr[i].p_vaddr);
+    for (; dynamic && dynamic->d_tag != DT_NULL; dynamic++) {
+        /* The loader may already have made these addresses absolute. */
+        ElfW(Addr) at = dynamic->d_un.d_ptr < info->dlpi_addr ? info->dlpi_addr + dynamic->d_un.d_ptr : dynamic->d_un.d_ptr;
+        if (dynamic->d_tag == DT_JMPREL) table[0] = (ElfW(Rela) *)at;
+        else if (dynamic->d_tag == DT_RELA) table[1] = (ElfW(Rela) *)at;
+        else if (dynamic->d_tag == DT_PLTRELSZ) bytes[0] = dynamic->d_un.d_val;
+        else if (dynamic->d_tag == DT_RELASZ) bytes[1] = dynamic->d_un.d_val;
+    }
+    for (i = 0; i < 2; i++)
+        for (k = 0; table[i] && k < bytes[i] / sizeof(ElfW(Rela)); k++) {
+            void **slot = (void **)(info->dlpi_addr + table[i][k].r_offset);
+            if (*slot != (void *)x_set_error_handler) continue;
+            if (mprotect((void *)((uintptr_t)slot & ~(page - 1)), page, PROT_READ | PROT_WRITE) == 0) *slot = (void *)set_error_handler;
+        }
+    return 1;
+}
+
 mpv_handle *mpv_create(void)
 {
     static mpv_handle *(*next)(void);
@@ -47,6 +101,10 @@ mpv_handle *mpv_create(void)
     if (!next) next = (mpv_handle * (*)(void)) real("mpv_create");
     if (!set) set = (int (*)(mpv_handle *, const char *, const char *))real("mpv_set_option_string");
     if (!next || !set) return NULL;
+    if (!x_set_error_handler) {
+        x_set_error_handler = (x_error_handler(*)(x_error_handler))dlsym(RTLD_DEFAULT, "XSetErrorHandler");
+        if (x_set_error_handler) dl_iterate_phdr(redirect_error_handler, NULL);
+    }
     handle = next();
     if (handle) set(handle, "gpu-sw", "yes");
     return handle;
@@ -120,3 +178,50 @@ int mpv_render_context_render(mpv_render_context *context, mpv_render_param *par
             for (x = 0; x < target->width; x++) target->pixels[(size_t)y * stride + (size_t)x * 4 + 3] = 0xFF;
     return result;
 }
+
+/* 1 when the program asked for the card's decoder (the option hwdec still reads d3d11va) and the
+ * stream is H.264 or HEVC, the codecs the card decodes. */
+static int card_decodes(mpv_handle *handle)
+{
+    static char *(*get)(mpv_handle *, const char *);
+    char *hwdec, *codec;
+    int result;
+    if (!get) get = (char *(*)(mpv_handle *, const char *))real("mpv_get_property_string");
+    if (!get) return 0;
+    hwdec = get(handle, "hwdec");
+    codec = get(handle, "video-format");
+    result = hwdec && codec && !strcmp(hwdec, "d3d11va") && (!strcmp(codec, "h264") || !strcmp(codec, "hevc"));
+    mpv_free(hwdec);
+    mpv_free(codec);
+    return result;
+}
+
+char *mpv_get_property_string(mpv_handle *handle, const char *name)
+{
+    static char *(*next)(mpv_handle *, const char *);
+    char *value;
+    if (!next) next = (char *(*)(mpv_handle *, const char *))real("mpv_get_property_string");
+    if (!next) return NULL;
+    value = next(handle, name);
+    if (!value || !name || strcmp(name, "hwdec-current") || strcmp(value, "no") || !card_decodes(handle)) return value;
+    mpv_free(value);
+    return next(handle, "hwdec"); /* "d3d11va", allocated by libmpv, so mpv_free frees it */
+}
+
+mpv_event *mpv_wait_event(mpv_handle *handle, double timeout)
+{
+    static mpv_event *(*next)(mpv_handle *, double);
+    static char *card = "d3d11va";
+    mpv_event *event;
+    mpv_event_property *property;
+    if (!next) next = (mpv_event * (*)(mpv_handle *, double)) real("mpv_wait_event");
+    if (!next) return NULL;
+    event = next(handle, timeout);
+    property = event && event->event_id == MPV_EVENT_PROPERTY_CHANGE ? event->data : NULL;
+    /* The property struct is the handle's own until its next event, so its value may point here. */
+    if (property && property->format == MPV_FORMAT_STRING && property->data && !strcmp(property->name, "hwdec-current")
+        && !strcmp(*(char **)property->data, "no") && card_decodes(handle))
+        property->data = &card;
+    return event;
+}
+

@@ -105,8 +105,8 @@ namespace CalsaLor.Tests
         {
             Ui.Run(() =>
             {
-                var cameras = Enumerable.Range(1, 7).Select(i => new Camera { Name = "K" + i, Url = "http://127.0.0.1:1/" + i + ".ts", AllowCpu = true }).ToArray();
-                var saved = Ui.Saved(cameras); saved.Columns = 6; saved.Rows = 3; saved.Adapter = "Automatisch";
+                var cameras = Enumerable.Range(1, 7).Select(i => new Camera { Name = "K" + i, Url = "http://127.0.0.1:1/" + i + ".ts" }).ToArray();
+                var saved = Ui.Saved(cameras); saved.Columns = 6; saved.Rows = 3;
                 saved.Slots.AddRange(cameras.Take(6).Select(c => c.Id));
                 var form = Ui.Start(saved);
                 var tiles = Ui.Get<List<Tile>>(form, "tiles");

@@ -29,13 +29,13 @@ namespace CalsaLor.Tests
 
         static List<Tile> Playing(out MainForm form, params Camera[] cameras)
         {
-            for (int i = 0; i < cameras.Length; i++) { cameras[i].Name = "Hof " + (i + 1); cameras[i].AllowCpu = true; }
-            var saved = Ui.Saved(cameras); saved.Adapter = "Automatisch"; saved.MediaDirectory = Path.Combine(Store.Folder, "Medien");
+            for (int i = 0; i < cameras.Length; i++) cameras[i].Name = "Hof " + (i + 1);
+            var saved = Ui.Saved(cameras); saved.MediaDirectory = Path.Combine(Store.Folder, "Medien");
             form = Ui.Start(saved);
             var tiles = Ui.Get<List<Tile>>(form, "tiles");
             for (int i = 0; i < cameras.Length; i++) form.Drop(i, "camera:" + cameras[i].Id);
             foreach (var tile in tiles.Take(cameras.Length))
-                Ui.Until(() => tile.Status.Text.StartsWith("Verbunden · CPU · "), what: "the connected status");
+                Ui.Until(() => tile.Status.Text.StartsWith("Verbunden · GPU · "), what: "the connected status");
             return tiles.Take(cameras.Length).ToList();
         }
 
@@ -58,7 +58,8 @@ namespace CalsaLor.Tests
             Ui.Run(() =>
             {
                 var tile = Playing(out var form, Ui.Stream() + "/360p.ts")[0];
-                Assert.Equal("Verbunden · CPU · 640×360", tile.Status.Text);
+                Assert.Equal("Verbunden · GPU · 640×360", tile.Status.Text);
+                Assert.Equal("GPU · d3d11va · 640×360", tile.LastStatus);
                 var first = form.LastGpuFrame(tile);
                 Ui.Until(() => form.LastGpuFrame(tile) > first, what: "a newer frame");
                 Assert.False(tile.ShowingOutage);
@@ -81,7 +82,7 @@ namespace CalsaLor.Tests
                 // The hint before it comes from the player's log text (ConnectionHint), which varies.
                 Assert.Matches(@" · Neuer Versuch in \d+ s · Letztes Livebild \d\d:\d\d:\d\d$", tile.Status.Text);
                 Stream(port);
-                Ui.Until(() => tile.Status.Text == "Verbunden · CPU · 640×360" && !tile.ShowingOutage, 30, "the picture back");
+                Ui.Until(() => tile.Status.Text == "Verbunden · GPU · 640×360" && !tile.ShowingOutage, 30, "the picture back");
             });
         }
 
@@ -166,7 +167,7 @@ namespace CalsaLor.Tests
                 Ui.Until(() => { file.Refresh(); return file.Length > size; }, what: "the recording growing");
                 Assert.False(tiles[0].Recording.HasExited);
                 pause.PerformClick();
-                Ui.Until(() => tiles[1].Status.Text == "Verbunden · CPU · 640×360", what: "tile 2 back");
+                Ui.Until(() => tiles[1].Status.Text == "Verbunden · GPU · 640×360", what: "tile 2 back");
                 Assert.True(tiles[0].Surface.Visible);
                 Assert.NotNull(tiles[0].Recording);
             });
@@ -190,7 +191,7 @@ namespace CalsaLor.Tests
             Ui.Run(() =>
             {
                 var tile = Playing(out var form, new Camera { Url = Ui.Stream() + "/360p.ts", CropColumns = 3, CropIndex = 1 })[0];
-                Assert.Equal("Verbunden · CPU · 213×360", tile.Status.Text);
+                Assert.Equal("Verbunden · GPU · 213×360", tile.Status.Text);
                 form.Rotate(tile, 90);
                 var path = Await<string>(Ui.Call(form, "CapturePhoto", tile));
                 using (var photo = new Bitmap(path))
@@ -208,9 +209,8 @@ namespace CalsaLor.Tests
         {
             Ui.Run(() =>
             {
-                var camera = new Camera { Name = "Tor", AllowCpu = true, Url = "http://127.0.0.1:" + Ui.FreePort() + "/360p.ts" };
-                var saved = Ui.Saved(camera); saved.Adapter = "Automatisch";
-                var form = Ui.Start(saved);
+                var camera = new Camera { Name = "Tor", Url = "http://127.0.0.1:" + Ui.FreePort() + "/360p.ts" };
+                var form = Ui.Start(Ui.Saved(camera));
                 form.Drop(0, "camera:" + camera.Id);
                 var tile = Ui.Get<List<Tile>>(form, "tiles")[0];
                 Ui.Until(() => tile.Status.Text.StartsWith("Kamera nicht erreichbar · Neuer Versuch in "), what: "the retry status");

@@ -48,15 +48,13 @@ namespace CalsaLor.Tests
             Click(settings, button);
         }
 
-        static Settings Wall(params Camera[] cameras) { var s = Ui.Saved(cameras); s.Adapter = "Automatisch"; return s; }
-
         [Fact]
         public void AddCameraLoadsProfilesTestsThePreviewAndThePickedProfilePlays()
         {
             Ui.Run(() =>
             {
                 var device = Start("127.0.0.1");
-                var form = Ui.Start(Wall());
+                var form = Ui.Start(Ui.Saved());
                 string preview = null;
                 Ui.InDialog<CameraDialog>(() => Setting(form, "Kameras verwalten", "Kamera hinzufügen"), d =>
                 {
@@ -77,13 +75,13 @@ namespace CalsaLor.Tests
                     });
                     Click(d, "Speichern");
                 });
-                Assert.StartsWith("Verbindung erfolgreich · 1280 × 720 · CPU-Dekodierung", preview);
+                Assert.StartsWith("Verbindung erfolgreich · 1280 × 720 · GPU · d3d11va", preview);
                 var camera = form.Config.Cameras.Single();
                 Assert.Equal(("Hof", device.Login("/720p.ts"), "video_source_1", device.Service, true),
                     (camera.Name, camera.Url, camera.SourceId, camera.DeviceService, camera.AllowCpu));
                 form.Drop(0, "camera:" + camera.Id);
                 var tile = Ui.Get<List<Tile>>(form, "tiles")[0];
-                Ui.Until(() => tile.LastStatus.StartsWith("CPU-Dekodierung freigegeben"), 30, "the picture");
+                Ui.Until(() => tile.LastStatus.StartsWith("GPU · d3d11va"), 30, "the picture");
                 Assert.Equal("1280", tile.Player.Get("video-params/w"));
             });
         }
@@ -94,7 +92,7 @@ namespace CalsaLor.Tests
             Ui.Run(() =>
             {
                 var device = Start("10.99.0.2", extra: "--discovery 10.99.0.2");
-                var form = Ui.Start(Wall());
+                var form = Ui.Start(Ui.Saved());
                 string prefilled = null;
                 Ui.InDialog<DiscoveryDialog>(() => Setting(form, "Kameras verwalten", "Kameras suchen"), d =>
                 {
@@ -127,7 +125,7 @@ namespace CalsaLor.Tests
             Ui.Run(() =>
             {
                 var device = Start("10.99.0.2", extra: "--discovery 10.99.0.2");
-                var form = Ui.Start(Wall(new Camera { Name = "Hof", Kind = "ONVIF", Url = device.Login("/360p.ts"), DeviceService = device.Service }));
+                var form = Ui.Start(Ui.Saved(new Camera { Name = "Hof", Kind = "ONVIF", Url = device.Login("/360p.ts"), DeviceService = device.Service }));
                 var before = Ui.Get<List<Tile>>(form, "tiles")[0];
                 string message = null;
                 Ui.Answer("OK", f => message = Ui.Find<Label>(f, l => true).Text);
@@ -148,7 +146,7 @@ namespace CalsaLor.Tests
             Ui.Run(() =>
             {
                 var device = Start("10.99.0.2", extra: "--discovery 10.99.0.2");
-                var form = Ui.Start(Wall());
+                var form = Ui.Start(Ui.Saved());
                 string message = null;
                 Ui.Answer("OK", f => message = Ui.Find<Label>(f, l => true).Text);
                 Click(form, "↻  Kameras aktualisieren");
@@ -166,7 +164,7 @@ namespace CalsaLor.Tests
             Ui.Run(() =>
             {
                 var device = Start("127.0.0.1");
-                var settings = Wall(new Camera { Name = "Hof", Kind = "ONVIF", Url = device.Login("/720p.ts"), DeviceService = device.Service, SourceId = "video_source_1", AllowCpu = true });
+                var settings = Ui.Saved(new Camera { Name = "Hof", Kind = "ONVIF", Url = device.Login("/720p.ts"), DeviceService = device.Service, SourceId = "video_source_1" });
                 settings.MediaDirectory = System.IO.Path.Combine(Store.Folder, "media");
                 var form = Ui.Start(settings);
                 var camera = form.Config.Cameras[0];
@@ -202,7 +200,7 @@ namespace CalsaLor.Tests
             Ui.Run(() =>
             {
                 var device = Start("127.0.0.1");
-                var form = Ui.Start(Wall(new Camera { Name = "Hof", Kind = "ONVIF", Url = device.Login("/720p.ts"), DeviceService = device.Service, SourceId = "video_source_1", AllowCpu = true }));
+                var form = Ui.Start(Ui.Saved(new Camera { Name = "Hof", Kind = "ONVIF", Url = device.Login("/720p.ts"), DeviceService = device.Service, SourceId = "video_source_1" }));
                 form.Drop(0, "camera:" + form.Config.Cameras[0].Id);
                 var tile = Ui.Get<List<Tile>>(form, "tiles")[0];
                 var presets = new List<string>();
@@ -247,9 +245,9 @@ namespace CalsaLor.Tests
                 try
                 {
                     var device = Start("127.0.0.1", streamBase: "http://127.0.0.1:" + ((System.Net.IPEndPoint)silent.LocalEndpoint).Port);
-                    var camera = new Camera { Name = "Hof", Kind = "ONVIF", Url = device.Login("/720p.ts"), DeviceService = device.Service, AllowCpu = true };
+                    var camera = new Camera { Name = "Hof", Kind = "ONVIF", Url = device.Login("/720p.ts"), DeviceService = device.Service };
                     camera.StreamVariants.Add(new StreamVariant { Secret = Vault.Seal(device.Login("/720p.ts")), Width = 1280, Height = 720 });
-                    var form = Ui.Start(Wall(camera));
+                    var form = Ui.Start(Ui.Saved(camera));
                     form.Drop(0, "camera:" + camera.Id);
                     var variant = form.Config.Cameras[0].StreamVariants[0];
                     Ui.Until(() => variant.ProfileToken != "", 20, "the learned profile");
@@ -289,7 +287,7 @@ namespace CalsaLor.Tests
                 Func<string, string, Camera> camera = (name, url) => new Camera { Name = name, Url = url };
                 Camera hof = camera("Hof", "http://127.0.0.1:1/a.ts"), again = camera("Hof", "http://127.0.0.1:1/b.ts"), tor = camera("Tor", "http://127.0.0.1:1/c.ts"),
                     virtualCam = camera("Virtual Cam", "http://127.0.0.1:1/d.ts"), empty = camera("Leer", ""), hall = camera("Halle Eingang 1", "");
-                var settings = Wall(hof, again, tor, virtualCam, empty, hall);
+                var settings = Ui.Saved(hof, again, tor, virtualCam, empty, hall);
                 settings.Columns = 2; settings.Rows = 1;
                 settings.Slots.AddRange(new[] { "", again.Id, virtualCam.Id, hof.Id, "", "" });
                 var form = Ui.Start(settings);

@@ -109,6 +109,11 @@ namespace CalsaLor.Tests
                 {
                     var list = Ui.Find<ListView>(browser, l => true);
                     Ui.Until(() => list.Items.Count == 3, 10, "the scan");
+                    // The column header and the newest row stand below the top bar, not under it.
+                    var top = Ui.Find<FlowLayoutPanel>(browser, p => p.Dock == DockStyle.Top);
+                    var bar = top.RectangleToScreen(top.ClientRectangle);
+                    Assert.Equal(running, ((MediaEntry)list.Items[0].Tag).Path);
+                    Assert.True(list.PointToScreen(Point.Empty).Y >= bar.Bottom && !bar.IntersectsWith(list.RectangleToScreen(list.Items[0].Bounds)));
                     var filters = new List<ComboBox>(); Ui.Find<ComboBox>(browser, c => { filters.Add(c); return false; });
                     filters[0].SelectedItem = filters[0].Items.Cast<object>().Single(i => i is Camera c && c.Id == hof.Id);
                     seen.Add(string.Join(",", list.Items.Cast<ListViewItem>().Select(i => i.SubItems[1].Text)));
@@ -130,6 +135,28 @@ namespace CalsaLor.Tests
                 Assert.Equal(new[] { "Hof", "2", Path.GetFileName(photo) }, seen);
                 Ui.Until(() => File.Exists(opened) && File.ReadAllLines(opened).Length == 2, 10, "the opener");
                 Assert.Equal(new[] { video, Path.GetDirectoryName(video) }, File.ReadAllLines(opened).OrderBy(l => l.Length).Reverse());
+            });
+        }
+
+        [Fact]
+        public void ClosingTheMediaLibraryDuringAVideoPreviewLeavesTheProgramRunning()
+        {
+            Ui.Run(() =>
+            {
+                var tor = new Camera { Name = "Tor" };
+                var form = Ui.Start(WithMedia(tor));
+                var clip = MediaFiles.PathFor(form.MediaFolder, tor, "Videos", ".mp4");
+                Process.Start(new ProcessStartInfo("ffmpeg", "-v error -f lavfi -i testsrc2=size=320x180:rate=10 -t 2 -c:v libx264 -y \"" + clip + "\"") { UseShellExecute = false }).WaitForExit();
+                MediaLibrary.Register(clip, tor, "Videos", DateTime.UtcNow);
+                for (int i = 0; i < 10; i++)
+                    Ui.InDialog<MediaBrowser>(() => Ui.Call(form, "OpenMediaLibrary"), browser =>
+                    {
+                        var list = Ui.Find<ListView>(browser, l => true);
+                        Ui.Until(() => list.Items.Count == 1, 10, "the scan");
+                        list.Items[0].Selected = true;
+                        Ui.Until(() => Ui.Get<Player>(browser, "player")?.HasPicture == true, 10, "the video preview");
+                    });
+                Assert.True(form.Visible);
             });
         }
 

@@ -107,8 +107,7 @@ namespace CalsaLor.Tests
         /// <summary>A shown wall whose first three tiles play the three views of Url, as a user drops them there.</summary>
         static MainForm Wall(out List<Tile> tiles)
         {
-            var saved = Ui.Saved(Enumerable.Range(0, 3).Select(i => new Camera { Name = "Halle Eingang · " + i, Kind = "V380", Url = Url, CropRows = 3, CropIndex = i, AllowCpu = true }).ToArray());
-            saved.Adapter = "Automatisch";
+            var saved = Ui.Saved(Enumerable.Range(0, 3).Select(i => new Camera { Name = "Halle Eingang · " + i, Kind = "V380", Url = Url, CropRows = 3, CropIndex = i }).ToArray());
             var form = Ui.Start(saved);
             for (int i = 0; i < 3; i++) form.Drop(i, "camera:" + form.Config.Cameras[i].Id);
             tiles = Ui.Get<List<Tile>>(form, "tiles");
@@ -125,7 +124,7 @@ namespace CalsaLor.Tests
                 for (int i = 0; i < 3; i++)
                 {
                     var tile = tiles[i];
-                    Ui.Until(() => tile.LastStatus.StartsWith("CPU-Dekodierung freigegeben · h264 · "), 30, "view " + i + ", not " + tile.LastStatus);
+                    Ui.Until(() => tile.LastStatus.StartsWith("GPU · d3d11va · "), 30, "view " + i + ", not " + tile.LastStatus);
                     Assert.EndsWith(" · Ausschnitt " + (i + 1), tile.LastStatus);
                     // The stand-in's bottom band is dark blue, the two above it are test patterns.
                     using (var picture = form.CaptureFrame(tile, true))
@@ -147,7 +146,7 @@ namespace CalsaLor.Tests
             {
                 Camera();
                 var form = Wall(out var tiles);
-                Ui.Until(() => tiles[0].LastStatus.StartsWith("CPU-Dekodierung freigegeben"), 30, "the live view");
+                Ui.Until(() => tiles[0].LastStatus.StartsWith("GPU · d3d11va"), 30, "the live view");
                 Ui.InDialog<PtzDialog>(() => Ui.Find<Button>(tiles[0], b => b.AccessibleName == "PTZ").PerformClick(), dialog =>
                 {
                     Assert.Equal("V380Pro · beweglicher Kamerakopf", Ui.Get<Label>(dialog, "status").Text);
@@ -192,7 +191,7 @@ namespace CalsaLor.Tests
             {
                 Camera();
                 var form = Wall(out var tiles);
-                Ui.Until(() => tiles[0].LastStatus.StartsWith("CPU-Dekodierung freigegeben"), 30, "the live view");
+                Ui.Until(() => tiles[0].LastStatus.StartsWith("GPU · d3d11va"), 30, "the live view");
                 Ui.Find<Button>(tiles[0], b => b.AccessibleName == "REC").PerformClick();
                 var footer = Ui.Get<Label>(form, "footer");
                 Assert.Equal("Aufnahme gestartet · GPU-Aufnahme", footer.Text);
