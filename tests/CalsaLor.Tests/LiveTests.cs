@@ -46,7 +46,7 @@ namespace CalsaLor.Tests
 
         static void Toggle(MainForm form, Tile tile) { var t = (Task)Ui.Call(form, "ToggleRecordingAsync", tile); Ui.Until(() => t.IsCompleted, what: "the recording toggle"); }
 
-        static string Probe(string arguments)
+        internal static string Probe(string arguments)
         {
             var p = Process.Start(new ProcessStartInfo("ffprobe", "-v error " + arguments) { UseShellExecute = false, RedirectStandardOutput = true });
             var text = p.StandardOutput.ReadToEnd(); p.WaitForExit(); return text.Trim();

@@ -108,7 +108,7 @@ namespace CalsaLor.Tests
         static MainForm Wall(out List<Tile> tiles)
         {
             var saved = Ui.Saved(Enumerable.Range(0, 3).Select(i => new Camera { Name = "Halle Eingang · " + i, Kind = "V380", Url = Url, CropRows = 3, CropIndex = i, AllowCpu = true }).ToArray());
-            saved.Adapter = "Automatisch";
+            saved.Adapter = "Automatisch"; saved.MediaDirectory = System.IO.Path.Combine(Store.Folder, "Medien");
             var form = Ui.Start(saved);
             for (int i = 0; i < 3; i++) form.Drop(i, "camera:" + form.Config.Cameras[i].Id);
             tiles = Ui.Get<List<Tile>>(form, "tiles");
@@ -186,18 +186,28 @@ namespace CalsaLor.Tests
         }
 
         [Fact]
-        public void RecordingAV380ViewNeedsTheGpuEncoderSoItEndsInANoticeAndGivesBackTheSharedSource()
+        public void RecordingAV380ViewWritesAPlayableMp4OfItsThirdAndGivesBackTheSharedSource()
         {
             Ui.Run(() =>
             {
                 Camera();
                 var form = Wall(out var tiles);
                 Ui.Until(() => tiles[0].LastStatus.StartsWith("CPU-Dekodierung freigegeben"), 30, "the live view");
-                Ui.Find<Button>(tiles[0], b => b.AccessibleName == "REC").PerformClick();
+                var rec = Ui.Find<Button>(tiles[0], b => b.AccessibleName == "REC");
+                rec.PerformClick();
                 var footer = Ui.Get<Label>(form, "footer");
                 Assert.Equal("Aufnahme gestartet · GPU-Aufnahme", footer.Text);
-                Ui.Until(() => footer.Text == "Aufnahme lieferte keine Videodaten.", 30, "the notice, not " + footer.Text);
-                Assert.Null(tiles[0].Recording);
+                var session = tiles[0].Recording;
+                // The stand-in sends 25 frames a second: two seconds' worth, then stop.
+                Ui.Until(() => session.Frames > 50, 30, "frames, not " + session.Frames + " " + session.Diagnostic);
+                rec.PerformClick();
+                Ui.Until(() => footer.Text == "Aufnahme gespeichert: " + System.IO.Path.GetFileName(session.FilePath), 30, "the saved notice, not " + footer.Text);
+                Assert.EndsWith(".mp4", session.FilePath);
+                // The top third of the stand-in's 1280x720 picture.
+                var probed = LiveTests.Probe("-count_frames -select_streams v:0 -show_entries stream=codec_name,width,height,nb_read_frames -of csv=p=0 \"" + session.FilePath + "\"").Split(',');
+                Assert.Equal(new[] { "h264", "1280", "240" }, probed.Take(3));
+                Assert.True(int.Parse(probed[3]) > 25, "more than a second of frames, not " + probed[3]);
+                Assert.True(MediaLibrary.Ownership(session.FilePath).Finalized);
                 foreach (var t in tiles) t.Stop();
                 Assert.StartsWith("Shared V380 camera connections: 0;", V380Hub.Diagnostic());
             });
