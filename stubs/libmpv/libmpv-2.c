@@ -1,8 +1,8 @@
 /*
  * A stand-in for the Windows libmpv-2.dll on machines without Direct3D 11 (Linux under Mono). Every
- * call goes on to Debian's libmpv.so.2; this library defines only the four functions whose Windows
- * usage Debian's build or this machine lacks; the rest are found in libmpv.so.2 through its link
- * dependency:
+ * call goes on to Debian's libmpv.so.2; this library defines only the six functions whose Windows
+ * usage Debian's build or this machine lacks (mpv_get_property_string and mpv_wait_event: see the
+ * card's decoding below); the rest are found in libmpv.so.2 through its link dependency:
  *  - mpv_create also sets gpu-sw, so that a player given a window (vo gpu, wid = X11 window id)
  *    may use Mesa's software OpenGL, the only OpenGL on a machine without a GPU.
  *  - mpv_set_option_string accepts the Direct3D options without effect and renames
