@@ -51,7 +51,7 @@ namespace CalsaLor {
                                         Uri uri; if(Uri.TryCreate(a,UriKind.Absolute,out uri)&&(uri.Scheme=="http"||uri.Scheme=="https")) local.Add(new FoundCamera{Name="ONVIF "+uri.Host,Address=a,Kind="ONVIF"});
                                     }
                                 }
-                            }catch(SocketException){}
+                            }catch(SocketException){}catch(XmlException){}
                         }
                     }
                 }catch{}
@@ -89,7 +89,7 @@ namespace CalsaLor {
                     object storage=null;
                     try{
                         Guid iid=typeof(IPropertyBag).GUID; mk[0].BindToStorage(null,null,ref iid,out storage);
-                        object nameObject; ((IPropertyBag)storage).Read("FriendlyName",out nameObject,IntPtr.Zero);
+                        object nameObject; if(((IPropertyBag)storage).Read("FriendlyName",out nameObject,IntPtr.Zero)!=0)continue;
                         string name=(string)nameObject;
                         // The device's friendly name is both the display name and the part after
                         // video= in the address.

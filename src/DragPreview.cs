@@ -21,7 +21,7 @@ namespace CalsaLor {
   /// 330×210 window takes ratio 0.3625, giving 232×174 drawn at 49,31.
   /// </summary>
   protected override void OnPaint(PaintEventArgs e){base.OnPaint(e);if(image!=null){float ratio=Math.Min((Width-8f)/image.Width,(Height-36f)/image.Height);int width=(int)(image.Width*ratio),height=(int)(image.Height*ratio);e.Graphics.DrawImage(image,new Rectangle((Width-width)/2,31+(Height-35-height)/2,width,height));}
-   using(var text=new SolidBrush(Color.White))e.Graphics.DrawString(title,new Font("Segoe UI",10,FontStyle.Bold),text,new RectangleF(10,7,Width-20,24));
+   using(var text=new SolidBrush(Color.White))using(var font=new Font("Segoe UI",10,FontStyle.Bold))e.Graphics.DrawString(title,font,text,new RectangleF(10,7,Width-20,24));
    using(var pen=new Pen(Color.Red,4))e.Graphics.DrawRectangle(pen,2,2,Width-5,Height-5);}
   protected override void Dispose(bool disposing){if(disposing&&image!=null){image.Dispose();image=null;}base.Dispose(disposing);}
  }

@@ -243,6 +243,7 @@ public partial class MainForm : Form
             + tiles.Count(t => t.Player != null && t.Player.Hardware) + " " + I18n.T("GPU-Bilder")
             + "   ·   " + HardwareDecoderCount + " " + I18n.T("GPU-Decoder")
             +  "   ·   CPU " + cpuPercent.ToString("0.0") + " %   ·   RAM " + (p.WorkingSet64 / 1048576) + " MB   ·   " + Config.Adapter;
+        p.Dispose();
     }
 
     void startTimer_Tick(object s, EventArgs e)

@@ -87,11 +87,11 @@ namespace CalsaLor
                     // The tile's own player is stopped and fully disposed before the USB session
                     // starts.
                     tile.Blocked = true; tile.Stop(); await tile.DisposeTask;
-                    RecordingSession session = RecordingSession.StartUsb(tile.Camera, MediaFolder); tile.Recording = session;
-                    // If the preview fails, the session is removed and disposed and the tile
-                    // restarted. The rethrow lets the outer catch show the error message.
-                    try { await session.WaitForPreview(); tile.Blocked = false; tile.Start(); }
-                    catch { tile.Recording = null; session.Dispose(); tile.Blocked = false; tile.Start(); throw; }
+                    RecordingSession session = null;
+                    // If the start or the preview fails, the session is removed and disposed and
+                    // the tile restarted. The rethrow lets the outer catch show the error message.
+                    try { session = RecordingSession.StartUsb(tile.Camera, MediaFolder); tile.Recording = session; await session.WaitForPreview(); tile.Blocked = false; tile.Start(); }
+                    catch { tile.Recording = null; if (session != null) session.Dispose(); tile.Blocked = false; tile.Start(); throw; }
                 }
                 else { RecordingSession session = RecordingSession.StartNetwork(tile.Camera, tile.Player, MediaFolder); tile.Recording = session; }
                 tile.RecordingStyle(); Notice("Aufnahme gestartet · " + tile.Recording.Mode);

@@ -256,7 +256,7 @@ namespace CalsaLor
         /// </summary>
         private void SaveViewPrompt()
         {
-            var name = UiInput.Ask(this.settingsWindow, "Ansicht speichern", "Name für dieses Raster und die Kamerazuordnung", "");
+            var name = UiInput.Ask(this.settingsWindow, "Ansicht speichern", "Name für dieses Raster und die Kamerazuordnung", "")?.Trim();
             if (string.IsNullOrWhiteSpace(name)) return;
             if (this.Config.Views.Any(v => string.Equals(v.Name, name, StringComparison.CurrentCultureIgnoreCase)) &&
                 UiMessage.Show(this.settingsWindow, "Eine Ansicht mit diesem Namen existiert bereits. Ersetzen?", "Ansicht speichern", MessageBoxButtons.YesNo) != DialogResult.Yes)

@@ -20,6 +20,7 @@ static class Maintenance
     /// keys below.
     /// </summary>
     static string Host(Camera c) => Uri.TryCreate(c.Url, UriKind.Absolute, out var u) ? u.Host : "";
+    static string UserInfo(string url) => Uri.TryCreate(url, UriKind.Absolute, out var u) ? u.UserInfo : "";
     public static void Deduplicate(Settings s)
     {
         // USB entries and entries without a URL are never grouped, so they are never removed here.
@@ -94,7 +95,7 @@ static class Maintenance
                 string host=new Uri(found.Address).Host;
                 var existing=s.Cameras.FirstOrDefault(c=>c.Kind!="USB"&&c.Kind!="V380"&&Host(c)==host);
                 string user="",pass="";
-                var source=existing??old.FirstOrDefault(c=>c.Kind!="USB"&&c.Kind!="V380"&&c.Url!=""&&c.DeviceService!=""&&new Uri(c.DeviceService).Port==new Uri(found.Address).Port&&new Uri(c.Url).UserInfo!="")??old.FirstOrDefault(c=>c.Kind!="USB"&&c.Kind!="V380"&&c.Url!=""&&new Uri(c.Url).UserInfo!="");
+                var source=existing??old.FirstOrDefault(c=>c.Kind!="USB"&&c.Kind!="V380"&&c.Url!=""&&c.DeviceService!=""&&Uri.TryCreate(c.DeviceService,UriKind.Absolute,out var d)&&d.Port==new Uri(found.Address).Port&&UserInfo(c.Url)!="")??old.FirstOrDefault(c=>c.Kind!="USB"&&c.Kind!="V380"&&c.Url!=""&&UserInfo(c.Url)!="");
                 // The user info is split at the first colon only, so a password can itself contain
                 // colons.
                 if(source!=null){var p=new Uri(source.Url).UserInfo.Split(new[]{':'},2);user=Uri.UnescapeDataString(p[0]);pass=p.Length>1?Uri.UnescapeDataString(p[1]):"";}

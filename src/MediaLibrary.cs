@@ -24,10 +24,11 @@ public static class MediaLibrary
     /// </summary>
     public static readonly string[] PhotoExtensions = [".png", ".jpg", ".jpeg", ".bmp"], VideoExtensions = [".mp4", ".mkv", ".avi", ".mov", ".ts"];
     /// <summary>
-    /// Blank camera folders are dropped, and paths are made absolute and deduplicated
-    /// case-insensitively, so "D:\Media" and "d:\media\" give a single root.
+    /// Blank camera folders are dropped, and paths are made absolute without a trailing separator
+    /// (the "." appended is resolved away) and deduplicated case-insensitively, so "D:\Media" and
+    /// "d:\media\" give a single root.
     /// </summary>
-    public static string[] Roots(string root, IEnumerable<Camera> cameras) => new[] { root }.Concat(cameras.SelectMany(c => new[] { c.PhotoDirectory, c.VideoDirectory })).Where(p => !string.IsNullOrWhiteSpace(p)).Select(Path.GetFullPath).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
+    public static string[] Roots(string root, IEnumerable<Camera> cameras) => new[] { root }.Concat(cameras.SelectMany(c => new[] { c.PhotoDirectory, c.VideoDirectory })).Where(p => !string.IsNullOrWhiteSpace(p)).Select(p => Path.GetFullPath(Path.Combine(p, "."))).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
 
     /// <summary>
     /// Nothing happens for a missing file or null camera, and every failure is swallowed, so a

@@ -131,8 +131,9 @@ public sealed class V380Session : IDisposable
     {
         TcpClient c = new TcpClient();
         // Port 8800 is used when the URL gives none; the connect is bounded to 5 seconds and the
-        // client is disposed before throwing on timeout.
-        if (!c.ConnectAsync(uri.Host, uri.Port > 0 ? uri.Port : 8800).Wait(5000)) { c.Dispose(); throw new IOException("Kamera nicht erreichbar."); }
+        // client is disposed before throwing on timeout or a failed connect.
+        bool connected; try { connected = c.ConnectAsync(uri.Host, uri.Port > 0 ? uri.Port : 8800).Wait(5000); } catch (AggregateException) { connected = false; }
+        if (!connected) { c.Dispose(); throw new IOException("Kamera nicht erreichbar."); }
         c.NoDelay = true;
         c.ReceiveTimeout = 8000;
         c.SendTimeout = 5000;

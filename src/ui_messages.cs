@@ -125,13 +125,14 @@ public static class UiMessage {
     public static DialogResult Show(IWin32Window owner, string text, string title) { return Show(owner, text, title, MessageBoxButtons.OK, MessageBoxIcon.None); }
     public static DialogResult Show(IWin32Window owner, string text, string title, MessageBoxButtons buttons) { return Show(owner, text, title, buttons, MessageBoxIcon.None); }
     public static DialogResult Show(IWin32Window owner, string text, string title, MessageBoxButtons buttons, MessageBoxIcon icon) {
-        using (var form = new Form { Text = I18n.T(title), BackColor = Color.FromArgb(24,24,27), ForeColor = Color.White, Font = new Font("Segoe UI", 10), ClientSize = new Size(590, 260), StartPosition = FormStartPosition.CenterParent, FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false, MinimizeBox = false }) {
-            form.Icon = Icon.ExtractAssociatedIcon(typeof(UiMessage).Assembly.Location);
+        using (var font = new Font("Segoe UI", 10)) using (var programIcon = Icon.ExtractAssociatedIcon(typeof(UiMessage).Assembly.Location))
+        using (var form = new Form { Text = I18n.T(title), BackColor = Color.FromArgb(24,24,27), ForeColor = Color.White, Font = font, ClientSize = new Size(590, 260), StartPosition = FormStartPosition.CenterParent, FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false, MinimizeBox = false }) {
+            form.Icon = programIcon;
             var label = new Label { Text = I18n.T(text), Dock = DockStyle.Fill, Padding = new Padding(22), AutoEllipsis = true };
             var panel = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 62, Padding = new Padding(15,8,15,8), FlowDirection = FlowDirection.RightToLeft };
-            // In the right-to-left flow the first button added is the rightmost one. The last No
-            // or Cancel added becomes CancelButton, so for YesNoCancel, Esc returns No.
-            Action<string,DialogResult> add = (name, result) => { var b = new Button { Text = I18n.T(name), DialogResult = result, AutoSize = true, MinimumSize = new Size(90,35), FlatStyle = FlatStyle.Flat, BackColor = Color.FromArgb(48,48,53), ForeColor = Color.White, Margin = new Padding(5) }; panel.Controls.Add(b); if (result == DialogResult.No || result == DialogResult.Cancel) form.CancelButton = b; };
+            // In the right-to-left flow the first button added is the rightmost one. Cancel, or
+            // else No, becomes CancelButton, so for YesNoCancel, Esc returns Cancel.
+            Action<string,DialogResult> add = (name, result) => { var b = new Button { Text = I18n.T(name), DialogResult = result, AutoSize = true, MinimumSize = new Size(90,35), FlatStyle = FlatStyle.Flat, BackColor = Color.FromArgb(48,48,53), ForeColor = Color.White, Margin = new Padding(5) }; panel.Controls.Add(b); if (result == DialogResult.Cancel || result == DialogResult.No && form.CancelButton == null) form.CancelButton = b; };
             // Captions are German source strings passed through T. Any buttons value other than
             // these three, RetryCancel for one, gets a single OK.
             if (buttons == MessageBoxButtons.YesNo || buttons == MessageBoxButtons.YesNoCancel) { if (buttons == MessageBoxButtons.YesNoCancel) add("Abbrechen", DialogResult.Cancel); add("Nein", DialogResult.No); add("Ja", DialogResult.Yes); }

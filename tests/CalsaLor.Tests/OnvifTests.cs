@@ -146,12 +146,14 @@ namespace CalsaLor.Tests
             Ui.Run(() =>
             {
                 var device = Start("10.99.0.2", extra: "--discovery 10.99.0.2");
-                var form = Ui.Start(Ui.Saved());
+                // A stored camera whose address is not absolute is passed over.
+                var form = Ui.Start(Ui.Saved(new Camera { Name = "Tor", Kind = "ONVIF", Url = "tor/live" }));
                 string message = null;
                 Ui.Answer("OK", f => message = Ui.Find<Label>(f, l => true).Text);
                 Click(form, "↻  Kameras aktualisieren");
                 Ui.Until(() => message != null, 30, "the message");
-                var camera = form.Config.Cameras.Single();
+                Assert.Equal(2, form.Config.Cameras.Count);
+                var camera = form.Config.Cameras[1];
                 Assert.Equal(("Kamera 10.99.0.2 · Zugang erforderlich", "", device.Service), (camera.Name, camera.Url, camera.DeviceService));
                 Assert.Equal("10.99.0.2 | ONVIF profiles unavailable; added, credentials required",
                     System.IO.File.ReadAllLines(System.IO.Path.Combine(Store.Folder, "profile-check.txt"))[0]);

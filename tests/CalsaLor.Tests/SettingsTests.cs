@@ -283,10 +283,11 @@ namespace CalsaLor.Tests
             {
                 var media = Path.Combine(Store.Folder, "media");
                 Camera hof = new Camera { Name = "Hof" }, tor = new Camera { Name = "Tor", PhotoDirectory = Path.Combine(media, "Tor") },
-                    tor2 = new Camera { Name = "Tor 2", PhotoDirectory = Path.Combine(media, "Tor2") }, gone = new Camera { Name = "Alt" };
+                    tor2 = new Camera { Name = "Tor 2", PhotoDirectory = Path.Combine(media, "Tor2") + Path.DirectorySeparatorChar }, gone = new Camera { Name = "Alt" };
                 var cameras = new[] { hof, tor, tor2 };
                 var byPath = Media(media, hof, "Fotos", 1, register: false);
-                var inTor2 = Media(media, tor2, "Fotos", 1, register: false);
+                // A photo right in Tor 2's folder, which its camera names with a trailing separator.
+                var inTor2 = Path.Combine(media, "Tor2", "foto.png"); File.Move(Media(media, tor2, "Fotos", 1, register: false), inTor2);
                 var sidecar = Media(media, hof, "Fotos", 2, register: false);
                 MediaLibrary.Register(sidecar, tor, "Fotos", DateTime.UtcNow);
                 var removed = Media(media, gone, "Videos", 1);

@@ -97,8 +97,8 @@ namespace CalsaLor.Tests
 
         /// <summary>
         /// Presses the button with this text in the next modal window that shows one (message
-        /// boxes, prompts), so that a test can answer a confirmation. Returns the window's text
-        /// through the callback, if one is given.
+        /// boxes, prompts), so that a test can answer a confirmation; null presses Esc, the
+        /// window's cancel button. Returns the window's text through the callback, if one is given.
         /// </summary>
         public static void Answer(string button, Action<Form> seen = null)
         {
@@ -108,7 +108,7 @@ namespace CalsaLor.Tests
                 foreach (Form f in Application.OpenForms.Cast<Form>().ToArray())
                 {
                     if (!f.Modal) continue;
-                    var b = Find<Button>(f, x => x.Text == button);
+                    var b = button == null ? f.CancelButton as Button : Find<Button>(f, x => x.Text == button);
                     if (b == null) continue;
                     timer.Stop(); timer.Dispose();
                     seen?.Invoke(f);

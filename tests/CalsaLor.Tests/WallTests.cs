@@ -149,7 +149,10 @@ namespace CalsaLor.Tests
                 Select(form, hof);
                 Ui.Answer("Abbrechen"); Ui.Call(form, "SplitCamera");
                 Assert.Single(form.Config.Cameras);
-                Ui.Answer("Ja"); Ui.Answer("OK"); Ui.Call(form, "SplitCamera");
+                // Esc cancels too; the OK queued with it answers the next split's message.
+                Ui.Answer(null); Ui.Answer("OK"); Ui.Call(form, "SplitCamera");
+                Assert.Single(form.Config.Cameras);
+                Ui.Answer("Ja"); Ui.Call(form, "SplitCamera");
                 Ui.Answer("Nein"); Ui.Answer("OK"); Ui.Call(form, "SplitCamera");
                 var views = Store.Load().Cameras.Skip(1).ToList();
                 Assert.Equal(new[] { "Hof · Bild 1", "Hof · Bild 2", "Hof · Bild 3" }, views.Take(3).Select(c => c.Name));
