@@ -220,8 +220,8 @@ public partial class MainForm : Form
     /// Applies the current pause state again on every tick.
     /// </summary>
     void timer_Tick(object s, EventArgs e) { if (timer != null) SuspendStreams(paused); }
-    void camera_Click(object s, EventArgs e) { ConfigureV380(); }
-    void v380_Click(object s, EventArgs e) {
+    void v380_Click(object s, EventArgs e) { ConfigureV380(); }
+    void showAll_Click(object s, EventArgs e) {
         // ActivateAll may change Config, so the column and row controls are read back from it
         // before rebuilding.
         Maintenance.ActivateAll(Config); columns.Value = (decimal)Config.Columns;

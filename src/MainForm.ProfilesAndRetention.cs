@@ -95,12 +95,12 @@ namespace CalsaLor
                             variantScope.pairScope = pairScope;
                             variantScope.scan = scan;
                             variantScope.variant = variant;
-                            StreamVariant varx = camera.StreamVariants.FirstOrDefault(variantScope.MatchesVariant);
+                            StreamVariant stored = camera.StreamVariants.FirstOrDefault(variantScope.MatchesVariant);
                             // On a normal run, a new variant keeps the GpuRejected and Unavailable
                             // flags of the stored variant it matches. A forced run clears them
                             // all.
-                            variantScope.variant.GpuRejected = !force && varx != null && varx.GpuRejected;
-                            variantScope.variant.Unavailable = !force && varx != null && varx.Unavailable;
+                            variantScope.variant.GpuRejected = !force && stored != null && stored.GpuRejected;
+                            variantScope.variant.Unavailable = !force && stored != null && stored.Unavailable;
                         }
                         // The probed variant list replaces the old one wholesale, after the flags
                         // have been carried over above.

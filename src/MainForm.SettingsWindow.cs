@@ -217,19 +217,19 @@ public partial class MainForm:Form {
   Button activate=null,check=null,deactivate=null;
   // Declared before assignment so the delegates can refer to each other and to buttons created
   // later. `refresh` first runs only after `activate` and `deactivate` exist.
-  Action refresh=null;Func<Func<System.Threading.Tasks.Task<bool>>,System.Threading.Tasks.Task>studioRun=null;
+  Action refresh=null;Func<Func<System.Threading.Tasks.Task<bool>>,System.Threading.Tasks.Task>runLicenseAction=null;
   // A non-empty key counts as active, so exactly one of Activate and Sign out is visible.
   refresh=delegate{stateLabel.Text=pkLicense.Message+(pkLicense.CustomerName.Length==0?"":"\r\n"+pkLicense.CustomerName);bool active=pkLicense.Key.Length>0;activate.Visible=!active;deactivate.Visible=active;};
-  studioRun=async delegate(Func<System.Threading.Tasks.Task<bool>> task){
+  runLicenseAction=async delegate(Func<System.Threading.Tasks.Task<bool>> task){
    // After every action, success or not, the current key is written protected, the state is
    // refreshed and the box is cleared. The notice shows either a success text or `Message`.
    try{bool ok=await task();File.WriteAllText(keyFile,Vault.Seal(pkLicense.Key));refresh();if(!closing)Notice(ok?(pkLicense.IsDemoLicense?"SOLNEVO  /  CAMERA WALL · 10 YEARS DEMO ist freigeschaltet.":"Lizenz wurde aktiviert."):pkLicense.Message);key.Text="";}
    catch(Exception ex){if(!closing)Notice("Lizenzaktion fehlgeschlagen: "+ex.Message);}};
-  activate=Theme.Button("Aktivieren",async delegate{await studioRun(async delegate(){return await pkLicense.Activate(key.Text);});});
-  check=Theme.Button("Online prüfen",async delegate{await studioRun(async delegate(){return await pkLicense.Check(true);});});
+  activate=Theme.Button("Aktivieren",async delegate{await runLicenseAction(async delegate(){return await pkLicense.Activate(key.Text);});});
+  check=Theme.Button("Online prüfen",async delegate{await runLicenseAction(async delegate(){return await pkLicense.Check(true);});});
   deactivate=Theme.Button("Gerät abmelden",async delegate{
    DialogResult confirm=MessageBox.Show("Diese Verbindung wird von diesem Gerät gelöst. Die Lizenz bleibt am selben Computer erhalten.\r\n\r\nGerät jetzt abmelden?","Lizenz abmelden",MessageBoxButtons.OKCancel,MessageBoxIcon.Question);
-   if(confirm!=DialogResult.OK)return;await studioRun(async delegate(){return await pkLicense.Deactivate();});});
+   if(confirm!=DialogResult.OK)return;await runLicenseAction(async delegate(){return await pkLicense.Deactivate();});});
   foreach(Button control in new[]{activate,check,deactivate}){ModernAction(control);actions.Controls.Add(control);}body.Controls.Add(actions);
   // Enabling is checked once for the loaded key and re-checked when the text changes, based on
   // non-blank input while no license call is running.

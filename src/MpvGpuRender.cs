@@ -116,15 +116,15 @@ namespace CalsaLor
             // frees them whether creation succeeds or fails.
             IntPtr type = Marshal.StringToHGlobalAnsi("d3d11");
             IntPtr device = Marshal.AllocHGlobal(IntPtr.Size);
-            IntPtr desktop = Marshal.AllocHGlobal(4);
+            IntPtr advancedControl = Marshal.AllocHGlobal(4);
             // libmpv gets the wall's existing Direct3D device, so its output textures live on the
             // same device that later presents them.
             Marshal.WriteIntPtr(device, graphics.Device.NativePointer);
-            Marshal.WriteInt32(desktop, 1);
+            Marshal.WriteInt32(advancedControl, 1);
             try
             {
                 int result = mpv_render_context_create(out context, player.NativeHandle, new[] {
-                    new Parameter(1, type), new Parameter(21, device), new Parameter(10, desktop),
+                    new Parameter(1, type), new Parameter(21, device), new Parameter(10, advancedControl),
                     new Parameter(0, IntPtr.Zero)
                 });
                 // A negative result is a libmpv error code, which is kept in the message.
@@ -151,7 +151,7 @@ namespace CalsaLor
             {
                 Marshal.FreeHGlobal(type);
                 Marshal.FreeHGlobal(device);
-                Marshal.FreeHGlobal(desktop);
+                Marshal.FreeHGlobal(advancedControl);
             }
         }
 

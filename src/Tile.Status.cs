@@ -37,9 +37,9 @@ if(frame == null) return;
 // and 640×480 gives 0.5625 and 360×270.
 double scale = Math.Min(1d, Math.Min(480d / frame.Width, 270d / frame.Height));
 Bitmap preview = new Bitmap(Math.Max(1, (int)(frame.Width * scale)), Math.Max(1, (int)(frame.Height * scale)));
-using(Graphics ghost = Graphics.FromImage(preview)) {
-ghost.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBilinear;
-ghost.DrawImage(frame, new Rectangle(0, 0, preview.Width, preview.Height));
+using(Graphics graphics = Graphics.FromImage(preview)) {
+graphics.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBilinear;
+graphics.DrawImage(frame, new Rectangle(0, 0, preview.Width, preview.Height));
 }
 // The new bitmap is swapped in before the old one is disposed, so the overlay never holds a
 // disposed image.
