@@ -93,7 +93,7 @@ namespace CalsaLor
                     try { session = RecordingSession.StartUsb(tile.Camera, MediaFolder); tile.Recording = session; await session.WaitForPreview(); tile.Blocked = false; tile.Start(); }
                     catch { tile.Recording = null; if (session != null) session.Dispose(); tile.Blocked = false; tile.Start(); throw; }
                 }
-                else { RecordingSession session = RecordingSession.StartNetwork(tile.Camera, tile.Player, MediaFolder); tile.Recording = session; }
+                else { tile.Recording = RecordingSession.StartNetwork(tile.Camera, tile.Player, MediaFolder); }
                 tile.RecordingStyle(); Notice("Aufnahme gestartet · " + tile.Recording.Mode);
             }
             catch (Exception exc) { Notice(exc.Message); }
@@ -163,20 +163,11 @@ namespace CalsaLor
 
             try
             {
-                bool checkResult =
-                    await PkUpdates.Check(
-                        Store.Folder,
-                        this.NoticeThreadsafe
-                    );
-
-                if (checkResult)
+                if (await PkUpdates.Check(Store.Folder, this.NoticeThreadsafe))
                 {
-                    bool hasRecording =
-                        this.tiles.Any(t => t.Recording != null);
-
                     // Installing closes the window, so with any tile recording the install is
                     // deferred.
-                    if (hasRecording)
+                    if (this.tiles.Any(t => t.Recording != null))
                     {
                         this.Notice(
                             "Update geladen. Es wird nach Ende der Aufnahmen beim nächsten Start installiert."

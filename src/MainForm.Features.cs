@@ -502,8 +502,7 @@ namespace CalsaLor
         private void InitWorkspace()
         {
             var state = this.Config.Workspace;
-            var minimum = this.MinimumSize;
-            var size = new Size(Math.Max(minimum.Width, Math.Min(7680, state.Width)), Math.Max(this.MinimumSize.Height, Math.Min(4320, state.Height)));
+            var size = new Size(Math.Max(this.MinimumSize.Width, Math.Min(7680, state.Width)), Math.Max(this.MinimumSize.Height, Math.Min(4320, state.Height)));
             if (state.X != int.MinValue && state.Y != int.MinValue)
             {
                 var requested = new Rectangle(state.X, state.Y, size.Width, size.Height);

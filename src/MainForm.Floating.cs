@@ -224,8 +224,8 @@ public partial class MainForm : Form
     void showAll_Click(object s, EventArgs e) {
         // ActivateAll may change Config, so the column and row controls are read back from it
         // before rebuilding.
-        Maintenance.ActivateAll(Config); columns.Value = (decimal)Config.Columns;
-        rows.Value = (decimal)Config.Rows; Save(); RefreshList(); Build();
+        Maintenance.ActivateAll(Config); columns.Value = Config.Columns;
+        rows.Value = Config.Rows; Save(); RefreshList(); Build();
     }
     async void reseller_Click(object s, EventArgs e) { await DiscoverCamerasAsync(); }
 
@@ -307,12 +307,12 @@ public partial class MainForm : Form
             rows.Value = Config.Rows;
             RefreshList();
             Build();
-            CalsaLor.UiMessage.Show(this, "Die höchsten angebotenen ONVIF-Profile wurden ausgewählt. Geräte mit fehlendem Zugang bleiben in der Kameraliste und können lokal bearbeitet werden.",
+            UiMessage.Show(this, "Die höchsten angebotenen ONVIF-Profile wurden ausgewählt. Geräte mit fehlendem Zugang bleiben in der Kameraliste und können lokal bearbeitet werden.",
                 "Auflösung aktualisiert");
         }
         catch
         {
-            CalsaLor.UiMessage.Show(this, "Profile konnten nicht vollständig geladen werden. Vorhandene Kameras bleiben gespeichert.");
+            UiMessage.Show(this, "Profile konnten nicht vollständig geladen werden. Vorhandene Kameras bleiben gespeichert.");
         }
         finally
         {

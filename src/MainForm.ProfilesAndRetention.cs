@@ -27,15 +27,13 @@ namespace CalsaLor
             }
             if (!force)
             {
-                List<Camera> cameras = Config.Cameras;
                 // A non-forced run is skipped only when every eligible network camera already has
                 // variants, a check has been recorded before, and less than a day has passed. For
                 // example, a check 20 hours ago with all variants present returns here, while a
                 // check 25 hours ago continues.
-                if (!cameras.Any(c => c.Kind != "USB" && c.Kind != "V380" && c.DeviceService != "" && c.StreamVariants.Count == 0) && Config.QualityProfilesCheckedUtcTicks > 0)
+                if (!Config.Cameras.Any(c => c.Kind != "USB" && c.Kind != "V380" && c.DeviceService != "" && c.StreamVariants.Count == 0) && Config.QualityProfilesCheckedUtcTicks > 0)
                 {
-                    long num = DateTime.UtcNow.Ticks - Config.QualityProfilesCheckedUtcTicks;
-                    if (num < TimeSpan.FromDays(1.0).Ticks)
+                    if (DateTime.UtcNow.Ticks - Config.QualityProfilesCheckedUtcTicks < TimeSpan.FromDays(1.0).Ticks)
                     {
                         return;
                     }
@@ -118,7 +116,7 @@ namespace CalsaLor
                     Save();
                     await ApplyQualityToTiles();
                     // The count includes only pairs whose overview secret is non-empty.
-                    Notice(CalsaLor.I18n.T("Kameras mit sparsamem Übersichtsstream") + ": " + pairs.Count(p => p.OverviewSecret != "") + ". " + CalsaLor.I18n.T("Vollbild und Aufnahmen verwenden hohe Auflösung."));
+                    Notice(I18n.T("Kameras mit sparsamem Übersichtsstream") + ": " + pairs.Count(p => p.OverviewSecret != "") + ". " + I18n.T("Vollbild und Aufnahmen verwenden hohe Auflösung."));
                 }
                 catch
                 {
@@ -314,7 +312,7 @@ namespace CalsaLor
             public bool MatchesVariant(StreamVariant stored) { return stored.Url == variant.Url; }
         }
 
-        private sealed partial class RetentionEditor
+        private sealed class RetentionEditor
         {
             /// <summary>
             /// Controls whose values ProposedPolicy reads into a new RetentionPolicy.

@@ -111,7 +111,7 @@ namespace CalsaLor {
     void ToggleVideoFullscreen(Tile tile) {
       // A reference comparison decides whether this is a toggle-off. Closing the open form runs
       // its FormClosing, which clears videoFullscreen and zoomed.
-      if (videoFullscreen != null) { bool same = (object)zoomed == (object)tile; videoFullscreen.Close(); if (same) return; }
+      if (videoFullscreen != null) { bool same = zoomed == tile; videoFullscreen.Close(); if (same) return; }
       if (tile == null || tile.Camera == null) return;
       var host = new Form { Text = tile.Camera.Name, FormBorderStyle = FormBorderStyle.None, StartPosition = FormStartPosition.Manual, Bounds = Screen.FromControl(this).Bounds, BackColor = Color.Black, ShowInTaskbar = false, KeyPreview = true };
       // source is the tile's floating window when there is one; it is hidden while the tile is

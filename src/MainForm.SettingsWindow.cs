@@ -217,10 +217,10 @@ public partial class MainForm:Form {
   Button activate=null,check=null,deactivate=null;
   // Declared before assignment so the delegates can refer to each other and to buttons created
   // later. `refresh` first runs only after `activate` and `deactivate` exist.
-  Action refresh=null;Func<Func<System.Threading.Tasks.Task<bool>>,System.Threading.Tasks.Task>runLicenseAction=null;
+  Action refresh=null;Func<Func<Task<bool>>,Task>runLicenseAction=null;
   // A non-empty key counts as active, so exactly one of Activate and Sign out is visible.
   refresh=delegate{stateLabel.Text=pkLicense.Message+(pkLicense.CustomerName.Length==0?"":"\r\n"+pkLicense.CustomerName);bool active=pkLicense.Key.Length>0;activate.Visible=!active;deactivate.Visible=active;};
-  runLicenseAction=async delegate(Func<System.Threading.Tasks.Task<bool>> task){
+  runLicenseAction=async delegate(Func<Task<bool>> task){
    // After every action, success or not, the current key is written protected, the state is
    // refreshed and the box is cleared. The notice shows either a success text or `Message`.
    try{bool ok=await task();File.WriteAllText(keyFile,Vault.Seal(pkLicense.Key));refresh();if(!closing)Notice(ok?(pkLicense.IsDemoLicense?"SOLNEVO  /  CAMERA WALL · 10 YEARS DEMO ist freigeschaltet.":"Lizenz wurde aktiviert."):pkLicense.Message);key.Text="";}

@@ -75,7 +75,7 @@ public sealed class PkSlider : Control {
     /// raises nothing.
     /// </summary>
     public int Value { get { return value; } set { int v = Math.Max(Minimum, Math.Min(Maximum, value)); if (this.value == v) return; this.value = v; Invalidate(); if (ValueChanged != null) ValueChanged(this, EventArgs.Empty); } }
-    public PkSlider() { DoubleBuffered = true; TabStop = true; Cursor = Cursors.Hand; BackColor = Color.FromArgb(14,14,16); }
+    public PkSlider() { DoubleBuffered = true; TabStop = true; Cursor = Cursors.Hand; BackColor = Theme.Bg; }
     /// <summary>
     /// The track runs from x=12 to Width-12, and Math.Max keeps narrow widths from dividing by
     /// zero. With Width 224, range 1..10 and x=112, the fraction is 0.5 and 9*0.5=4.5 rounds to
@@ -108,15 +108,15 @@ public sealed class PkSlider : Control {
         // 100.9.
         float p = 12 + (float)(Width - 24) * (Value - Minimum) / Math.Max(1, Maximum - Minimum);
         using (var inactive = new Pen(Color.FromArgb(66,66,72), 4)) g.DrawLine(inactive, 12, y, Width - 12, y);
-        using (var accent = new Pen(Color.FromArgb(217,25,29), 4)) g.DrawLine(accent, 12, y, p, y);
-        using (var brush = new SolidBrush(Color.FromArgb(217,25,29))) g.FillEllipse(brush, p - 8, y - 8, 16, 16);
+        using (var accent = new Pen(Theme.Accent, 4)) g.DrawLine(accent, 12, y, p, y);
+        using (var brush = new SolidBrush(Theme.Accent)) g.FillEllipse(brush, p - 8, y - 8, 16, 16);
         using (var center = new SolidBrush(Color.White)) g.FillEllipse(center, p - 3, y - 3, 6, 6);
     }
 }
 public sealed class PtzJoystick : Control {
     public event Action DirectionChanged;
     public double X, Y; public bool Held; private PointF knob;
-    public PtzJoystick() { DoubleBuffered = true; TabStop = true; Cursor = Cursors.Hand; AccessibleName = "PTZ Joystick"; Size = new Size(240,240); BackColor = Color.FromArgb(14,14,16); }
+    public PtzJoystick() { DoubleBuffered = true; TabStop = true; Cursor = Cursors.Hand; AccessibleName = "PTZ Joystick"; Size = new Size(240,240); BackColor = Theme.Bg; }
     private void Set(Point p) {
         // r is 35% of the shorter side, and y is flipped so that up is positive.
         float r = Math.Min(Width, Height) * 0.35f; double x = (p.X-Width/2f)/r, y = (Height/2f-p.Y)/r; double d = Math.Sqrt(x*x+y*y);
@@ -159,11 +159,11 @@ public sealed class PtzJoystick : Control {
         using (var pen = new Pen(Color.FromArgb(65,65,72),1)) { g.DrawEllipse(pen, cx-ro, cy-ro, ro*2, ro*2); g.DrawEllipse(pen, cx-ro*.7f,cy-ro*.7f,ro*1.4f,ro*1.4f); g.DrawLine(pen, cx-ro*.55f, cy, cx+ro*.55f, cy); g.DrawLine(pen, cx, cy-ro*.55f, cx, cy+ro*.55f); }
         // s=-1 draws the top and left chevrons and s=1 the bottom and right ones, each at 78% of
         // ro.
-        using (var tick = new Pen(Color.FromArgb(165,165,172),2)) foreach (int s in new[]{-1,1}) { g.DrawLines(tick,new PointF[]{new PointF(cx-5,cy+s*ro*.78f-s*4),new PointF(cx,cy+s*ro*.78f),new PointF(cx+5,cy+s*ro*.78f-s*4)}); g.DrawLines(tick,new PointF[]{new PointF(cx+s*ro*.78f-s*4,cy-5),new PointF(cx+s*ro*.78f,cy),new PointF(cx+s*ro*.78f-s*4,cy+5)}); }
+        using (var tick = new Pen(Theme.Muted,2)) foreach (int s in new[]{-1,1}) { g.DrawLines(tick,new PointF[]{new PointF(cx-5,cy+s*ro*.78f-s*4),new PointF(cx,cy+s*ro*.78f),new PointF(cx+5,cy+s*ro*.78f-s*4)}); g.DrawLines(tick,new PointF[]{new PointF(cx+s*ro*.78f-s*4,cy-5),new PointF(cx+s*ro*.78f,cy),new PointF(cx+s*ro*.78f-s*4,cy+5)}); }
         // The shadow is a 60-pixel circle sitting 4 pixels lower than the 58-pixel knob.
         using (var shadow = new SolidBrush(Color.FromArgb(80,0,0,0))) g.FillEllipse(shadow, cx + knob.X - 30, cy + knob.Y - 26, 60, 60);
-        using (var b = new SolidBrush(Held?Color.FromArgb(217,25,29):Color.FromArgb(57,57,64))) g.FillEllipse(b, cx + knob.X - 29, cy + knob.Y - 29, 58, 58);
-        using (var border = new Pen(Color.FromArgb(217,25,29), 2)) g.DrawEllipse(border, cx + knob.X - 29, cy + knob.Y - 29, 58, 58);
+        using (var b = new SolidBrush(Held?Theme.Accent:Color.FromArgb(57,57,64))) g.FillEllipse(b, cx + knob.X - 29, cy + knob.Y - 29, 58, 58);
+        using (var border = new Pen(Theme.Accent, 2)) g.DrawEllipse(border, cx + knob.X - 29, cy + knob.Y - 29, 58, 58);
         using (var b = new SolidBrush(Color.White)) g.FillEllipse(b, cx + knob.X - 3, cy + knob.Y - 3, 6, 6);
     }
 }
