@@ -63,8 +63,8 @@ public sealed class V380Session : IDisposable
         Address = "lavf://tcp://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port;
         // Address is usable at once, before login has finished; clients that connect early simply
         // wait in Feed for the first packet.
-        Task.Run(new Action(Accept));
-        Task.Run(new Action(Receive));
+        Task.Factory.StartNew(Accept, TaskCreationOptions.LongRunning);
+        Task.Factory.StartNew(Receive, TaskCreationOptions.LongRunning);
     }
 
     /// <summary>
@@ -415,7 +415,7 @@ public sealed class V380Session : IDisposable
         while (!disposed)
         {
             TcpClient client = null;
-            try { client = listener.AcceptTcpClient(); client.NoDelay = true; client.SendTimeout = 4000; Task.Run(() => Feed(client)); }
+            try { client = listener.AcceptTcpClient(); client.NoDelay = true; client.SendTimeout = 4000; Task.Factory.StartNew(() => Feed(client), TaskCreationOptions.LongRunning); }
             catch { if (!disposed) Error = "Lokaler Videokanal konnte nicht geöffnet werden."; break; }
         }
     }
