@@ -69,6 +69,12 @@ namespace CalsaLor
         readonly Dictionary<Tile,FloatingView>floatingViews=new Dictionary<Tile,FloatingView>();
         bool preservingFloating;
         /// <summary>
+        /// Each running ffmpeg recorder holds three pool workers for its whole life (its output and
+        /// error reads and its exit wait), and Mono's pool adds workers only slowly, so the minimum
+        /// is raised once before the first window, leaving room for the work queued behind them.
+        /// </summary>
+        static MainForm(){System.Threading.ThreadPool.GetMinThreads(out int workers,out int io);System.Threading.ThreadPool.SetMinThreads(Math.Max(workers,64),io);}
+        /// <summary>
         /// With onlineServices false, the licence is only loaded locally and no online check or
         /// automatic update runs.
         /// </summary>

@@ -131,6 +131,28 @@ namespace CalsaLor.Tests
         }
 
         [Fact]
+        public void TwoRecordingsAtOnceBothStopIntoFinalizedFiles()
+        {
+            Ui.Run(() =>
+            {
+                var tiles = Playing(out var form, Ui.Stream() + "/360p.ts", Ui.Stream() + "/360p.ts");
+                var notices = new List<string>(); var footer = Ui.Get<Label>(form, "footer");
+                footer.TextChanged += (s, e) => notices.Add(footer.Text);
+                foreach (var tile in tiles) Ui.Get<Button>(tile, "recordButton").PerformClick();
+                Ui.Until(() => tiles.All(t => t.Recording != null), what: "both recordings");
+                var sessions = tiles.Select(t => t.Recording).ToList(); var ids = sessions.Select(s => s.ProcessId).ToList();
+                Ui.Until(() => sessions.All(s => File.Exists(s.FilePath) && new FileInfo(s.FilePath).Length > 0), what: "recorded data");
+                foreach (var tile in tiles) Ui.Get<Button>(tile, "recordButton").PerformClick();
+                foreach (var session in sessions)
+                {
+                    Ui.Until(() => notices.Contains("Aufnahme gespeichert: " + Path.GetFileName(session.FilePath)), what: "the saved notice of " + session.FilePath);
+                    Assert.True(MediaLibrary.Ownership(session.FilePath).Finalized);
+                }
+                Assert.All(ids, id => Assert.Throws<ArgumentException>(() => Process.GetProcessById(id)));
+            });
+        }
+
+        [Fact]
         public void RecorderThatExitsIsNoticedAndStopped()
         {
             Ui.Run(() =>
